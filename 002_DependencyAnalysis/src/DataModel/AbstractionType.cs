@@ -1,0 +1,17 @@
+using System;
+
+namespace DependencyAnalysis.DataModel
+{
+    /// <summary>
+    /// Each value is a distinct bit, so several classifications can be combined and tested with a
+    /// bitwise mask.
+    /// </summary>
+    [Flags]
+    public enum AbstractionType
+    {
+        Static = 1,
+        Concrete = 2,
+        Interface = 4,
+        Abstract = 8
+    }
+}

@@ -1,0 +1,40 @@
+namespace DependencyAnalysis.DataModel
+{
+    /// <summary>
+    /// This enum describes the purity of a method within the dependency model.
+    /// </summary>
+    public enum Purity
+    {
+        /// <summary>
+        /// The staus of the purity could not be evaluated, as there is no member body present or
+        /// other dependencies could not be resolved
+        /// </summary>
+        Unknown,
+
+        /// <summary>
+        /// The method is in a /may read state/; this is the case if only assignments, invocations and Reads
+        /// of fields are present, that may potentially be unpure
+        /// </summary>
+        StateRelevant,
+
+        /// <summary>
+        /// The method is "pure" in the terms of Eric Bodden, that is if it does not mutate the
+        /// globale state. It implies that there not such operations within the implementation
+        /// that would /drop the flag/ (See below Unpure)
+        /// </summary>
+        Pure,
+
+        /// <summary>
+        /// The method is in an unpure state. That is it performs impure operations. Note that
+        /// there may be multiple unpure operations within the implementation
+        /// </summary>
+        Unpure,
+
+        /// <summary>
+        /// The method call some unpure method and thus should itself be unpure but may not because of the simple composition
+        /// scheme current implmented. This is just for extensability - note that this value has to be updated by hand 
+        /// instead of being replaced because of the implementaton details.
+        /// </summary>
+        CallsUnpure,
+    }
+}

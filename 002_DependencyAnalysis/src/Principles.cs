@@ -1,0 +1,117 @@
+using System.Collections.Generic;
+using System.Linq;
+
+using DependencyAnalysis.Algorithms;
+using DependencyAnalysis.DataModel;
+
+namespace DependencyAnalysis
+{
+    /// <summary>
+    /// Checks for dependency cycles between submodules and for dependencies that point toward less
+    /// stable modules or submodules.
+    /// </summary>
+    public static class Principles
+    {
+        /// <summary>
+        /// Returns each cycle as the list of its submodules; the result is empty when there are no
+        /// cycles.
+        /// </summary>
+        public static IList<IList<SubmoduleDescriptor>> AcyclicDependecies(IDependencyModel model)
+        {
+            var map = new Dictionary<SubmoduleDescriptor, DependencyNode>();
+
+            // create a graph of submodules and a map to find nodes
+            foreach (SubmoduleDescriptor submodule in model.DependenciesPerSubmoduleOut.Keys)
+            {
+                var node = new DependencyNode { Tag = submodule };
+                map.Add(submodule, node);
+            }
+            foreach (var entry in model.DependenciesPerSubmoduleOut)
+            {
+                var submodule = (SubmoduleDescriptor)entry.Key;
+                var submoduleNode = map[submodule];
+
+                foreach (var dependency in entry.Value)
+                {
+                    var referenceSubmodule = dependency.Target.ImplementingType.Submodule;
+                    // Targets whose submodule is not a key of the outgoing map are ignored, since
+                    // they have no node and cannot close a cycle.
+                    if (map.ContainsKey(referenceSubmodule))
+                    {
+                        var referenceNode = map[referenceSubmodule];
+                        // A submodule gets at most one edge to each other submodule, however many
+                        // type-level dependencies join them.
+                        if (!submoduleNode.Dependencies.Contains(referenceNode))
+                        {
+                            submoduleNode.Dependencies.Add(referenceNode);
+                        }
+                    }
+                }
+            }
+
+            var detection = new TarjanCycleDetection();
+            var cycles = detection.ReportCycles(map.Values.ToList());
+
+            // Maps the nodes back to the submodules stored in their tags.
+            var result = cycles.Select(cycle =>
+                                        cycle.Select(node => (SubmoduleDescriptor)node.Tag).ToList())
+                                         .Cast<IList<SubmoduleDescriptor>>().ToList();
+            return result;
+        }
+
+        /// <summary>
+        /// Each tuple holds the source, its instability, the target and the target's instability.
+        /// </summary>
+        public static IList<System.Tuple<T, double, T, double>> DependOnStable<T>(IDependencyModel model) where T : IDescriptor
+        {
+            // Only these two descriptor kinds have an instability metric, so any other T is
+            // rejected up front.
+            if (typeof(T) != typeof(ModuleDescriptor) && typeof(T) != typeof(SubmoduleDescriptor))
+            {
+                throw new System.ArgumentException("generic parameter T must be ModuleDescriptor or SubmoduleDescriptor");
+            }
+
+            var metrics = new Metrics(model);
+            var instabilityByEntity = new Dictionary<IDescriptor, double>();
+            var usageDependencies = DependencyModel.GetDependencyStructureOut<T>(model);
+            foreach (var entity in usageDependencies.Keys)
+            {
+                instabilityByEntity.Add(entity,
+                                        typeof(T) == typeof(ModuleDescriptor)
+                                          ? metrics.Instability((ModuleDescriptor)entity)
+                                          : metrics.Instability((SubmoduleDescriptor)entity));
+            }
+
+            var result = new List<System.Tuple<T, double, T, double>>();
+            foreach (var entry in usageDependencies)
+            {
+                var instability = instabilityByEntity[entry.Key];
+                IEnumerable<IDescriptor> referencedEntities;
+                if (typeof(T) == typeof(ModuleDescriptor))
+                {
+                    referencedEntities = VerifierUtilities.AggregateDependenciesToModules(entry.Value, false);
+                }
+                else
+                {
+                    referencedEntities = VerifierUtilities.AggregateDependenciesToSubmodules(entry.Value, false);
+                }
+
+                foreach (var referenceEntity in referencedEntities)
+                {
+                    var entity = (T)referenceEntity;
+                    // Throws if a referenced entity has no outgoing dependencies of its own,
+                    // because only keys of the outgoing structure get an instability.
+                    var referenceInstability = instabilityByEntity[entity];
+                    // Reports a dependency when the target is less stable than the source, e.g.
+                    // 0.2 depending on 0.7; equal values are not reported.
+                    if (instability < referenceInstability)
+                    {
+                        result.Add(new System.Tuple<T, double, T, double>((T)entry.Key, instability, entity, referenceInstability));
+                    }
+                }
+            }
+
+            return result;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using MonoDevelop.Components;
+
+namespace telnelor.DependencyAnalysis.MonoAddin
+{
+    /// <summary>
+    /// Command identifiers for this add-in.
+    /// </summary>
+    public enum Commands
+    {
+        OpenToolWindow,
+    }
+}

@@ -1,0 +1,9 @@
+namespace telnelor.GraphWpf.Arrange
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    class Force
+    {
+    }
+}
