@@ -14,25 +14,30 @@ namespace DependencyAnalysis
         /// Verify, whether the project in question uses foreign modules.
         /// </summary>
         /// <param name="allowedForeigners">Allowed foreign modules.</param>
-        void VerifyForeignModules(ICollection<string> allowedForeigners);
+        void VerifyForeignModules(IEnumerable<string> allowedForeigners);
 
         /// <summary>
         /// Verify, whether the project in question uses foreign modules.
         /// </summary>
         /// <param name="allowedForeigners">Allowed foreign modules.</param>
-        void VerifyForeignModules(ICollection<Assembly> allowedForeigners);
+        void VerifyForeignModules(IEnumerable<Assembly> allowedForeigners);
 
         /// <summary>
         /// Verify, whether the project in questions uses framework assemblies.
         /// </summary>
         /// <param name="allowedFrameworkModules">Allowed framework assemblies.</param>
-        void VerifyFrameworkModules(ICollection<Assembly> allowedFrameworkModules);
+        void VerifyFrameworkModules(IEnumerable<Assembly> allowedFrameworkModules);
 
         /// <summary>
         /// Verify, whether the project in questions uses framework assemblies.
         /// </summary>
         /// <param name="allowedFrameworkModules">Allowed framework assemblies.</param>
-        void VerifyFrameworkModules(ICollection<string> allowedFrameworkModules);
+        void VerifyFrameworkModules(IEnumerable<string> allowedFrameworkModules);
+
+        /// <summary>
+        /// Verify, whether the module holds no submodules but the allowed ones.
+        /// </summary>
+        void VerifySubmodulesInModule(ModuleDescriptor module, IEnumerable<SubmoduleDescriptor> allowedSubmodules);
 
         /// <summary>
         /// In comparison to <code>RefersTo</code>, this method asserts; additionally,
@@ -77,13 +82,18 @@ namespace DependencyAnalysis
         bool RefersTo<T>(IDescriptor referrer, T target) where T : class, IDescriptor;
 
         /// <summary>
+        /// Verify, whether the referrer descriptor does not use the target descriptor.
+        /// </summary>
+        void VerifyDoesNotReferTo<T>(IDescriptor referrer, T target) where T : class, IDescriptor;
+
+        /// <summary>
         /// Verify that all the types in the project are versatile. The versatility
         /// index of a type is the average number of references from the layers, which
         /// lie the furthest from one another in the type's layer set.
         /// </summary>
         /// <param name="allowedExceptions">Classes, which are not considered for
         /// the sake of calculating the average.</param>
-        void VerifyVersatilityForProject(IList<IDescriptor> allowedExceptions);
+        void VerifyVersatilityForProject(IEnumerable<IDescriptor> allowedExceptions);
 
         /// <summary>
         /// Verify that a given type is versatile. The versatility
@@ -94,12 +104,17 @@ namespace DependencyAnalysis
         void VerifyVersatility(TypeDescriptor type);
 
         /// <summary>
+        /// Verify that a given descriptor is versatile, not counting the allowed exceptions.
+        /// </summary>
+        void VerifyVersatility(IDescriptor toVerify, IList<IDescriptor> allowedExceptions);
+
+        /// <summary>
         /// Verify that the target is not referred to by any descriptor but
         /// the ones specified in allowedReferrers.
         /// </summary>
         /// <param name="allowedReferrers">Allowed referrers of the type.</param>
         /// <param name="target">The target type.</param>
-        void VerifyNoOtherReferrers<T>(IList<IDescriptor> allowedReferrers, T target) where T : class, IDescriptor;
+        void VerifyNoOtherReferrers<T>(IEnumerable<IDescriptor> allowedReferrers, T target) where T : class, IDescriptor;
 
         /// <summary>
         /// Verify that the members of the specified target with the given visibility are used.
@@ -117,7 +132,7 @@ namespace DependencyAnalysis
         /// <summary>
         /// Generate a report on descriptors.
         /// </summary>
-        IList<Tuple<T, State>> Report<T>(Action<T, State> metric)
+        IList<Tuple<T, State>> Report<T>(Func<T, State, bool> metric)
             where T : IDescriptor;
 
         /// <summary>
@@ -129,7 +144,7 @@ namespace DependencyAnalysis
         /// <summary>
         /// Generate a report on descriptors.
         /// </summary>
-        IList<Tuple<T, State>> Report<T>(Action<T, State> metric, Predicate<T> whereClause)
+        IList<Tuple<T, State>> Report<T>(Func<T, State, bool> metric, Predicate<T> whereClause)
             where T : IDescriptor;
     }
 }

@@ -3,6 +3,7 @@ using System.Linq;
 
 using DependencyAnalysis.Algorithms;
 using DependencyAnalysis.DataModel;
+using DependencyAnalysis.Internal;
 
 namespace DependencyAnalysis
 {
@@ -16,7 +17,7 @@ namespace DependencyAnalysis
         /// Returns each cycle as the list of its submodules; the result is empty when there are no
         /// cycles.
         /// </summary>
-        public static IList<IList<SubmoduleDescriptor>> AcyclicDependecies(IDependencyModel model)
+        public static IList<IList<SubmoduleDescriptor>> AcyclicDependencies(IDependencyModel model)
         {
             var map = new Dictionary<SubmoduleDescriptor, DependencyNode>();
 
@@ -62,7 +63,7 @@ namespace DependencyAnalysis
         /// <summary>
         /// Each tuple holds the source, its instability, the target and the target's instability.
         /// </summary>
-        public static IList<System.Tuple<T, double, T, double>> DependOnStable<T>(IDependencyModel model) where T : IDescriptor
+        public static IList<System.Tuple<T, double, T, double>> StableDependencies<T>(IDependencyModel model) where T : IDescriptor
         {
             // Only these two descriptor kinds have an instability metric, so any other T is
             // rejected up front.
@@ -112,6 +113,22 @@ namespace DependencyAnalysis
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// The runs of at least minimalLength instructions that repeat between the project's
+        /// methods or inside one of them.
+        /// </summary>
+        public static IEnumerable<CodeDuplicate> DontRepeatYourself(IDependencyModel model, int minimalLength)
+        {
+            var members = model.DependenciesPerType.Keys.Cast<TypeDescriptor>()
+                .Where(x => x.Submodule.Module.IsPartOfProject)
+                .SelectMany(x => x.Members)
+                .Distinct();
+            var relevant = DontRepeatYourselfPrinciple.SelectRelevantMembers(minimalLength, members, model.InstructionCache);
+            return DontRepeatYourselfPrinciple.FindDuplicatesBetweenMembers(minimalLength, relevant)
+                .Concat(DontRepeatYourselfPrinciple.FindDuplicatesInsideMembers(minimalLength, relevant))
+                .ToList();
         }
     }
 }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Reflection;
 
 using DependencyAnalysis.DataModel;
+using DependencyAnalysis.Internal;
 
 namespace DependencyAnalysis
 {

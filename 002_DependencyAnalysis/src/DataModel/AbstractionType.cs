@@ -12,6 +12,10 @@ namespace DependencyAnalysis.DataModel
         Static = 1,
         Concrete = 2,
         Interface = 4,
-        Abstract = 8
+        Abstract = 8,
+        /// <summary>
+        /// Markup (XAML) files, which describe rather than compute.
+        /// </summary>
+        Descriptive = 16
     }
 }

@@ -46,9 +46,15 @@ namespace DependencyAnalysis.DataModel {
         private readonly Dictionary<IDescriptor, ISet<DependencyDescriptor>> _dependenciesPerModuleOut =
             new Dictionary<IDescriptor, ISet<DependencyDescriptor>>();
 
+        private readonly InstructionCache _instructionCache = new InstructionCache();
+
         #endregion
 
         #region Properties (and indexers)
+
+        public InstructionCache InstructionCache {
+            get { return _instructionCache; }
+        }
 
         /// <summary>
         /// These properties return the live dictionaries, not copies. Callers that change them go

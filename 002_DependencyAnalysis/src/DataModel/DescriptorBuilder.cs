@@ -67,13 +67,13 @@ namespace DependencyAnalysis.DataModel {
             }
         }
 
-        #region BuildAssemblyDescriptor
+        #region BuildModuleDescriptor
 
         /// <summary>
         /// Assemblies are keyed by simple name and version, so two copies with the same name and
         /// version share one descriptor.
         /// </summary>
-        public static ModuleDescriptor BuildAssemblyDescriptor(_Assembly module) {
+        public static ModuleDescriptor BuildModuleDescriptor(_Assembly module) {
             lock (LockCache) {
                 var identifier = CreateAssemblyIdentifier(module);
                 if (AssemblyCache.ContainsKey(identifier))
@@ -87,6 +87,7 @@ namespace DependencyAnalysis.DataModel {
                 var descriptor = new ModuleDescriptor {
                     Identifier = identifier,
                     FullName = module.GetName().Name,
+                    Name = module.GetName().Name,
                     IsPartOfFramework = isPartOfFramework
                 };
                 AssemblyCache[identifier] = descriptor;
@@ -127,7 +128,7 @@ namespace DependencyAnalysis.DataModel {
             var type = member as _Type;
             if (type != null)
                 return DetermineVisibilityForMember(type);
-            var field = member as _FieldInfo;
+            var field = member as FieldInfo;
             return field != null ? DetermineVisibilityForMember(field) : NodeVisibility.Ignore;
         }
 
@@ -135,8 +136,8 @@ namespace DependencyAnalysis.DataModel {
             if (member.IsPublic)                   return NodeVisibility.Public;
             if (member.IsPrivate)                  return NodeVisibility.Private;
             if (member.IsFamilyAndAssembly)        return NodeVisibility.Protected | NodeVisibility.Internal;
-            if (member.IsFamily)                   return NodeVisibility.Internal;
-                                                   return NodeVisibility.Protected;
+            if (member.IsFamily)                   return NodeVisibility.Protected;
+                                                   return NodeVisibility.Internal;
         }
 
         /// <summary>
@@ -150,12 +151,12 @@ namespace DependencyAnalysis.DataModel {
                                                    return NodeVisibility.Ignore;
         }
 
-        private static NodeVisibility DetermineVisibilityForMember(_FieldInfo member) {
+        private static NodeVisibility DetermineVisibilityForMember(FieldInfo member) {
             if (member.IsPublic)                   return NodeVisibility.Public;
             if (member.IsPrivate)                  return NodeVisibility.Private;
             if (member.IsFamilyAndAssembly)        return NodeVisibility.Protected | NodeVisibility.Internal;
-            if (member.IsFamily)                   return NodeVisibility.Internal;
-                                                   return NodeVisibility.Protected;
+            if (member.IsFamily)                   return NodeVisibility.Protected;
+                                                   return NodeVisibility.Internal;
         }
 
         #endregion
@@ -173,6 +174,7 @@ namespace DependencyAnalysis.DataModel {
                 var descriptor = new SubmoduleDescriptor {
                     Module = moduleDescriptor, 
                     FullName = typeNamespace, 
+                    Name = typeNamespace,
                     Identifier = identifier
                 };
                 NamespaceCache[identifier] = descriptor;
@@ -212,6 +214,7 @@ namespace DependencyAnalysis.DataModel {
                     descriptor.Name = typeName;
                     descriptor.Visibility = DetermineVisibilityForMember((_Type) type);
                     descriptor.AbstractionType = DetermineAbstractionType(type);
+                    descriptor.IsEnum = type.IsEnum;
                     // Compiler-generated type names start with '<'.
                     if (type.Name.StartsWith("<"))
                         descriptor.IsGenerated = true;
@@ -250,7 +253,8 @@ namespace DependencyAnalysis.DataModel {
                 Identifier = CreateAssemblyIdentifier(type.Assembly) + " /type " + fullName,
                 Name = typeName,
                 Visibility = NodeVisibility.Ignore,
-                AbstractionType = DetermineAbstractionType(type)
+                AbstractionType = DetermineAbstractionType(type),
+                IsEnum = type.IsEnum
             };
             return descriptor;
         }
@@ -283,7 +287,7 @@ namespace DependencyAnalysis.DataModel {
             var namespaceName = targetType.Namespace;
             var targetAssembly = targetType.Assembly;
 
-            var assemblyDescriptor = BuildAssemblyDescriptor(targetAssembly);
+            var assemblyDescriptor = BuildModuleDescriptor(targetAssembly);
             var submoduleDescriptor = BuildSubmoduleDescriptor(assemblyDescriptor, namespaceName);
             var typeDescriptor = BuildTypeDescriptor(targetType, submoduleDescriptor);
             var targetMemberDescriptor = BuildMemberDescriptor(targetMember, typeDescriptor, false);
@@ -314,7 +318,7 @@ namespace DependencyAnalysis.DataModel {
             var namespaceName = targetType.Namespace;
             var targetAssembly = targetType.Assembly;
 
-            var assemblyDescriptor = BuildAssemblyDescriptor(targetAssembly);
+            var assemblyDescriptor = BuildModuleDescriptor(targetAssembly);
             var submoduleDescriptor = BuildSubmoduleDescriptor(assemblyDescriptor, namespaceName);
             var typeDescriptor = BuildTypeDescriptor(targetType, submoduleDescriptor);
             var targetMemberDescriptor = BuildMemberDescriptor(targetType, typeDescriptor, true);
@@ -342,6 +346,24 @@ namespace DependencyAnalysis.DataModel {
             return BuildMemberDescriptor(member, BuildTypeDescriptor(member.ReflectedType), false);
         }
 
+        /// <summary>
+        /// The namespace of the type, which names its submodule.
+        /// </summary>
+        public static string ExtractNamespaceFromType(Type type) {
+            return type.Namespace;
+        }
+
+        /// <summary>
+        /// The cached descriptor of a returned type in its submodule; null for void and for types
+        /// without a full name, such as generic parameters.
+        /// </summary>
+        private static TypeDescriptor BuildReturningTypeDescriptor(Type type) {
+            if (type == null || type == typeof(void) || type.FullName == null)
+                return null;
+            var moduleDescriptor = BuildModuleDescriptor(type.Assembly);
+            return BuildTypeDescriptor(type, BuildSubmoduleDescriptor(moduleDescriptor, type.Namespace));
+        }
+
         internal static MemberDescriptor BuildMemberDescriptor(MemberInfo member, TypeDescriptor typeDescriptor, bool justReference) {
             var memberType = member as Type;
             var memberTypeFullName = memberType != null ? memberType.FullName : typeDescriptor.FullName + "." + member;
@@ -358,16 +380,97 @@ namespace DependencyAnalysis.DataModel {
 
                 if (MemberCache.ContainsKey(cacheIdentifier))
                     return MemberCache[cacheIdentifier];
+                var method = member as MethodBase;
+                var methodInfo = member as MethodInfo;
+                var property = member as PropertyInfo;
+                var field = member as FieldInfo;
                 var descriptor = new MemberDescriptor {
                     ImplementingType = typeDescriptor,
                     FullName = justReference ? typeDescriptor.FullName : memberTypeFullName,
                     Identifier = identifier,
                     Visibility = DetermineVisibilityForMember(member),
-                    MemberInfo = member
+                    MemberInfo = member,
+                    Name = member.Name,
+                    Signature = member.ToString(),
+                    MemberType = justReference || memberType != null ? MemberType.TypeReference
+                        : method != null ? MemberType.Method
+                        : property != null ? MemberType.Property : MemberType.Field,
+                    IsStatic = method != null ? method.IsStatic : field != null && field.IsStatic,
+                    IsAbstract = method != null && method.IsAbstract,
+                    ParameterCount = method != null ? method.GetParameters().Length : 0,
+                    ReturningType = BuildReturningTypeDescriptor(methodInfo != null ? methodInfo.ReturnType
+                        : property != null ? property.PropertyType : null)
                 };
                 MemberCache[cacheIdentifier] = descriptor;
                 return descriptor;
 
+            }
+        }
+
+        /// <summary>
+        /// One markup file of a module as a descriptive type, placed in the submodule of its
+        /// folder. The identifier ignores case and whether the file is compiled (.baml) or not
+        /// (.xaml), so "App.xaml" finds the resource "app.baml".
+        /// </summary>
+        public static TypeDescriptor BuildXamlTypeDescriptor(ModuleDescriptor moduleDescriptor, string path) {
+            var fileName = path.ToLowerInvariant();
+            if (fileName.EndsWith(".baml"))
+                fileName = fileName.Substring(0, fileName.Length - 5) + ".xaml";
+            var identifier = moduleDescriptor.Identifier + " /xaml " + fileName;
+            var lastSlashPos = fileName.LastIndexOf('/');
+            var submoduleName = moduleDescriptor.Name + (lastSlashPos > -1 ? "." + path.Substring(0, lastSlashPos) : "");
+            var submoduleDescriptor = BuildSubmoduleDescriptor(moduleDescriptor, submoduleName);
+            lock (LockCache) {
+                if (TypeCache.ContainsKey(identifier))
+                    return TypeCache[identifier];
+                var descriptor = new TypeDescriptor {
+                    Identifier = identifier,
+                    FullName = fileName,
+                    Name = fileName.Substring(lastSlashPos + 1),
+                    Submodule = submoduleDescriptor,
+                    Visibility = NodeVisibility.Public,
+                    AbstractionType = AbstractionType.Descriptive
+                };
+                TypeCache[identifier] = descriptor;
+                return descriptor;
+            }
+        }
+
+        /// <summary>
+        /// A named element of a markup file; the empty name stands for the file itself.
+        /// </summary>
+        public static MemberDescriptor BuildXamlMemberDescriptor(TypeDescriptor typeDescriptor, string name) {
+            var identifier = typeDescriptor.Identifier + " /member " + name;
+            lock (LockCache) {
+                if (MemberCache.ContainsKey(identifier))
+                    return MemberCache[identifier];
+                var descriptor = new MemberDescriptor {
+                    ImplementingType = typeDescriptor,
+                    Identifier = identifier,
+                    FullName = typeDescriptor.FullName + (name.Length > 0 ? "." + name : ""),
+                    Name = name,
+                    Visibility = NodeVisibility.Public,
+                    MemberType = MemberType.Field
+                };
+                MemberCache[identifier] = descriptor;
+                return descriptor;
+            }
+        }
+
+        /// <summary>
+        /// A dependency between two descriptors that are already built.
+        /// </summary>
+        public static DependencyDescriptor BuildDependencyDescriptor(MemberDescriptor source, MemberDescriptor target, ReferenceType referenceType) {
+            var identifier = referenceType + " @ " + source.Identifier + " -> " + target.Identifier;
+            lock (DependencyCache) {
+                if (!DependencyCache.ContainsKey(identifier))
+                    DependencyCache[identifier] = new DependencyDescriptor {
+                        Source = source,
+                        Target = target,
+                        ReferenceType = referenceType,
+                        Identifier = identifier
+                    };
+                return DependencyCache[identifier];
             }
         }
 

@@ -23,5 +23,10 @@ namespace DependencyAnalysis.DataModel
         IDictionary<IDescriptor, ISet<DependencyDescriptor>> DependenciesPerSubmoduleOut { get; }
         IDictionary<IDescriptor, ISet<DependencyDescriptor>> DependenciesPerModuleOut { get; }
         IDictionary<IDescriptor, ISet<DependencyDescriptor>> DependenciesPerMemberOut { get; }
+
+        /// <summary>
+        /// The decoded instructions of each analysed method.
+        /// </summary>
+        InstructionCache InstructionCache { get; }
     }
 }

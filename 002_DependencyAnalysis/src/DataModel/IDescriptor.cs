@@ -8,5 +8,11 @@ namespace DependencyAnalysis.DataModel
     {
         string Identifier { get; }
         string FullName { get; }
+
+        /// <summary>
+        /// The descriptor one level up: member to type, type to submodule, submodule to module;
+        /// null for modules and dependencies.
+        /// </summary>
+        IDescriptor Parent { get; }
     }
 }

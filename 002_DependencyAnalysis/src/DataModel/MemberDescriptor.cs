@@ -57,6 +57,36 @@ namespace DependencyAnalysis.DataModel {
 
         public MemberInfo MemberInfo { get; set; }
 
+        public MemberType MemberType { get; set; }
+
+        /// <summary>
+        /// The text of the reflected member, e.g. "Void .ctor()" or "Int32 F(Int32 ByRef)".
+        /// </summary>
+        public string Signature { get; set; }
+
+        public bool IsAbstract { get; set; }
+
+        /// <summary>
+        /// The returned type of a method or the type of a property; null for void.
+        /// </summary>
+        public TypeDescriptor ReturningType { get; set; }
+
+        public IDescriptor Parent {
+            get { return ImplementingType; }
+        }
+
+        /// <summary>
+        /// The identifier without regard to case; the unnamed member of a markup file compares
+        /// equal to its file type.
+        /// </summary>
+        public string ComparableIdentifier {
+            get {
+                if (string.IsNullOrEmpty(Name) && ImplementingType != null)
+                    return ImplementingType.ComparableIdentifier;
+                return Identifier == null ? null : Identifier.ToLowerInvariant();
+            }
+        }
+
         #endregion
     }
 }

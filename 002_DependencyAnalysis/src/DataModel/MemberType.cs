@@ -7,6 +7,7 @@ namespace DependencyAnalysis.DataModel
      {
          Field,
          Method,
-         TypeReference
+         TypeReference,
+         Property
      }
 }

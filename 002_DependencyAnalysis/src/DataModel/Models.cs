@@ -15,6 +15,9 @@ namespace DependencyAnalysis.DataModel {
 
     private IList<SubmoduleDescriptor> _namespaces = new List<SubmoduleDescriptor>();
     public IList<SubmoduleDescriptor> Namespaces { get { return _namespaces; } }
+    public IList<SubmoduleDescriptor> Submodules { get { return _namespaces; } }
+    public string Name { get; set; }
+    public IDescriptor Parent { get { return null; } }
 
     /// <summary>
     /// Identity rests only on Identifier; two modules with equal identifiers are the same key in
@@ -47,6 +50,7 @@ namespace DependencyAnalysis.DataModel {
     public MemberDescriptor Target { get; set; }
     public MemberDescriptor Source { get; set; }
     public ReferenceType ReferenceType { get; set; }
+    public IDescriptor Parent { get { return null; } }
 
     public override bool Equals(object obj) {
       return obj is DependencyDescriptor && String.Equals(Identifier, ((DependencyDescriptor)obj).Identifier);

@@ -44,6 +44,10 @@ namespace DependencyAnalysis.DataModel {
 
         public ModuleDescriptor Module { get; set; }
 
+        public IDescriptor Parent {
+            get { return Module; }
+        }
+
         public IList<TypeDescriptor> Types {
             get { return _types; }
         }

@@ -22,6 +22,13 @@ namespace DependencyAnalysis.DataModel
         public IList<MemberDescriptor> Members { get { return _members; } }
         public bool IsGenerated { get; set; }
         public System.Type Type { get; set; }
+        public bool IsDataObject { get; set; }
+        public bool IsEnum { get; set; }
+        public IDescriptor Parent { get { return Submodule; } }
+        /// <summary>
+        /// The identifier without regard to case, as markup files are looked up.
+        /// </summary>
+        public string ComparableIdentifier { get { return Identifier == null ? null : Identifier.ToLowerInvariant(); } }
         /// <summary>
         /// A subclass instance with the same Identifier also compares equal, because the check uses
         /// "is".

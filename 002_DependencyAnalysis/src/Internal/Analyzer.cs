@@ -91,7 +91,6 @@ namespace DependencyAnalysis.Internal
             // Descriptors are cached across builds; clearing the cache keeps descriptors from an
             // earlier run out of this model.
             DescriptorBuilder.FlushCache();
-            var xamlAnalyzer = new XamlAnalyzer() { Model = this._dependencyModel };
 
             // Materialized once because the sequence is walked twice, here and by the XAML pass.
             Assembly[] assemblyArray = (assemblies as Assembly[]) ?? assemblies.ToArray();
@@ -104,11 +103,28 @@ namespace DependencyAnalysis.Internal
             }
 
             // XAML runs after all modules, so the types it refers to are already in the model.
-            xamlAnalyzer.Analyze(assemblyArray);
+            try
+            {
+                this.AnalyzeXaml(assemblyArray);
+            }
+            catch (TypeLoadException)
+            {
+                // WPF cannot be loaded here (as under Mono), so markup is not analysed.
+            }
 
             // Inheritance is linked last because it only connects types that are already keys of
             // the model.
             this.AnalyzeInheritance();
+        }
+
+        /// <summary>
+        /// Kept apart from BuildDependencies, so a runtime without WPF fails only here, when the
+        /// XAML analyzer's type is loaded.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void AnalyzeXaml(Assembly[] assemblies)
+        {
+            new XamlAnalyzer() { Model = this._dependencyModel }.Analyze(assemblies);
         }
 
         /// <summary>
@@ -452,6 +468,12 @@ namespace DependencyAnalysis.Internal
                     continue;
                 }
 
+                // Mono gives no catch type for finally and fault clauses.
+                if (catchType == null)
+                {
+                    continue;
+                }
+
                 var descriptor = DescriptorBuilder.BuildDependencyDescriptorForTypeReference(catchType, memberDescriptor, ReferenceType.Attribute);
                 this._dependencyModel.Add(descriptor);
             }
@@ -644,8 +666,9 @@ namespace DependencyAnalysis.Internal
             var member = DescriptorBuilder.BuildMemberDescriptor(field, typeDescriptor, false);
             member.IsStatic = field.IsStatic;
             var type = field.FieldType;
-            // A field of open generic type is left out of the type's members.
-            if (type.IsGenericParameter)
+            // A field of open generic type, or of an array of one, is left out of the type's
+            // members.
+            if (type.IsGenericParameter || type.FullName == null)
             {
                 return;
             }

@@ -155,8 +155,8 @@ namespace DependencyAnalysis.Internal
                         }
                         else
                         {
-                            // Adding 0x10000 keeps two-byte codes apart from one-byte codes in
-                            // OperationCode. For example, 0xFE01 becomes 0x1FE01.
+                            // Value is a negative short; adding 0x10000 gives the unsigned two-byte
+                            // code in OperationCode. For example, ceq (0xFE01) becomes 0xFE01.
                             instruction.OpCode = (OperationCode)(0x10000 + code.Value);
                         }
 
