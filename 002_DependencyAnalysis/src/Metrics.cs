@@ -284,13 +284,16 @@ namespace DependencyAnalysis
 
         /// <summary>
         /// The deepest nesting of branch scopes: each branch spans the code between it and its
-        /// target, and a span counts as nested when another span holds it whole.
+        /// target, and a span counts as nested when another span holds it and ends after it (jumps
+        /// to one join point are siblings, not nested). A jump over no instruction opens no span.
         /// </summary>
         public int NestingDepth(MemberDescriptor member)
         {
-            var spans = Model.InstructionCache.GetInstructions(member)
+            var instructions = Model.InstructionCache.GetInstructions(member);
+            var spans = instructions
                 .Where(x => InstructionCache.NestingInstructions.Contains(x.OpCode) && x.Operand is long)
                 .Select(x => Tuple.Create(Math.Min(x.Offset, (long)x.Operand), Math.Max(x.Offset, (long)x.Operand)))
+                .Where(x => instructions.Any(y => x.Item1 < y.Offset && y.Offset < x.Item2))
                 .Distinct()
                 .OrderBy(x => x.Item1).ThenByDescending(x => x.Item2)
                 .ToList();
@@ -300,7 +303,7 @@ namespace DependencyAnalysis
                 depths[i] = 1;
                 for (var j = 0; j < i; j++)
                 {
-                    if (spans[j].Item1 <= spans[i].Item1 && spans[i].Item2 <= spans[j].Item2)
+                    if (spans[j].Item1 <= spans[i].Item1 && spans[i].Item2 < spans[j].Item2)
                         depths[i] = Math.Max(depths[i], depths[j] + 1);
                 }
             }
