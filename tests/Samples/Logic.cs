@@ -49,5 +49,10 @@ namespace Samples.Logic
         {
             return new Circle(radius);
         }
+
+        public double Width(telnelor.GeometryWpf.ComputationalRectangle rectangle)
+        {
+            return rectangle.GetWidth();
+        }
     }
 }

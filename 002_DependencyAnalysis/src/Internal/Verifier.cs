@@ -106,14 +106,13 @@ namespace DependencyAnalysis.Internal
 
         public void VerifyForeignModules(IEnumerable<Assembly> allowedForeigners)
         {
-            // Assembly.FullName includes version, culture and public key token, so it matches only
-            // modules whose FullName has the same form.
-            VerifyForeignModules(allowedForeigners.Select(x => x.FullName).ToArray());
+            // A module's FullName is the assembly's simple name.
+            VerifyForeignModules(allowedForeigners.Select(x => x.GetName().Name).ToArray());
         }
 
         public void VerifyFrameworkModules(IEnumerable<Assembly> allowedFrameworkModules)
         {
-            VerifyFrameworkModules(allowedFrameworkModules.Select(x => x.FullName).ToArray());
+            VerifyFrameworkModules(allowedFrameworkModules.Select(x => x.GetName().Name).ToArray());
         }
 
         public void VerifyFrameworkModules(IEnumerable<string> allowedFrameworkModules)
