@@ -23,7 +23,9 @@ namespace DependencyAnalysis.Internal
         {
             foreach (MemberDescriptor member in members)
             {
-                if (member.MemberType != MemberType.Method)
+                // Constructors share the signature of the base constructor but neither hide nor
+                // override it.
+                if (member.MemberType != MemberType.Method || member.Name == ".ctor" || member.Name == ".cctor")
                 {
                     continue;
                 }
@@ -241,8 +243,8 @@ namespace DependencyAnalysis.Internal
                     loadLocIndex = 3;
                     break;
                 case OperationCode.Ldloc:
-                    // Reads the operand of the current instruction, not of lastInstruction.
-                    loadLocIndex = (ushort) instruction.OperandNonSerialized;
+                case OperationCode.Ldloc_S:
+                    loadLocIndex = (ushort) ((LocalVariableInfo) lastInstruction.OperandNonSerialized).LocalIndex;
                     break;
             }
             return loadLocIndex;
@@ -266,7 +268,8 @@ namespace DependencyAnalysis.Internal
                     storeLocIndex = 3;
                     break;
                 case OperationCode.Stloc:
-                    storeLocIndex = (ushort) instruction.OperandNonSerialized;
+                case OperationCode.Stloc_S:
+                    storeLocIndex = (ushort) ((LocalVariableInfo) instruction.OperandNonSerialized).LocalIndex;
                     break;
             }
             return storeLocIndex;
@@ -278,7 +281,7 @@ namespace DependencyAnalysis.Internal
             IList<TypeDescriptor> inheritedTypes = member.ImplementingType.InheritedTypes;
             List<MemberDescriptor> memberDescriptors = instructions.Where(instruction =>
                                                                               InstructionCache.MethodOpCodes.Contains(
-                                                                                  instruction.OpCode))
+                                                                                  instruction.OpCode) && instruction.OperandNonSerialized is MemberInfo)
                                                                    .Select(
                                                                        instruction =>
                                                                        DescriptorBuilder.BuildMemberDescriptor(
@@ -340,7 +343,12 @@ namespace DependencyAnalysis.Internal
                 {
                     continue;
                 }
-                var calledMethod = (MethodBase) instruction.OperandNonSerialized;
+                // The tail. prefix and calli name no method.
+                var calledMethod = instruction.OperandNonSerialized as MethodBase;
+                if (calledMethod == null)
+                {
+                    continue;
+                }
                 MemberDescriptor callDescriptor = DescriptorBuilder.BuildMemberDescriptor(calledMethod);
 
                 if (!Equals(overriddenMember, callDescriptor))
@@ -362,6 +370,12 @@ namespace DependencyAnalysis.Internal
         {
             TypeDescriptor declaringType = member.ImplementingType;
             string methodSignature = member.Signature;
+
+            // A type whose bases all lie outside the model has no inherited types.
+            if (declaringType.InheritedTypes == null)
+            {
+                return null;
+            }
 
             //find the overridden member
             foreach (TypeDescriptor inheritedType in declaringType.InheritedTypes)

@@ -13,7 +13,7 @@ namespace DependencyAnalysis.Internal {
         readonly IDependencyModel _model;
 
         /// <summary>
-        /// Patterns matched against a member's FullName, written as "Type.§Signature". A * matches
+        /// Patterns matched against a member's type and signature, written as "Type.§Signature". A * matches
         /// any run of characters and a ? matches one character (see MarkNonProjectMethods). A match
         /// marks the member as ModifySelf, or as ModifyCommon when it is static.
         /// </summary>
@@ -232,11 +232,11 @@ namespace DependencyAnalysis.Internal {
                         }
                     } else if( InstructionCache.MethodOpCodes.Contains( instruction.OpCode ) ) {
                         // Das Objekt einer Methode findet entsprechend auch Parameter: weitere Analyse nötig
-                        MemberDescriptor callTarget = (MemberDescriptor)instruction.Operand;
+                        MemberDescriptor callTarget = instruction.Operand as MemberDescriptor;
                         // A call only matters if its target already mutates its own object and
                         // belongs to one of the parameter types. This is why the self-modification
                         // flags must be computed before this pass.
-                        if( ( callTarget.Purity & ( Purity.ModifySelf | Purity.CallModifySelf ) ) != 0
+                        if( callTarget != null && ( callTarget.Purity & ( Purity.ModifySelf | Purity.CallModifySelf ) ) != 0
                             && parameterVariants.Contains( callTarget.ImplementingType ) ) {
                             var stack = new PseudoStack { Instructions = instructions };
                             // argument tracken
@@ -604,10 +604,11 @@ namespace DependencyAnalysis.Internal {
                         }
                     }
                     if( InstructionCache.MethodOpCodes.Contains( instruction.OpCode ) ) {
-                        var target = (MemberDescriptor)instruction.Operand;
+                        // The tail. prefix and calli name no method.
+                        var target = instruction.Operand as MemberDescriptor;
                         // A setter call takes the object and the value, so the same two-back rule
                         // identifies a setter invoked on this.
-                        if( lastIndex > 1 && target.Name.StartsWith( "set_" ) && pseudoStack[lastIndex - 2].OpCode == OperationCode.Ldarg_0 ) {
+                        if( target != null && lastIndex > 1 && target.Name.StartsWith( "set_" ) && pseudoStack[lastIndex - 2].OpCode == OperationCode.Ldarg_0 ) {
                             return true;
                         }
                     }
@@ -630,7 +631,7 @@ namespace DependencyAnalysis.Internal {
             var regexes = ImpureCollectionMembers.Select( pattern => new Regex( "^" + Regex.Escape( pattern ).Replace( "\\*", ".*" ).Replace( "\\?", "." ) + "$" ) ).ToArray();
             foreach( var method in model.DependenciesPerMember.Keys.OfType<MemberDescriptor>() ) {
                 var methodClosure = method;
-                if( regexes.Any(x => x.IsMatch(methodClosure.FullName) ) ) {
+                if( regexes.Any(x => x.IsMatch(methodClosure.ImplementingType.FullName + ".§" + methodClosure.Signature) ) ) {
                     // The purity is reset before the flag is added, so only ModifyCommon or
                     // ModifySelf remains on a matched external member.
                     method.Purity = Purity.Pure;

@@ -213,7 +213,7 @@ namespace DependencyAnalysis.Internal
                     count--;
                 else if (ConsumingOpCodes.Contains(ins.OpCode))
                     count++;
-                else if (InstructionCache.MethodOpCodes.Contains(ins.OpCode))
+                else if (InstructionCache.MethodOpCodes.Contains(ins.OpCode) && ins.Operand is MemberDescriptor)
                 {
                     // Method call consumes its parameters ...
                     var desc = (MemberDescriptor)ins.Operand;
