@@ -93,3 +93,16 @@ namespace Samples.Purity
         public void Announce() { Publish(); }
     }
 }
+
+namespace Samples.Smells
+{
+    public class Crowded
+    {
+        public int F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15, F16, F17, F18, F19, F20, F21;
+
+        public int Many(int a, int b, int c, int d)
+        {
+            return a + b + c + d;
+        }
+    }
+}

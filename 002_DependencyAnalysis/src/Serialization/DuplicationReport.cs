@@ -20,9 +20,7 @@ namespace DependencyAnalysis.Serialization
 
             dynamic reportObj = new T();
             reportObj.Name = "Code Duplication";
-            // Goes through TrySetMember, so on the expando this lands in Properties under "Type",
-            // not in TypeName.
-            reportObj.Type = "Report";
+            reportObj.TypeName = "Report";
 
             // The 40 is the threshold handed to DontRepeatYourself for what counts as a duplicate.
             IEnumerable<CodeDuplicate> duplicates = Principles.DontRepeatYourself(this.Setup.Model, 40);
