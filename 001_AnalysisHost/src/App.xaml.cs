@@ -49,8 +49,8 @@ namespace AnalysisHost
                     List<string> arguments = new List<string>();
                     StreamReader input = new StreamReader(pipeClient);
                     // Input is a marker line, then one module per line, then a closing marker; a
-                    // null read from a closed pipe also ends the list.
-                    WaitForSynchronization(input, () => false);
+                    // null read from a closed pipe also ends the list, and the wait for the marker.
+                    WaitForSynchronization(input, () => !pipeClient.IsConnected);
                     string temp;
                     while ((temp = input.ReadLine()) != null && temp != Synchronization)
                     {

@@ -1,6 +1,7 @@
 #region Using Directives
 
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 
 #endregion
 
@@ -10,6 +11,12 @@ namespace DependencyAnalysis.DataModel {
     /// incoming map keyed by target and an outgoing map keyed by source. Each level has its own
     /// lock.
     /// </summary>
+    [DataContract]
+    [KnownType(typeof(MemberDescriptor))]
+    [KnownType(typeof(TypeDescriptor))]
+    [KnownType(typeof(SubmoduleDescriptor))]
+    [KnownType(typeof(ModuleDescriptor))]
+    [KnownType(typeof(HashSet<DependencyDescriptor>))]
     public class DependencyModel : IDependencyModel {
         #region Fields
 
@@ -22,31 +29,40 @@ namespace DependencyAnalysis.DataModel {
         /// Incoming map: each key is the target, and its set holds the dependencies that point at
         /// it. The maps ending in Out are keyed by the source instead.
         /// </summary>
-        private readonly Dictionary<IDescriptor, ISet<DependencyDescriptor>> _dependenciesPerMember =
+        [DataMember]
+        private Dictionary<IDescriptor, ISet<DependencyDescriptor>> _dependenciesPerMember =
             new Dictionary<IDescriptor, ISet<DependencyDescriptor>>();
 
-        private readonly Dictionary<IDescriptor, ISet<DependencyDescriptor>> _dependenciesPerType =
+        [DataMember]
+        private Dictionary<IDescriptor, ISet<DependencyDescriptor>> _dependenciesPerType =
             new Dictionary<IDescriptor, ISet<DependencyDescriptor>>();
 
-        private readonly Dictionary<IDescriptor, ISet<DependencyDescriptor>> _dependenciesPerSubmodule =
+        [DataMember]
+        private Dictionary<IDescriptor, ISet<DependencyDescriptor>> _dependenciesPerSubmodule =
             new Dictionary<IDescriptor, ISet<DependencyDescriptor>>();
 
-        private readonly Dictionary<IDescriptor, ISet<DependencyDescriptor>> _dependenciesPerModule =
+        [DataMember]
+        private Dictionary<IDescriptor, ISet<DependencyDescriptor>> _dependenciesPerModule =
             new Dictionary<IDescriptor, ISet<DependencyDescriptor>>();
 
-        private readonly Dictionary<IDescriptor, ISet<DependencyDescriptor>> _dependenciesPerMemberOut =
+        [DataMember]
+        private Dictionary<IDescriptor, ISet<DependencyDescriptor>> _dependenciesPerMemberOut =
             new Dictionary<IDescriptor, ISet<DependencyDescriptor>>();
 
-        private readonly Dictionary<IDescriptor, ISet<DependencyDescriptor>> _dependenciesPerTypeOut =
+        [DataMember]
+        private Dictionary<IDescriptor, ISet<DependencyDescriptor>> _dependenciesPerTypeOut =
             new Dictionary<IDescriptor, ISet<DependencyDescriptor>>();
 
-        private readonly Dictionary<IDescriptor, ISet<DependencyDescriptor>> _dependenciesPerSubmoduleOut =
+        [DataMember]
+        private Dictionary<IDescriptor, ISet<DependencyDescriptor>> _dependenciesPerSubmoduleOut =
             new Dictionary<IDescriptor, ISet<DependencyDescriptor>>();
 
-        private readonly Dictionary<IDescriptor, ISet<DependencyDescriptor>> _dependenciesPerModuleOut =
+        [DataMember]
+        private Dictionary<IDescriptor, ISet<DependencyDescriptor>> _dependenciesPerModuleOut =
             new Dictionary<IDescriptor, ISet<DependencyDescriptor>>();
 
-        private readonly InstructionCache _instructionCache = new InstructionCache();
+        [DataMember]
+        private InstructionCache _instructionCache = new InstructionCache();
 
         #endregion
 

@@ -16,6 +16,7 @@ namespace DependencyAnalysis.DataModel
     [KnownType(typeof(MemberDescriptor))]
     [KnownType(typeof(TypeDescriptor))]
     [KnownType(typeof(ModuleDescriptor))]
+    [KnownType(typeof(int[]))]
     public class Instruction
     {
         [DataMember(Order = 1)]

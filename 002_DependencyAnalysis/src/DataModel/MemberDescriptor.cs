@@ -55,6 +55,7 @@ namespace DependencyAnalysis.DataModel {
 
         public Purity Purity { get; set; }
 
+        [System.Runtime.Serialization.IgnoreDataMember]
         public MemberInfo MemberInfo { get; set; }
 
         public MemberType MemberType { get; set; }

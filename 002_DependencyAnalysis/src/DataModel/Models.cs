@@ -15,7 +15,7 @@ namespace DependencyAnalysis.DataModel {
 
     private IList<SubmoduleDescriptor> _namespaces = new List<SubmoduleDescriptor>();
     public IList<SubmoduleDescriptor> Namespaces { get { return _namespaces; } }
-    public IList<SubmoduleDescriptor> Submodules { get { return _namespaces; } }
+    public IList<SubmoduleDescriptor> Submodules { get { return _namespaces; } set { _namespaces = value; } }
     public string Name { get; set; }
     public IDescriptor Parent { get { return null; } }
 

@@ -12,7 +12,7 @@ namespace DependencyAnalysis.DataModel {
     public class SubmoduleDescriptor : IDescriptor {
         #region Fields
 
-        private readonly IList<TypeDescriptor> _types = new List<TypeDescriptor>();
+        private IList<TypeDescriptor> _types = new List<TypeDescriptor>();
 
         #endregion
 
@@ -50,6 +50,7 @@ namespace DependencyAnalysis.DataModel {
 
         public IList<TypeDescriptor> Types {
             get { return _types; }
+            set { _types = value; }
         }
 
         #endregion

@@ -9,7 +9,7 @@ namespace DependencyAnalysis.DataModel
     /// </summary>
     public class TypeDescriptor : IDescriptor
     {
-        private readonly IList<MemberDescriptor> _members = new List<MemberDescriptor>();
+        private IList<MemberDescriptor> _members = new List<MemberDescriptor>();
 
         public string Identifier { get; set; }
         public string Name { get; set; }
@@ -19,8 +19,9 @@ namespace DependencyAnalysis.DataModel
         public AbstractionType AbstractionType { get; set; }
         public IList<TypeDescriptor> ImplementingTypes { get; set; }
         public IList<TypeDescriptor> InheritedTypes { get; set; }
-        public IList<MemberDescriptor> Members { get { return _members; } }
+        public IList<MemberDescriptor> Members { get { return _members; } set { _members = value; } }
         public bool IsGenerated { get; set; }
+        [System.Runtime.Serialization.IgnoreDataMember]
         public System.Type Type { get; set; }
         public bool IsDataObject { get; set; }
         public bool IsEnum { get; set; }
