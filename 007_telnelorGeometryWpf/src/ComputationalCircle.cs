@@ -90,10 +90,9 @@ namespace telnelor.GeometryWpf
 
             // Zero corners inside does not mean disjoint, because a rectangle can cross the
             // circle's edge without a corner inside, or the circle can lie within the rectangle.
-            // This check only rules out Outside when the two boxes are disjoint, so a rectangle
-            // near a corner of the circle's box can still be reported as Intersects.
-            calcbb = rect.Contains(BoundingBox);
-            if (containcount == 0 && calcbb == ShapeOverlapping.Outside)
+            // They are disjoint when the rectangle's nearest point to the centre lies outside.
+            double gap = GetDistance(rect, new Point(CenterX, CenterY));
+            if (containcount == 0 && gap * gap > _radius2)
                 return ShapeOverlapping.Outside;
 
             return ShapeOverlapping.Intersects;

@@ -73,7 +73,7 @@ namespace telnelor.GeometryWpf
         /// the smaller Y and B the larger. The nine cases are the eight regions around the box plus
         /// the inside. Example: box (0,0)-(10,10) and point (13,14) gives sqrt(3² + 4²) = 5.
         /// </summary>
-        private static double GetDistance(ComputationalRectangle rect, Point pt)
+        protected static double GetDistance(ComputationalRectangle rect, Point pt)
         {
                 // Point lies left of the box, so the nearest X on the box is L.
                 if (pt.X < rect.L)

@@ -31,33 +31,22 @@ namespace telnelor.GeometryWpf
             if (t == null)
                 return null;
 
-            if (data == t.StoredData)
+            if (data == t.StoredData && t.LowAndHigh == lowAndHigh)
             {
-                if (t.Right != null)
-                {
-                    // The replacement is the smallest in the current axis from the right subtree,
-                    // so every node on the right stays greater than the split.
-                    t.StoredData = FindMinimum(t.Right, cd, (cd + 1) % Dimensions).StoredData;
-                    t.Right = Delete(t.StoredData, t.Right, (cd + 1) % Dimensions, true, lowAndHigh);
-                    if (!bfound)
-                        t.RecalculateRegion();
-                }
-                else if (t.Left != null)
-                {
-                    t.StoredData = FindMinimum(t.Left, cd, (cd + 1) % Dimensions).StoredData;
-                    // With only a left subtree, its minimum becomes this node and the rest moves
-                    // to the right side, so the strict greater-than split on the right still
-                    // holds.
-                    t.Right = Delete(t.StoredData, t.Left, (cd + 1) % Dimensions, true, lowAndHigh);
-                    t.Left = null;
-
-                    if (!bfound)
-                        t.RecalculateRegion();
-                }
-                else
+                // Equal values lie on the left, so the replacement is the largest in the current
+                // axis: from the left subtree, or else from the right subtree, which then moves to
+                // the left. The replacement brings its own corner, and is deleted along its path.
+                HilbertTreeNode subtree = t.Left ?? t.Right;
+                if (subtree == null)
                 {
                     return null;
                 }
+                HilbertTreeNode replacement = FindMaximum(subtree, cd, (cd + 1) % Dimensions);
+                t.TakeOver(replacement);
+                t.Right = t.Left == null ? null : t.Right;
+                t.Left = Delete(replacement.StoredData, subtree, (cd + 1) % Dimensions, true, replacement.LowAndHigh);
+                if (!bfound)
+                    t.RecalculateRegion();
             }
             else
             {
@@ -101,6 +90,32 @@ namespace telnelor.GeometryWpf
         /// Smallest node in axis i. Where the current level splits on i, only the left branch can
         /// hold the minimum; elsewhere both branches must be searched.
         /// </summary>
+        /// <summary>
+        /// Largest node in axis i. Where the current level splits on i, a larger node can only lie
+        /// on the right; elsewhere both branches must be searched.
+        /// </summary>
+        private HilbertTreeNode FindMaximum(HilbertTreeNode t, int i, int currentDimension)
+        {
+            if (t == null)
+            {
+                return null;
+            }
+            HilbertTreeNode best = t;
+            var children = currentDimension == i ? new[] { t.Right } : new[] { t.Left, t.Right };
+            foreach (var child in children)
+            {
+                var found = FindMaximum(child, i, (currentDimension + 1) % Dimensions);
+                if (found != null && Coordinate(found, i) > Coordinate(best, i))
+                    best = found;
+            }
+            return best;
+        }
+
+        private static double Coordinate(HilbertTreeNode t, int i)
+        {
+            return i == 0 ? t.RepresentingPoint.X : t.RepresentingPoint.Y;
+        }
+
         private HilbertTreeNode FindMinimum(HilbertTreeNode t, int i, int currentDimension)
         {
             if (t == null)
@@ -400,10 +415,6 @@ namespace telnelor.GeometryWpf
                 }
             }
 
-            //are there enough nearest objects found?
-            if (nodeDataList.Count < k)
-                return nodeDataList;
-
             double[] distances = new double[nodeDataList.Count];
             int[] indices = new int[distances.Length];
             for (int i = 0; i < distances.Length; i++)
@@ -420,7 +431,7 @@ namespace telnelor.GeometryWpf
             // return top 'k' nodeDatas
             List<IHilbertTreeNodeData> retList = new List<IHilbertTreeNodeData>();
 
-            for (int i = 0; i < k; i++)
+            for (int i = 0; i < Math.Min(k, indices.Length); i++)
             {
                 retList.Add(nodeDataList[indices[i]]);
             }

@@ -41,7 +41,7 @@ namespace telnelor.GeometryWpf
         internal HilbertTreeNode Right;
 
         internal int Depth;
-        internal readonly LowAndHighCombination LowAndHigh;
+        internal LowAndHighCombination LowAndHigh;
 
         internal enum LowAndHighCombination
         {
@@ -67,8 +67,8 @@ namespace telnelor.GeometryWpf
         }
 
         /// <summary>
-        /// The corner of the stored box that this node stands for, computed once and cached.
-        /// Changes to the stored data later, as in Delete, leave the cached value out of date.
+        /// The corner of the stored box that this node stands for, computed once and cached until
+        /// the node takes over another node's data.
         /// </summary>
         internal Point RepresentingPoint
         {
@@ -103,6 +103,16 @@ namespace telnelor.GeometryWpf
             }
         }
         Point? _representingPoint = null;
+
+        /// <summary>
+        /// Stands for the other node's item and corner from now on, as Delete replaces a node.
+        /// </summary>
+        internal void TakeOver(HilbertTreeNode other)
+        {
+            StoredData = other.StoredData;
+            LowAndHigh = other.LowAndHigh;
+            _representingPoint = null;
+        }
 
         internal void Destroy()
         {
@@ -264,20 +274,23 @@ namespace telnelor.GeometryWpf
             {
                 ignorePoint = true;
             }
-            // A subtree is only entered when this point is closer than the best so far, or when
-            // the query lies in its region, so a candidate elsewhere can be missed.
-            if (dist < currentMinDist || this.ControlledRegion.Contains(xx,yy))
+            // A subtree is entered when its region may hold a point nearer than the best so far;
+            // the best found on the left bounds the search on the right.
+            if (this.ControlledRegion.GetDistanceFrom(new Point(xx, yy)) < currentMinDist)
             {
                 DistNode Minleft = null;
                 DistNode Minright = null;
+                double best = ignorePoint ? currentMinDist : Math.Min(dist, currentMinDist);
 
                 if (Left != null)
                 {
-                    Minleft = Left.FindRegionNode(xx, yy, ignorePoint ? currentMinDist : dist, direction, types);                    
+                    Minleft = Left.FindRegionNode(xx, yy, best, direction, types);
+                    if (Minleft != null)
+                        best = Math.Min(best, Minleft.Distance);
                 }
                 if (Right != null)
                 {
-                    Minright = Right.FindRegionNode(xx, yy, ignorePoint ? currentMinDist : dist, direction, types);
+                    Minright = Right.FindRegionNode(xx, yy, best, direction, types);
                 }
                 if (dist == double.MaxValue)
                     return null;

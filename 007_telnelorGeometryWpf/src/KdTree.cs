@@ -204,21 +204,24 @@ namespace telnelor.GeometryWpf
             double dx = Math.Pow((xx - this.RepresentedPoint.X), 2);
             double dy = Math.Pow((yy - this.RepresentedPoint.Y), 2);
             cur = Math.Sqrt(dx + dy);
-            // The Contains test keeps the branch holding the query point from being pruned.
-            // Without it, a far split node could hide a near descendant.
-            if (cur < distact || this.BoundingRegion.Contains(xx, yy))
+            // The branch is explored when its region may hold a point nearer than distact; the
+            // best found on the left bounds the search on the right.
+            if (this.BoundingRegion.GetDistanceFrom(new Point(xx, yy)) < distact)
             {
                 
                 DistNodeKd leftnode = null;
                 DistNodeKd rightnode = null;
+                double best = Math.Min(cur, distact);
 
                 if (Left != null)
                 {
-                    leftnode = Left.FindRegionNode(xx, yy, cur);
+                    leftnode = Left.FindRegionNode(xx, yy, best);
+                    if (leftnode != null)
+                        best = Math.Min(best, leftnode.Distance);
                 }
                 if (Right != null)
                 {
-                    rightnode = Right.FindRegionNode(xx, yy, cur);
+                    rightnode = Right.FindRegionNode(xx, yy, best);
                 }
                 // Only reached when the distance overflows to MaxValue. Such a node is treated as
                 // no candidate.
@@ -398,32 +401,19 @@ namespace telnelor.GeometryWpf
             if (mo == t.StoredNode)
             {
                 
-                if (t.Right != null)
-                {
-                    KdNode tmp = FindMinimum(t.Right, cd, (cd + 1) % Dimensions);
-                    t.StoredNode = tmp.StoredNode;
-                    t.RepresentedPoint = tmp.RepresentedPoint;
-                    t.Right = delete(t.StoredNode, t.Right, (cd + 1) % Dimensions, true);
-                    if (!bfound)
-                        t.RecalcuateRegion();
-                    
-                }
-                else if (t.Left != null)
-                {
-                    KdNode tmp = FindMinimum(t.Left, cd, (cd + 1) % Dimensions);
-                    t.StoredNode = tmp.StoredNode;
-                    t.RepresentedPoint = tmp.RepresentedPoint;
-                    // Moving the left subtree to the right keeps the k-d rule. Its minimum along
-                    // cd is now the node's value, so every remaining point is >= it on that axis.
-                    t.Right = delete(t.StoredNode, t.Left, (cd + 1) % Dimensions, true);
-                    t.Left = null;
-                    if (!bfound)
-                        t.RecalcuateRegion();
-                    
-		
-                }
-                else
+                // Insert sends equal coordinates to the left, so the replacement is the largest
+                // along cd: from the left subtree, or else from the right subtree, which then
+                // moves to the left. Every remaining point is then <= the node's value.
+                KdNode subtree = t.Left ?? t.Right;
+                if (subtree == null)
                     return null;
+                KdNode tmp = FindMaximum(subtree, cd, (cd + 1) % Dimensions);
+                t.StoredNode = tmp.StoredNode;
+                t.RepresentedPoint = tmp.RepresentedPoint;
+                t.Right = t.Left == null ? null : t.Right;
+                t.Left = delete(t.StoredNode, subtree, (cd + 1) % Dimensions, true);
+                if (!bfound)
+                    t.RecalcuateRegion();
             }
 
             else if (cd == 0)
@@ -462,6 +452,24 @@ namespace telnelor.GeometryWpf
         /// split axis. When t splits on i, only the left side can hold the minimum. Otherwise both
         /// sides and t itself must be compared.
         /// </summary>
+        /// <summary>
+        /// Finds the node with the largest coordinate on axis i within subtree t. Where t splits on
+        /// i, a larger node can only lie on the right; otherwise both sides must be searched.
+        /// </summary>
+        private KdNode FindMaximum(KdNode t, int i, int cd)
+        {
+            if (t == null)
+                return null;
+            KdNode best = t;
+            foreach (var child in cd == i ? new[] { t.Right } : new[] { t.Left, t.Right })
+            {
+                KdNode found = FindMaximum(child, i, (cd + 1) % Dimensions);
+                if (found != null && (i == 0 ? found.RepresentedPoint.X > best.RepresentedPoint.X : found.RepresentedPoint.Y > best.RepresentedPoint.Y))
+                    best = found;
+            }
+            return best;
+        }
+
         private KdNode FindMinimum(KdNode t, int i, int cd)
         {
             if (t == null)

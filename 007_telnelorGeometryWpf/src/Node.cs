@@ -275,15 +275,18 @@ namespace telnelor.GeometryWpf
             // check with types
             if (types != 0 && (StoredData.Category & types) != StoredData.Category) ignore = true;
 
-            // A subtree is searched only if this node is closer than the best so far or the query
-            // point lies in its region; other branches are pruned.
-            if (d < currentMinDist || this.ControlledRegion.Contains(xx, yy))
+            // A subtree is searched only if its region may hold a point nearer than the best so
+            // far; the best found on the left bounds the search on the right.
+            if (this.ControlledRegion.GetDistanceFrom(new Point(xx, yy)) < currentMinDist)
             {
                 DistanceNode left = null; DistanceNode right = null;
+                double best = ignore ? currentMinDist : Math.Min(d, currentMinDist);
                 if (this.Left != null)
-                    left = this.Left.FindRegionNode(xx, yy, ignore ? currentMinDist : d, direction, types);
+                    left = this.Left.FindRegionNode(xx, yy, best, direction, types);
+                if (left != null)
+                    best = Math.Min(best, left.Distance);
                 if (this.Right != null)
-                    right = this.Right.FindRegionNode(xx, yy, ignore ? currentMinDist : d, direction, types);
+                    right = this.Right.FindRegionNode(xx, yy, best, direction, types);
 
                 // Children are searched before this check, yet their results are dropped when this
                 // node's own distance is double.MaxValue.
