@@ -77,11 +77,11 @@ namespace telnelor.DependencyAnalysis.GeneratedRules
 			cp.ReferencedAssemblies.Add(typeof(ISet<bool>).Assembly.Location);
 
 			var cr = csc.CompileAssemblyFromSource(cp, new[] { code });
-			// Errors also holds warnings, so a rule that only raises a warning is rejected too.
-			if (cr.Errors.Count != 0)
+			// Errors also holds warnings; only errors reject the rule.
+			if (cr.Errors.HasErrors)
 			{
 				var sb = new StringBuilder();
-				foreach (var o in cr.Errors) sb.AppendLine(o.ToString());
+				foreach (CompilerError o in cr.Errors) if (!o.IsWarning) sb.AppendLine(o.ToString());
 				throw new ArgumentException(sb.ToString());
 			}
 			// The full name must match the namespace and class written into Header.

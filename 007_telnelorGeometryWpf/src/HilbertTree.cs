@@ -26,7 +26,7 @@ namespace telnelor.GeometryWpf
         /// for X and 1 for Y. bfound is true once the target was replaced and the delete continues
         /// below, and then regions are not recalculated at the lower levels.
         /// </summary>
-        private HilbertTreeNode Delete(IHilbertTreeNodeData data, HilbertTreeNode t, int cd, bool bfound, HilbertTreeNode.LowAndHighCombination lowAndHigh)
+        private HilbertTreeNode Delete(IHilbertTreeNode data, HilbertTreeNode t, int cd, bool bfound, HilbertTreeNode.LowAndHighCombination lowAndHigh)
         {
             if (t == null)
                 return null;
@@ -210,7 +210,7 @@ namespace telnelor.GeometryWpf
         #region Constructors
         private HilbertTree() { }
 
-        public static HilbertTree BuildTree(System.Collections.Generic.List<IHilbertTreeNodeData> data)
+        public static HilbertTree BuildTree(System.Collections.Generic.List<IHilbertTreeNode> data)
         {
             HilbertTree ret = new HilbertTree();
             if (data == null || data.Count == 0)
@@ -241,7 +241,7 @@ namespace telnelor.GeometryWpf
         #endregion
 
 
-        public void InsertNode(IHilbertTreeNodeData data)
+        public void InsertNode(IHilbertTreeNode data)
         {
             if (_rootNode == null)
             {
@@ -258,7 +258,7 @@ namespace telnelor.GeometryWpf
         }
 
 
-        public bool RemoveNode(IHilbertTreeNodeData data)
+        public bool RemoveNode(IHilbertTreeNode data)
         {
             // One pass per corner, with the same order as insertion. The return value is always
             // false whatever was removed.
@@ -281,7 +281,7 @@ namespace telnelor.GeometryWpf
         /// nodes whose controlled region meets the range or whose bounding region overlaps it, and
         /// adds a whole subtree when the range covers the region completely.
         /// </summary>
-        public static void RangeSearch(HilbertTreeNode v, ComputationalShape range, HashSet<IHilbertTreeNodeData> ret)
+        public static void RangeSearch(HilbertTreeNode v, ComputationalShape range, HashSet<IHilbertTreeNode> ret)
         {
             if (v == null || range == null)
                 return;
@@ -377,14 +377,14 @@ namespace telnelor.GeometryWpf
         /// <param name="types">limits the search to objects with theese type bits (OR'ed), 0 means no limit</param>
         /// <param name="range">radius around 'pt' in which objects are searched</param>
         /// <returns>k nearest objects</returns>
-        public List<IHilbertTreeNodeData> FindkNearest(int k, Point pt, int types, double range)
+        public List<IHilbertTreeNode> FindkNearest(int k, Point pt, int types, double range)
         {
             // A k below 1 or an empty hit set gives null, but fewer than k hits gives a shorter
             // list, so callers must handle both.
             if (k < 1)
                 return null;
 
-            HashSet<IHilbertTreeNodeData> result = new HashSet<IHilbertTreeNodeData>();
+            HashSet<IHilbertTreeNode> result = new HashSet<IHilbertTreeNode>();
 
             // The candidates are whatever overlaps the circle's range. Their distance to the box
             // is only measured afterwards.
@@ -395,7 +395,7 @@ namespace telnelor.GeometryWpf
             if (result.Count == 0)
                 return null;
 
-            List<IHilbertTreeNodeData> nodeDataList = new List<IHilbertTreeNodeData>(result);
+            List<IHilbertTreeNode> nodeDataList = new List<IHilbertTreeNode>(result);
             result = null;
 
             if (types != 0)
@@ -429,7 +429,7 @@ namespace telnelor.GeometryWpf
             MergeSortDistances(distances, 0, distances.Length, indices);
 
             // return top 'k' nodeDatas
-            List<IHilbertTreeNodeData> retList = new List<IHilbertTreeNodeData>();
+            List<IHilbertTreeNode> retList = new List<IHilbertTreeNode>();
 
             for (int i = 0; i < Math.Min(k, indices.Length); i++)
             {
@@ -447,13 +447,13 @@ namespace telnelor.GeometryWpf
         /// <param name="direction">bits of the directions in which is searched, 0 means no limit</param>
         /// <param name="types">limits the search to objects with theese type bits (OR'ed), 0 means no limit</param>
         /// <returns>the nearest object or null</returns>
-        public IHilbertTreeNodeData FindNearest(double xx, double yy, double range, int direction, int types)
+        public IHilbertTreeNode FindNearest(double xx, double yy, double range, int direction, int types)
         {
             // The node search filters by direction and types itself. The category is checked again
             // here in case the node search returns a mismatch.
             if (_rootNode == null)
                 return null;
-            IHilbertTreeNodeData ntsData = _rootNode.FindNearest(xx, yy, range, direction, types);
+            IHilbertTreeNode ntsData = _rootNode.FindNearest(xx, yy, range, direction, types);
             if (ntsData == null)
             {
                 return null;

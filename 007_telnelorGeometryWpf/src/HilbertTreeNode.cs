@@ -35,7 +35,7 @@ namespace telnelor.GeometryWpf
             }
         }
 
-        internal IHilbertTreeNodeData StoredData;
+        internal IHilbertTreeNode StoredData;
         internal ComputationalRectangle ControlledRegion;
         internal HilbertTreeNode Left;
         internal HilbertTreeNode Right;
@@ -55,7 +55,7 @@ namespace telnelor.GeometryWpf
         {
         }
 
-        internal HilbertTreeNode(IHilbertTreeNodeData data, LowAndHighCombination lowAndHigh)
+        internal HilbertTreeNode(IHilbertTreeNode data, LowAndHighCombination lowAndHigh)
         {
             StoredData = data;
             LowAndHigh = lowAndHigh;
@@ -126,7 +126,7 @@ namespace telnelor.GeometryWpf
             this.ControlledRegion = null;
         }
         
-        internal void Report(ref HashSet<IHilbertTreeNodeData> ret)
+        internal void Report(ref HashSet<IHilbertTreeNode> ret)
         {
               // Adds this node and everything below it, without any geometry test.
               ret.Add(StoredData);
@@ -223,7 +223,7 @@ namespace telnelor.GeometryWpf
                 Math.Max(BoundingRegion.R, newNode.BoundingRegion.R), Math.Max(BoundingRegion.B, newNode.BoundingRegion.B));
         }
       
-        internal IHilbertTreeNodeData FindNearest(double xx, double yy, double range, int direction, int types)
+        internal IHilbertTreeNode FindNearest(double xx, double yy, double range, int direction, int types)
         {
             // Searches without a distance limit and applies range only to the result, so a
             // far-away match becomes null instead of the nearest one within range.

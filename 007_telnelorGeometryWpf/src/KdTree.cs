@@ -12,7 +12,7 @@ namespace telnelor.GeometryWpf
     public class KdNode
     {
 
-        public IHilbertTreeNodeData StoredNode;
+        public IHilbertTreeNode StoredNode;
         internal int Depth;
         internal KdNode Left, Right;
         internal ComputationalRectangle BoundingRegion;
@@ -84,7 +84,7 @@ namespace telnelor.GeometryWpf
             return Left == null && Right == null;
         }
 
-        internal KdNode(IHilbertTreeNodeData mo)
+        internal KdNode(IHilbertTreeNode mo)
         {
             StoredNode = mo;
             RepresentedPoint = new Point(mo.CenterX, mo.CenterY);
@@ -107,7 +107,7 @@ namespace telnelor.GeometryWpf
         /// Searches with no distance cap first, then applies range to the winner. An item just
         /// beyond range therefore yields null rather than a farther in-range item.
         /// </summary>
-        internal IHilbertTreeNodeData FindNearest(double xx, double yy, double range)
+        internal IHilbertTreeNode FindNearest(double xx, double yy, double range)
         {
             DistNodeKd found = FindRegionNode(xx, yy, double.MaxValue);
             if (found == null)
@@ -118,7 +118,7 @@ namespace telnelor.GeometryWpf
             return found.Node.StoredNode;
         }
 
-        internal void Insert(IHilbertTreeNodeData mo)
+        internal void Insert(IHilbertTreeNode mo)
         {
             KdNode son = new KdNode(mo);
             Insert(son);
@@ -288,7 +288,7 @@ namespace telnelor.GeometryWpf
         /// Stable in-place merge sort of waypoints[start, start+length) by X when dim is 0,
         /// otherwise by Y.
         /// </summary>
-        private static void MergeSort(ref List<IHilbertTreeNodeData> waypoints, int dim, int start, int length)
+        private static void MergeSort(ref List<IHilbertTreeNode> waypoints, int dim, int start, int length)
         {
             if (length <= 1)
                 return;
@@ -303,14 +303,14 @@ namespace telnelor.GeometryWpf
         /// left cursor, and every index past it shifts by one. That is why middle and right both
         /// advance. Equal keys keep left-first order.
         /// </summary>
-        private static void Merge(ref List<IHilbertTreeNodeData> waypoints, int dim, int start, int middle, int end)
+        private static void Merge(ref List<IHilbertTreeNode> waypoints, int dim, int start, int middle, int end)
         {
             int left = start;
             int right = middle;
             while (left < middle && right < end)
             {
-                IHilbertTreeNodeData leftowy = waypoints[left];
-                IHilbertTreeNodeData rightowy = waypoints[right];
+                IHilbertTreeNode leftowy = waypoints[left];
+                IHilbertTreeNode rightowy = waypoints[right];
                 double leftValue = dim == 0 ? leftowy.CenterX : leftowy.CenterY;
                 double rightValue = dim == 0 ? rightowy.CenterX : rightowy.CenterY;
                 if (leftValue <= rightValue)
@@ -332,7 +332,7 @@ namespace telnelor.GeometryWpf
         /// median index is 2: two items go left, two go right, and the median becomes this node.
         /// The child regions are cut at the median's coordinate.
         /// </summary>
-        internal static KdNode BuildKdTree(ref List<IHilbertTreeNodeData> waypoints, int depth, ComputationalRectangle regionSpanned)
+        internal static KdNode BuildKdTree(ref List<IHilbertTreeNode> waypoints, int depth, ComputationalRectangle regionSpanned)
         {
 
             if (waypoints.Count == 0)
@@ -341,16 +341,16 @@ namespace telnelor.GeometryWpf
                 return new KdNode(waypoints[0]) {Depth = depth, BoundingRegion = regionSpanned};
 
             int median = waypoints.Count / 2;
-            IHilbertTreeNodeData mediano = null;
+            IHilbertTreeNode mediano = null;
      
-            List<IHilbertTreeNodeData> left;
-            List<IHilbertTreeNodeData> right;
+            List<IHilbertTreeNode> left;
+            List<IHilbertTreeNode> right;
             ComputationalRectangle leftR, rightR;
             
             if (depth % 2 == 0)
             {
                 // Sorting a copy leaves the caller's list order untouched.
-                List<IHilbertTreeNodeData> sortedList = waypoints.GetRange(0, waypoints.Count);
+                List<IHilbertTreeNode> sortedList = waypoints.GetRange(0, waypoints.Count);
                 MergeSort(ref sortedList, 0, 0, waypoints.Count);
 
                 mediano = sortedList[median];
@@ -362,7 +362,7 @@ namespace telnelor.GeometryWpf
             }
             else
             {
-                List<IHilbertTreeNodeData> sortedList2 = waypoints.GetRange(0, waypoints.Count);
+                List<IHilbertTreeNode> sortedList2 = waypoints.GetRange(0, waypoints.Count);
                 MergeSort(ref sortedList2, 1, 0, waypoints.Count);
 
                 mediano = sortedList2[median];
@@ -393,7 +393,7 @@ namespace telnelor.GeometryWpf
         /// deleted recursively. bfound is true inside those recursive calls, so regions are
         /// recalculated once, at the topmost replaced node.
         /// </summary>
-        private KdNode delete(IHilbertTreeNodeData mo, KdNode t, int cd, bool bfound)
+        private KdNode delete(IHilbertTreeNode mo, KdNode t, int cd, bool bfound)
         {
             if (t == null)
                 return null;
@@ -540,7 +540,7 @@ namespace telnelor.GeometryWpf
 		
 
 
-        internal KdTree(List<IHilbertTreeNodeData> mos)
+        internal KdTree(List<IHilbertTreeNode> mos)
         {
             //building by insertion. 
             if (mos.Count == 0)
@@ -563,7 +563,7 @@ namespace telnelor.GeometryWpf
         /// Builds by repeated insertion in list order, so the tree's balance depends on that order.
         /// An empty list gives a tree with a null root.
         /// </summary>
-        public static KdTree BuildTree(List<IHilbertTreeNodeData> mos)
+        public static KdTree BuildTree(List<IHilbertTreeNode> mos)
         {
             KdTree ret = new KdTree();
 
@@ -583,7 +583,7 @@ namespace telnelor.GeometryWpf
 
 
 
-        internal void InsertNode(IHilbertTreeNodeData mo)
+        internal void InsertNode(IHilbertTreeNode mo)
         {
             if (RootNode == null)
             {
@@ -597,7 +597,7 @@ namespace telnelor.GeometryWpf
         /// <summary>
         /// Always returns false, whether or not mo was found.
         /// </summary>
-        internal bool RemoveNode(IHilbertTreeNodeData mo)
+        internal bool RemoveNode(IHilbertTreeNode mo)
         {
             RootNode = delete(mo, RootNode, 0, false);
 		
@@ -617,7 +617,7 @@ namespace telnelor.GeometryWpf
         }
 
 
-        public List<IHilbertTreeNodeData> RangeSearch(ComputationalShape sh)
+        public List<IHilbertTreeNode> RangeSearch(ComputationalShape sh)
         {
             List<KdNode> ret = new List<KdNode>(16);
             if (RootNode != null)
@@ -675,7 +675,7 @@ namespace telnelor.GeometryWpf
         }
 
 
-        internal IHilbertTreeNodeData FindNearest(double xx, double yy, double range)
+        internal IHilbertTreeNode FindNearest(double xx, double yy, double range)
         {
             if (RootNode == null)
                 return null;

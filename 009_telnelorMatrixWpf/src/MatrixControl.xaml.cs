@@ -39,6 +39,45 @@ namespace telnelor.MatrixWpf
         public IList<Element> Elements { get { return _elements; } }
 
         /// <summary>
+        /// The cells inside the matrix, each at its row and column of Elements.
+        /// </summary>
+        public IList<Cell> Cells { get { return _cells; } }
+
+        /// <summary>
+        /// Size of one cell in panel co-ordinates.
+        /// </summary>
+        public const double CellWidth = 80;
+        public const double CellHeight = 24;
+
+        readonly IList<Cell> _cells = new List<Cell>();
+
+        /// <summary>
+        /// Shows Elements and Cells: a header cell names each row and column, every cell is placed
+        /// on the grid and kept in the Hilbert tree, and the view starts over at the centre.
+        /// </summary>
+        public void Refresh()
+        {
+            var cells = new List<Cell>(_cells);
+            for (var i = 0; i < _elements.Count; i++)
+            {
+                cells.Add(new Cell { Row = -1, Column = i, Text = _elements[i].Name, Background = Brushes.LightGray });
+                cells.Add(new Cell { Row = i, Column = -1, Text = _elements[i].Name, Background = Brushes.LightGray });
+            }
+            _hilbertTree.RemoveAll();
+            foreach (var cell in cells)
+            {
+                cell.Bounds = new ComputationalRectangle((cell.Column + 1) * CellWidth, (cell.Row + 1) * CellHeight,
+                    (cell.Column + 2) * CellWidth, (cell.Row + 2) * CellHeight);
+                _hilbertTree.InsertNode(cell);
+            }
+            MatrixPanel.Children.Clear();
+            _horizontalOffset = _verticalOffset = _horizontalScrollValue = _verticalScrollValue = 0;
+            HorizontalScrollBar.Value = VerticalScrollBar.Value = 0;
+            UpdateRenderTransform();
+            UpdateViewport();
+        }
+
+        /// <summary>
         /// Base transform that centres the bounding box in the panel; scroll offsets are always
         /// applied on top of it and never folded into it.
         /// </summary>
@@ -178,8 +217,33 @@ namespace telnelor.MatrixWpf
             var tbdRegions = new List<IHilbertTreeNode>(regionNodes.Count);
             foreach (var n in regionNodes)
             {
-                tbdRegions.Add(n);
+                if (!hasDisplayed.Contains(n))
+                    tbdRegions.Add(n);
             }
+
+            // step 5: a presenter for each cell that came into view
+            foreach (var n in tbdRegions)
+            {
+                var cell = n as Cell;
+                if (cell == null)
+                    continue;
+                var presenter = new CellPresenter(cell);
+                Canvas.SetLeft(presenter, cell.Bounds.L);
+                Canvas.SetTop(presenter, cell.Bounds.T);
+                displays.Add(presenter);
+            }
+        }
+
+        private void VerticalScrollBarScroll(object sender, System.Windows.Controls.Primitives.ScrollEventArgs e)
+        {
+            _verticalScrollValue = e.NewValue;
+            ScrollToVerticalOffset(_verticalScrollValue * GetScrollableHeight(GetBoundingBox()));
+        }
+
+        private void HorizontalScrollBarScroll(object sender, System.Windows.Controls.Primitives.ScrollEventArgs e)
+        {
+            _horizontalScrollValue = e.NewValue;
+            ScrollToHorizontalOffset(_horizontalScrollValue * GetScrollableWidth(GetBoundingBox()));
         }
 
         /// <summary>
@@ -348,7 +412,7 @@ namespace telnelor.MatrixWpf
                 }
             }
 
-            if (double.IsNaN(_verticalScrollValue))
+            if (double.IsNaN(_horizontalScrollValue))
                 return;
 
             this.HorizontalScrollBar.Value = _horizontalScrollValue;

@@ -9,7 +9,7 @@ namespace DependencyAnalysis.Tests
 {
     public class GeometryTests
     {
-        private class Item : IHilbertTreeNodeData
+        private class Item : IHilbertTreeNode
         {
             private readonly ComputationalRectangle _box;
 
@@ -31,15 +31,15 @@ namespace DependencyAnalysis.Tests
 
         private static readonly ComputationalRectangle Everywhere = new ComputationalRectangle(-1000, -1000, 1000, 1000);
 
-        private static List<IHilbertTreeNodeData> Grid(int count, int seed, double size)
+        private static List<IHilbertTreeNode> Grid(int count, int seed, double size)
         {
             var random = new Random(seed);
-            return Enumerable.Range(0, count).Select(i => (IHilbertTreeNodeData)new Item(random.Next(0, 10), random.Next(0, 10), 1 << (i % 2), size)).ToList();
+            return Enumerable.Range(0, count).Select(i => (IHilbertTreeNode)new Item(random.Next(0, 10), random.Next(0, 10), 1 << (i % 2), size)).ToList();
         }
 
-        private static HashSet<IHilbertTreeNodeData> Found(HilbertTree tree, ComputationalShape range)
+        private static HashSet<IHilbertTreeNode> Found(HilbertTree tree, ComputationalShape range)
         {
-            var found = new HashSet<IHilbertTreeNodeData>();
+            var found = new HashSet<IHilbertTreeNode>();
             if (tree.GetRoot() != null)
                 HilbertTree.RangeSearch(tree.GetRoot(), range, found);
             return found;
@@ -60,7 +60,7 @@ namespace DependencyAnalysis.Tests
 
                 foreach (var item in items.Take(10))
                     tree.RemoveNode(item);
-                Assert.Equal(new HashSet<IHilbertTreeNodeData>(items.Skip(10)), Found(tree, Everywhere));
+                Assert.Equal(new HashSet<IHilbertTreeNode>(items.Skip(10)), Found(tree, Everywhere));
             }
         }
 
@@ -68,12 +68,12 @@ namespace DependencyAnalysis.Tests
         public void NearestSearchesDescendIntoFarNodes()
         {
             var near = new Item(-0.5, 0);
-            var items = new List<IHilbertTreeNodeData> { new Item(0, 5), new Item(-100, 0), near };
+            var items = new List<IHilbertTreeNode> { new Item(0, 5), new Item(-100, 0), near };
             var tree = HilbertTree.BuildTree(items.Take(1).ToList());
             foreach (var item in items.Skip(1))
                 tree.InsertNode(item);
             Assert.Same(near, tree.FindNearest(1, 0, 1000, 0, 0));
-            var kd = KdTree.BuildTree(new List<IHilbertTreeNodeData>());
+            var kd = KdTree.BuildTree(new List<IHilbertTreeNode>());
             foreach (var item in items)
                 kd.InsertNode(item);
             Assert.Same(near, kd.FindNearest(1, 0, 1000));
@@ -81,7 +81,7 @@ namespace DependencyAnalysis.Tests
             for (int seed = 0; seed < 50; seed++)
             {
                 var random = new Random(seed);
-                var points = Enumerable.Range(0, 30).Select(i => (IHilbertTreeNodeData)new Item(random.NextDouble() * 100, random.NextDouble() * 100)).ToList();
+                var points = Enumerable.Range(0, 30).Select(i => (IHilbertTreeNode)new Item(random.NextDouble() * 100, random.NextDouble() * 100)).ToList();
                 var query = new Point(random.NextDouble() * 100, random.NextDouble() * 100);
                 var expected = points.OrderBy(x => x.GetDistanceFrom(query)).First();
                 Assert.Same(expected, HilbertTree.BuildTree(points).FindNearest(query.X, query.Y, 1000, 0, 0));
@@ -94,7 +94,7 @@ namespace DependencyAnalysis.Tests
         {
             var a = new Item(1, 0, 1);
             var b = new Item(2, 0, 2);
-            var tree = HilbertTree.BuildTree(new List<IHilbertTreeNodeData> { a, b });
+            var tree = HilbertTree.BuildTree(new List<IHilbertTreeNode> { a, b });
             Assert.Same(b, tree.FindNearest(0, 0, 1000, 0, 2));
             Assert.Null(tree.FindNearest(0, 0, 0.5, 0, 0));
         }
@@ -106,11 +106,11 @@ namespace DependencyAnalysis.Tests
             var mid = new Item(3, 0);
             var close = new Item(1, 0);
             var corner = new Item(3.5, 3.5);
-            var tree = HilbertTree.BuildTree(new List<IHilbertTreeNodeData> { far, mid, corner, close });
-            Assert.Equal(new IHilbertTreeNodeData[] { close, mid }, tree.FindkNearest(2, new Point(0, 0), 0, 10));
-            Assert.Equal(new IHilbertTreeNodeData[] { close, mid, corner, far }, tree.FindkNearest(5, new Point(0, 0), 0, 10));
+            var tree = HilbertTree.BuildTree(new List<IHilbertTreeNode> { far, mid, corner, close });
+            Assert.Equal(new IHilbertTreeNode[] { close, mid }, tree.FindkNearest(2, new Point(0, 0), 0, 10));
+            Assert.Equal(new IHilbertTreeNode[] { close, mid, corner, far }, tree.FindkNearest(5, new Point(0, 0), 0, 10));
             // (3.5,3.5) lies in the circle's box but beyond radius 4
-            Assert.Equal(new IHilbertTreeNodeData[] { close, mid }, tree.FindkNearest(5, new Point(0, 0), 0, 4));
+            Assert.Equal(new IHilbertTreeNode[] { close, mid }, tree.FindkNearest(5, new Point(0, 0), 0, 4));
         }
 
         [Fact]

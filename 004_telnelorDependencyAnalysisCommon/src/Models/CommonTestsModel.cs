@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Windows.Input;
-using telnelor.DependencyAnalysis.CommonAddin.Behaviors;
 using DependencyAnalysis;
 using DependencyAnalysis.DataModel;
 using DependencyAnalysis.Internal;
@@ -103,6 +102,7 @@ namespace telnelor.DependencyAnalysis.CommonAddin.Models
 			_runAllCommand = new RelayCommand(RunAllExecuted, RunAllCanExecute);
 			_runSelectedCommand = new RelayCommand(RunSelectedExecuted, RunSelectedCanExecute);
 			_addCommand = new RelayCommand(AddExecuted);
+			_removeCommand = new RelayCommand(RemoveExecuted, RemoveCanExecute);
 		}
 
 		/// <summary>
@@ -139,6 +139,17 @@ namespace telnelor.DependencyAnalysis.CommonAddin.Models
 			_rules.Add(new RuleDescriptor());
 		}
 
+		private bool RemoveCanExecute(object obj)
+		{
+			return SelectedRule != null;
+		}
+
+		private void RemoveExecuted(object obj)
+		{
+			_rules.Remove(SelectedRule);
+			SelectedRule = null;
+		}
+
 		private bool RunSelectedCanExecute(object obj)
 		{
 			return SelectedRule != null && Model != null;
@@ -157,7 +168,7 @@ namespace telnelor.DependencyAnalysis.CommonAddin.Models
 				// A cached compiled rule is reused unless the state says Uncompiled; a failed
 				// compile sets Exception with the compiler output in Results.
 				if (currentRule.State == RunState.Uncompiled || compiledRule == null)
-					compiledRule = RuleCompiler.Compile(currentRule);
+					compiledRule = currentRule.Compiled = RuleCompiler.Compile(currentRule);
 			}
 			catch (Exception ex)
 			{
@@ -185,6 +196,7 @@ namespace telnelor.DependencyAnalysis.CommonAddin.Models
 			}
 
 			currentRule.State = RunState.Success;
+			currentRule.Results = null;
 		}
 
 		private bool RunAllCanExecute(object obj)

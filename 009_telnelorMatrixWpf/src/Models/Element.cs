@@ -1,9 +1,16 @@
 namespace telnelor.MatrixWpf.Models
 {
     /// <summary>
-    /// Item type of the public Elements list; it holds no data of its own yet.
+    /// One row of the matrix and the column of the same index, shown by its name.
     /// </summary>
     public class Element: NotifyingObject
     {
+        private string _name;
+
+        public string Name
+        {
+            get { return _name; }
+            set { SetNotifyingField(ref _name, value, "Name"); }
+        }
     }
 }
