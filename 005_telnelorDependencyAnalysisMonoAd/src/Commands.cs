@@ -1,5 +1,3 @@
-using MonoDevelop.Components;
-
 namespace telnelor.DependencyAnalysis.MonoAddin
 {
     /// <summary>

@@ -6,7 +6,6 @@ using System;
 using EnvDTE;
 using telnelor.DependencyAnalysis.CommonAddin;
 using telnelor.DependencyAnalysis.CommonAddin.Models;
-using telnelor.DependencyAnalysis.CommonAddin.Nodes;
 
 namespace telnelor.DependencyAnalysis.VsAddin2012
 {
@@ -65,7 +64,7 @@ namespace telnelor.DependencyAnalysis.VsAddin2012
 
         private void OpenToolWindow()
         {
-            AddIn addIn = this._applicationObject.AddIns.Item(1);
+            AddIn addIn = this._addInInstance;
             Windows2 windows2 = (Windows2)this._applicationObject.Windows;
             string ctrlAssemblyLocation = typeof(ToolWindow).Assembly.Location;
             const string guidPersistenceSlot = "{A100728B-53D1-4142-9D9A-759E816015DB}";
@@ -132,7 +131,7 @@ namespace telnelor.DependencyAnalysis.VsAddin2012
             // name; any other command leaves status untouched.
             if (neededText == vsCommandStatusTextWanted.vsCommandStatusTextWantedNone)
             {
-                if (commandName == "DependencyAnalysis.Connect.DependencyAnalysis")
+                if (commandName == FullCommandName)
                 {
                     status = vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled;
                 }
@@ -149,12 +148,12 @@ namespace telnelor.DependencyAnalysis.VsAddin2012
         public void Exec(string commandName, vsCommandExecOption executeOption, ref object varIn, ref object varOut, ref bool handled)
         {
             // Defaults to not handled so commands other than this one pass through to the host.
-            // Marking it handled is the only effect.
             handled = false;
             if (executeOption == vsCommandExecOption.vsCommandExecOptionDoDefault)
             {
-                if(commandName == "DependencyAnalysis.Connect.DependencyAnalysis")
+                if(commandName == FullCommandName)
                 {
+                    OpenToolWindow();
                     handled = true;
                 }
             }
