@@ -8,7 +8,7 @@ namespace telnelor.GeometryWpf
     /// One node of a two-dimensional tree holding one shape; nodes at even depth split by x, nodes
     /// at odd depth split by y.
     /// </summary>
-    public class Node
+    internal class Node
     {
         #region properties
         internal IHilbertTreeNode StoredData;

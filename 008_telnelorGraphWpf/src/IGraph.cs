@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using telnelor.GraphWpf.Models;
 
 namespace telnelor.GraphWpf
 {
@@ -7,7 +8,12 @@ namespace telnelor.GraphWpf
     /// </summary>
     public interface IGraph
     {
-        ObservableCollection<Node> Nodes { get; }
+        ObservableCollection<INode> Nodes { get; }
         ObservableCollection<Transition> Transitions { get; }
+        bool IsExpanded { get; }
+        /// <summary>
+        /// Lays out the graph's nodes and routes its edges.
+        /// </summary>
+        void Arrange();
     }
 }

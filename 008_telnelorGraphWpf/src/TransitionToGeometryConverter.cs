@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Globalization;
 using Point = System.Windows.Point;
+using telnelor.GraphWpf.Models;
 
 namespace telnelor.GraphWpf
 {
@@ -76,8 +77,8 @@ namespace telnelor.GraphWpf
                 return null;
 
             // get source & target end
-            Node from = transition.Source;
-            Node to = transition.Target;
+            INode from = transition.Source;
+            INode to = transition.Target;
 
             // Routing runs on every conversion and rewrites RoutingPoints, so the first and last
             // points are read only after it.
@@ -117,41 +118,41 @@ namespace telnelor.GraphWpf
             figure.Segments.Add(new LineSegment { Point = endPoint });
         }
 
-        private void CalculateLineCapitals(Transition transition, Node sourceNode, Node targetNode, ref Point startPoint, ref Point endPoint, GeometryGroup group)
+        private void CalculateLineCapitals(Transition transition, INode sourceNode, INode targetNode, ref Point startPoint, ref Point endPoint, GeometryGroup group)
         {
             // Self-links get no source mark; only the target end is decorated.
-            if (transition.SourceStyle != EndPointStyle.Plain && sourceNode != targetNode)
+            if (transition.SourceCapital != TransitionCapital.Plain && sourceNode != targetNode)
             {
                 // With only two routing points the head points toward the far end, otherwise
                 // toward the first bend, so it follows the first segment.
-                group.Children.Add(CalculateHeadAndTail(transition.SourceStyle, startPoint, transition.RoutingPoints.Count <= 2 ? endPoint : transition.RoutingPoints[1]));
+                group.Children.Add(CalculateHeadAndTail(transition.SourceCapital, startPoint, transition.RoutingPoints.Count <= 2 ? endPoint : transition.RoutingPoints[1]));
                 // Across is 8 and Circle 16, so any style at or above Across carries an extra
                 // mark.
-                if (transition.SourceStyle >= EndPointStyle.Across)
-                    group.Children.Add(CalculateExtraHeader(startPoint, transition.SourceStyle));
+                if (transition.SourceCapital >= TransitionCapital.Across)
+                    group.Children.Add(CalculateExtraHeader(startPoint, transition.SourceCapital));
             }
-            if (transition.TargetStyle != EndPointStyle.Plain)
+            if (transition.TargetCapital != TransitionCapital.Plain)
             {
                 if (sourceNode == targetNode)
                 {
                     // On a self-link the target mark also sits at the start point, where the loop
                     // returns.
-                    Geometry g = CalculateHeadAndTail(transition.TargetStyle, startPoint, transition.RoutingPoints.Count <= 2 ? startPoint : transition.RoutingPoints[transition.RoutingPoints.Count - 2]);
+                    Geometry g = CalculateHeadAndTail(transition.TargetCapital, startPoint, transition.RoutingPoints.Count <= 2 ? startPoint : transition.RoutingPoints[transition.RoutingPoints.Count - 2]);
                     if (g != null)
                     {
                         group.Children.Add(g);
-                        if (transition.TargetStyle >= EndPointStyle.Across)
-                            group.Children.Add(CalculateExtraHeader(startPoint, transition.TargetStyle));
+                        if (transition.TargetCapital >= TransitionCapital.Across)
+                            group.Children.Add(CalculateExtraHeader(startPoint, transition.TargetCapital));
                     }
                 }
                 else
                 {
-                    Geometry g = CalculateHeadAndTail(transition.TargetStyle, endPoint, transition.RoutingPoints.Count <= 2 ? startPoint : transition.RoutingPoints[transition.RoutingPoints.Count - 2]);
+                    Geometry g = CalculateHeadAndTail(transition.TargetCapital, endPoint, transition.RoutingPoints.Count <= 2 ? startPoint : transition.RoutingPoints[transition.RoutingPoints.Count - 2]);
                     if (g != null)
                     {
                         group.Children.Add(g);
-                        if (transition.TargetStyle >= EndPointStyle.Across)
-                            group.Children.Add(CalculateExtraHeader(endPoint, transition.TargetStyle));
+                        if (transition.TargetCapital >= TransitionCapital.Across)
+                            group.Children.Add(CalculateExtraHeader(endPoint, transition.TargetCapital));
                     }
                 }
             }
@@ -159,7 +160,7 @@ namespace telnelor.GraphWpf
 
         private static void DetermineControlPoints(Transition transition)
         {
-            Arrange.Routing.CalculateRouting(transition);
+            Arrangement.RoutingMediator.CalculateRouting(transition);
         }
 
         /// <summary>
@@ -224,7 +225,7 @@ namespace telnelor.GraphWpf
             figure.Segments.Add(new PolyQuadraticBezierSegment { Points = tempList });
         }
 
-        private Geometry CalculateHeadAndTail(EndPointStyle ts, Point start, Point end)
+        private Geometry CalculateHeadAndTail(TransitionCapital ts, Point start, Point end)
         {
             // The angle points from the end mark's tip back along the line; its sine and cosine
             // are kept in fields for the shape methods called next.
@@ -237,17 +238,17 @@ namespace telnelor.GraphWpf
 
             // Across minus one is 7, which drops the Across and Circle bits and keeps only the
             // head shape.
-            switch (ts & (EndPointStyle.Across - 1))
+            switch (ts & (TransitionCapital.Across - 1))
             {
-                case EndPointStyle.Rectangle:
+                case TransitionCapital.Rectangle:
                     path = CreateCapitalRectangle(start);
                     break;
 
-                case EndPointStyle.Arrow:
+                case TransitionCapital.Arrow:
                     path = CreateCapitalArrow(start);
                     break;
 
-                case EndPointStyle.Trident:
+                case TransitionCapital.Trident:
                     path = CreateCapitalTrident(start);
                     break;
             }
@@ -262,9 +263,9 @@ namespace telnelor.GraphWpf
         /// Needs _sint and _cost from the CalculateHeadAndTail call just before it. The mark sits
         /// 1.5 times CapitalHeight along the line, 15 units with the defaults.
         /// </summary>
-        private Geometry CalculateExtraHeader(Point start, EndPointStyle style)
+        private Geometry CalculateExtraHeader(Point start, TransitionCapital style)
         {
-            if ((style & EndPointStyle.Across) == EndPointStyle.Across)
+            if ((style & TransitionCapital.Across) == TransitionCapital.Across)
             {
                 // With the defaults this is a bar 10 units wide across the line, 15 units from the
                 // tip.
@@ -274,7 +275,7 @@ namespace telnelor.GraphWpf
                                      start.Y - (CapitalWidth * _cost - CapitalHeight * 1.5 * _sint));
                 return new LineGeometry { StartPoint = p1, EndPoint = p2 };
             }
-            else if ((style & EndPointStyle.Circle) == EndPointStyle.Circle)
+            else if ((style & TransitionCapital.Circle) == TransitionCapital.Circle)
             {
                 Point p1 = new Point(start.X + CapitalHeight * 1.5 * _cost,
                                      start.Y + CapitalHeight * 1.5 * _sint);

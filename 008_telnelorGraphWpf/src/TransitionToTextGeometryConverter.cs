@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Data;
 using System.Windows.Media;
 using System.Threading;
+using telnelor.GraphWpf.Models;
 
 namespace telnelor.GraphWpf
 {

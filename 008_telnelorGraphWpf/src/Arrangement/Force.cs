@@ -58,6 +58,7 @@ namespace telnelor.GraphWpf.Arrangement
                     X = rnd.NextDouble() * totalWidth,
                     Y = rnd.NextDouble() * totalHeight
                 };
+                _nodes[i].GenericMarker = i;
             }
 
             const double DisplacementCalibrator = 8;

@@ -271,7 +271,7 @@ namespace telnelor.GraphWpf.Arrangement
             double tsecondDimExtent = configuration.GetSecondDimensionExtent(tpt);
 
             if (tradOffset <= (saradOffset + sextent)
-                && (saradOffset + (text * 0.5)) >= (saradOffset + (sextent * 0.5))
+                && (tradOffset + (text * 0.5)) >= (saradOffset + (sextent * 0.5))
                 || tradOffset <= saradOffset
                 && (tradOffset + (text * 0.5)) >= saradOffset)
             {
@@ -279,10 +279,12 @@ namespace telnelor.GraphWpf.Arrangement
                     ? configuration.ConnectorSecondDimensionAlternate
                     : configuration.ConnectorSecondDimensionDefault;
             }
-
-            transition.SourceOrientation = tradOffset + (text * 0.5) > (saradOffset + (sextent * 0.5))
+            else
+            {
+                transition.SourceOrientation = tradOffset + (text * 0.5) > (saradOffset + (sextent * 0.5))
                 ? configuration.ConnectorDefault
                 : configuration.ConnectorAlternate;
+            }
 
             if (saradOffset <= (tradOffset + text)
                 && (saradOffset + sextent) >= (tradOffset + text)
@@ -292,10 +294,12 @@ namespace telnelor.GraphWpf.Arrangement
                     ? configuration.ConnectorSecondDimensionAlternate
                     : configuration.ConnectorSecondDimensionDefault;
             }
-
-            transition.TargetOrientation = saradOffset + (sextent * 0.5) > (tradOffset + (text * 0.5))
+            else
+            {
+                transition.TargetOrientation = saradOffset + (sextent * 0.5) > (tradOffset + (text * 0.5))
                 ? configuration.ConnectorDefault
                 : configuration.ConnectorAlternate;
+            }
 
             // The source endpoint is added first and the target second, so bends are inserted from
             // index 1.

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
+using telnelor.GraphWpf.Arrangement;
 
 namespace telnelor.GraphWpf.Models
 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
 using telnelor.GeometryWpf;
+using telnelor.GraphWpf.Arrangement;
 
 namespace telnelor.GraphWpf.Models
 {
@@ -128,7 +129,7 @@ namespace telnelor.GraphWpf.Models
                 {
                     GetBoundingBox();
                 }
-                return (_boundingBox.L + _boundingBox.R) * 0.5;
+                return (_boundingBox.T + _boundingBox.B) * 0.5;
             }
         }
 

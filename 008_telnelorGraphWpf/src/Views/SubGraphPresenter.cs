@@ -35,6 +35,11 @@ namespace telnelor.GraphWpf.Views
 
 		#region properties and initialization
 
+		public SubGraphPresenter()
+		{
+			DefaultStyleKey = typeof(SubGraphPresenter);
+		}
+
 	    public override IHilbertTreeNode HilbertNode
 	    {
 	        get { return Data; }

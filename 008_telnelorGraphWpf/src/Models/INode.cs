@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Media;
+using telnelor.GeometryWpf;
+
+namespace telnelor.GraphWpf.Models
+{
+    /// <summary>
+    /// A box of a graph, kept in the spatial index, with its look and the edges at its ends.
+    /// </summary>
+    public interface INode : IHilbertTreeNode
+    {
+        double Left { get; set; }
+        double Top { get; set; }
+        double Width { get; set; }
+        double Height { get; set; }
+        string Text { get; set; }
+        Brush Stroke { get; set; }
+        Brush Highlight { get; set; }
+        Brush Background { get; set; }
+        Brush Foreground { get; set; }
+        Point Center { get; }
+        NodeShape NodeShape { get; set; }
+        object DataObject { get; set; }
+        bool IsHighlighted { get; set; }
+        /// <summary>
+        /// The node's index into per-node arrays while a layout runs.
+        /// </summary>
+        int GenericMarker { get; set; }
+        List<Transition> IncomingEdges { get; }
+        List<Transition> OutgoingEdges { get; }
+    }
+}
