@@ -46,8 +46,8 @@ namespace telnelor.MatrixWpf
         /// <summary>
         /// Size of one cell in panel co-ordinates.
         /// </summary>
-        public const double CellWidth = 80;
-        public const double CellHeight = 24;
+        private const double CellWidth = 80;
+        private const double CellHeight = 24;
 
         readonly IList<Cell> _cells = new List<Cell>();
 

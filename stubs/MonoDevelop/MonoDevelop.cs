@@ -12,11 +12,8 @@ namespace MonoDevelop.Core
     /// </summary>
     public class AsyncOperation
     {
-        public bool IsCompleted { get; private set; }
-
         public void WaitForCompleted()
         {
-            IsCompleted = true;
         }
     }
 }
@@ -39,16 +36,6 @@ namespace MonoDevelop.Components.Commands
 
         protected virtual void Update(CommandInfo info)
         {
-        }
-
-        public void InternalRun()
-        {
-            Run();
-        }
-
-        public void InternalUpdate(CommandInfo info)
-        {
-            Update(info);
         }
     }
 }

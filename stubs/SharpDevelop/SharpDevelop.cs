@@ -96,25 +96,20 @@ namespace ICSharpCode.SharpDevelop.Project
 
     public enum BuildTarget
     {
-        Build,
-        Rebuild,
-        Clean
+        Build
     }
 
     public class BuildResults
     {
-        public Solution Solution { get; set; }
     }
 
     public class BuildOptions
     {
         public BuildOptions(BuildTarget target, Action<BuildResults> callback)
         {
-            Target = target;
             Callback = callback;
         }
 
-        public BuildTarget Target { get; private set; }
         public Action<BuildResults> Callback { get; private set; }
     }
 
@@ -127,7 +122,7 @@ namespace ICSharpCode.SharpDevelop.Project
         public static void BuildInGui(Solution solution, BuildOptions options)
         {
             if (options.Callback != null)
-                options.Callback(new BuildResults { Solution = solution });
+                options.Callback(new BuildResults());
         }
     }
 }

@@ -1,12 +1,10 @@
 using System.Collections.Generic;
-using System.Windows;
-using System.Windows.Media;
 using telnelor.GeometryWpf;
 
 namespace telnelor.GraphWpf.Models
 {
     /// <summary>
-    /// A box of a graph, kept in the spatial index, with its look and the edges at its ends.
+    /// A box of a graph, kept in the spatial index, with its shape and the edges at its ends.
     /// </summary>
     public interface INode : IHilbertTreeNode
     {
@@ -14,14 +12,7 @@ namespace telnelor.GraphWpf.Models
         double Top { get; set; }
         double Width { get; set; }
         double Height { get; set; }
-        string Text { get; set; }
-        Brush Stroke { get; set; }
-        Brush Highlight { get; set; }
-        Brush Background { get; set; }
-        Brush Foreground { get; set; }
-        Point Center { get; }
         NodeShape NodeShape { get; set; }
-        object DataObject { get; set; }
         bool IsHighlighted { get; set; }
         /// <summary>
         /// The node's index into per-node arrays while a layout runs.
