@@ -24,13 +24,13 @@ namespace Example
             foreach (var module in modules)
             {
                 Console.WriteLine("module " + module.Name);
-                foreach (var submodule in module.Submodules)
+                foreach (var submodule in module.Submodules.OrderBy(x => x.FullName))
                 {
                     Console.WriteLine("  submodule " + submodule.FullName);
-                    foreach (var type in submodule.Types)
+                    foreach (var type in submodule.Types.OrderBy(x => x.FullName))
                         Console.WriteLine("    type " + type.FullName + " (" + type.Members.Count + " members)");
                     foreach (var dependency in setup.Model.DependenciesPerSubmoduleOut[submodule]
-                                 .Select(x => x.Target.ImplementingType.Submodule).Distinct())
+                                 .Select(x => x.Target.ImplementingType.Submodule).Distinct().OrderBy(x => x.FullName))
                         Console.WriteLine("    depends on " + dependency.Module.Name + ": " + dependency.FullName);
                 }
             }

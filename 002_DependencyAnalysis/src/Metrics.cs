@@ -214,11 +214,13 @@ namespace DependencyAnalysis
         }
 
         /// <summary>
-        /// The number of direct subtypes in the model.
+        /// The number of direct subtypes in the model: a type that inherits this one through
+        /// another of its bases is not counted.
         /// </summary>
         public int NumberOfChildren(TypeDescriptor type)
         {
-            return type.ImplementingTypes == null ? 0 : type.ImplementingTypes.Count;
+            return type.ImplementingTypes == null ? 0 : type.ImplementingTypes.Count(x =>
+                !x.InheritedTypes.Any(y => y.InheritedTypes != null && y.InheritedTypes.Contains(type)));
         }
 
         /// <summary>
@@ -226,19 +228,7 @@ namespace DependencyAnalysis
         /// </summary>
         public int DepthOfInheritance(TypeDescriptor type)
         {
-            var depth = 0;
-            if (type.Type != null)
-            {
-                for (var baseType = type.Type.BaseType; baseType != null; baseType = baseType.BaseType) depth++;
-                return depth;
-            }
-            for (var baseType = BaseClassOf(type); baseType != null; baseType = BaseClassOf(baseType)) depth++;
-            return depth;
-        }
-
-        private static TypeDescriptor BaseClassOf(TypeDescriptor type)
-        {
-            return type.InheritedTypes == null ? null : type.InheritedTypes.FirstOrDefault(x => x.AbstractionType != AbstractionType.Interface);
+            return type.DepthOfInheritance;
         }
 
         /// <summary>

@@ -19,18 +19,24 @@ namespace DependencyAnalysis.Tests
         {
             get
             {
-                if (_samples == null)
-                {
-                    _samples = Setup.BuildStandardSetup();
-                    _samples.StartAnalysis(new[] { Path.GetFullPath(typeof(Samples.Shapes.Shape).Assembly.Location) });
-                }
-                return _samples;
+                return _samples ?? (_samples = Fresh());
             }
         }
 
-        public static TypeDescriptor Type<T>()
+        /// <summary>
+        /// A new analysis of the samples; what reads descriptors through the builder's cache needs
+        /// the latest analysis to be of the samples.
+        /// </summary>
+        public static Setup Fresh()
         {
-            return Samples.Model.DependenciesPerType.Keys.Cast<TypeDescriptor>().Single(x => x.FullName == typeof(T).FullName);
+            var setup = Setup.BuildStandardSetup();
+            setup.StartAnalysis(new[] { Path.GetFullPath(typeof(Samples.Shapes.Shape).Assembly.Location) });
+            return setup;
+        }
+
+        public static TypeDescriptor Type<T>(Setup setup = null)
+        {
+            return (setup ?? Samples).Model.DependenciesPerType.Keys.Cast<TypeDescriptor>().Single(x => x.FullName == typeof(T).FullName);
         }
 
         public static SubmoduleDescriptor Submodule(string name)

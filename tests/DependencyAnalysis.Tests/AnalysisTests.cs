@@ -1,7 +1,9 @@
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using DependencyAnalysis.DataModel;
 using DependencyAnalysis.Internal;
+using Samples.Edges;
 using Samples.Logic;
 using Samples.Shapes;
 using Xunit;
@@ -34,6 +36,43 @@ namespace DependencyAnalysis.Tests
             Assert.Contains(model.InstructionCache.GetInstructions(make), x => x.OpCode == OperationCode.Newobj);
             // try/finally has no catch type under Mono; the method is analysed all the same
             Assert.NotEmpty(model.InstructionCache.GetInstructions(Analysed.Member<Calculator>("Guarded")));
+        }
+
+        [Fact]
+        public void InstructionsCachedFromParallelTypesAreAllKept()
+        {
+            // the analyser caches each method's instructions from its parallel type analysis
+            var cache = new InstructionCache();
+            var methods = Enumerable.Range(0, 200000).Select(i => new MemberDescriptor { Identifier = "m" + i, MemberType = MemberType.Method }).ToList();
+            Parallel.ForEach(methods, method => cache.SetInstructions(method, new[] { new Instruction() }));
+            Assert.All(methods, method => Assert.Single(cache.GetInstructions(method)));
+        }
+
+        [Fact]
+        public void CallsAndConstructionsOfSameSignatureOnOtherTypesAreKeptApart()
+        {
+            Assert.Equal(1, Analysed.Samples.Metrics.AfferentCoupling(Analysed.Type<B>()));
+            var both = Analysed.Samples.Model.DependenciesPerMemberOut[Analysed.Member<Maker>("Both")].Select(x => x.Target.FullName);
+            Assert.Contains("Samples.Edges.I.Int32 F()", both);
+            Assert.Contains("Samples.Edges.K.Int32 F()", both);
+            Assert.True(Analysed.Samples.Verifier.RefersTo(typeof(Maker), typeof(B)));
+        }
+
+        [Fact]
+        public void MembersWithoutDependenciesAreInTheModel()
+        {
+            var orphan = Analysed.Member<Maker>("Orphan");
+            Assert.Empty(Analysed.Samples.Model.DependenciesPerMember[orphan]);
+            var exception = Assert.Throws<DependencyException>(() => Analysed.Samples.Verifier.VerifyMembersAreUsed(Analysed.Type<Maker>(), NodeVisibility.Public));
+            Assert.Contains("Orphan", exception.Message);
+        }
+
+        [Fact]
+        public void GenericParametersKeepTheBodyAndTheField()
+        {
+            var bag = Analysed.Samples.Model.DependenciesPerType.Keys.Cast<TypeDescriptor>().Single(x => x.FullName == "Samples.Edges.Bag");
+            Assert.Equal(5, Analysed.Samples.Model.InstructionCache.GetInstructions(bag.Members.Single(x => x.Name == "Put")).Count);
+            Assert.Equal(1, Analysed.Samples.Metrics.NumberOfFields(bag));
         }
 
         [Fact]

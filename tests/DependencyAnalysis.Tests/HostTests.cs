@@ -35,6 +35,14 @@ namespace DependencyAnalysis.Tests
             var instructions = model.InstructionCache.GetInstructions(area);
             Assert.Equal(setup.Model.InstructionCache.GetInstructions(setup.Model.DependenciesPerMember.Keys.Cast<MemberDescriptor>().Single(x => x.Equals(area))).Select(x => x.OpCode), instructions.Select(x => x.OpCode));
             Assert.Contains(instructions, x => x.Operand is MemberDescriptor && ((MemberDescriptor)x.Operand).Name == "_radius");
+
+            // Buffer : MemoryStream : Stream : MarshalByRefObject : Object, though only Buffer is analysed
+            var buffer = module.Submodules.Single(x => x.FullName == "Samples.Edges").Types.Single(x => x.Name == "Buffer");
+            Assert.Equal(4, new Metrics(model).DepthOfInheritance(buffer));
+            model.Add(new TypeDescriptor { Identifier = "added" });
+            Assert.Contains(model.DependenciesPerType.Keys, x => x.Identifier == "added");
+            model.Clear();
+            Assert.Empty(model.DependenciesPerMember);
         }
     }
 }

@@ -49,6 +49,8 @@ namespace DependencyAnalysis.Tests
             Assert.Equal(4.0 / 3, Metrics.SpecializationIndex(circle), 6);
             Assert.Equal(1, Metrics.NumberOfInterfaces(circle));
             Assert.Equal(2, Metrics.NumberOfChildren(Analysed.Type<Shape>()));
+            // Circle and Square implement IShape through Shape
+            Assert.Equal(1, Metrics.NumberOfChildren(Analysed.Type<IShape>()));
             // ctor and Area use _radius, Describe does not
             Assert.Equal(1.0 / 3, Metrics.LackOfCohesion(circle), 6);
             // Shape..ctor, Shape.Describe, String.Concat

@@ -41,6 +41,8 @@ namespace DependencyAnalysis.Tests
             foreach (var xml in Saved(new CodeSmellReport()))
             {
                 Assert.Contains("Samples.Smells.Crowded", xml);
+                // Circle: 2 overrides * depth 2 / 3 methods
+                Assert.Contains("SpecializationIndex", xml);
                 Assert.Contains("NumberOfFields", xml);
                 Assert.Contains("NumberOfParameters", xml);
                 Assert.Contains("Samples.Cycle.Front", xml);

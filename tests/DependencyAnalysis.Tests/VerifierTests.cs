@@ -119,7 +119,7 @@ namespace DependencyAnalysis.Tests
             var all = Verifier.Report<TypeDescriptor>((type, state) => type.AbstractionType == AbstractionType.Interface);
             Assert.Contains(all, x => x.Item1.FullName == "Samples.Shapes.IShape");
             var mine = Verifier.Report<TypeDescriptor>((type, state) => type.AbstractionType == AbstractionType.Interface, Filters.MyTypes);
-            Assert.Equal(new[] { "Samples.Shapes.IShape" }, mine.Select(x => x.Item1.FullName));
+            Assert.Equal(new[] { "Samples.Edges.I", "Samples.Liskov.IArea", "Samples.Shapes.IShape" }, mine.Select(x => x.Item1.FullName).OrderBy(x => x));
         }
     }
 }

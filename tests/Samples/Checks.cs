@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Samples.Demeter
 {
@@ -7,6 +8,7 @@ namespace Samples.Demeter
         public Car Car;
         public void Open() { }
         public void Close() { }
+        public Car GetCar() { return Car; }
     }
 
     public class Car
@@ -14,6 +16,7 @@ namespace Samples.Demeter
         public Engine Engine;
         public void Start() { }
         public void Stop() { }
+        public Engine GetEngine() { return Engine; }
     }
 
     public class Engine
@@ -21,6 +24,7 @@ namespace Samples.Demeter
         public int Power;
         public int Run() { return Power; }
         public int Idle() { return 0; }
+        public int Rpm() { return Power; }
     }
 
     public class Settings
@@ -37,6 +41,8 @@ namespace Samples.Demeter
 
     public class Driver
     {
+        private Garage _garage;
+
         public int Drive(Garage garage)
         {
             return garage.Car.Engine.Run();
@@ -45,6 +51,16 @@ namespace Samples.Demeter
         public int Read(Settings settings)
         {
             return settings.Options.Name.Length;
+        }
+
+        public int Chain(Garage g)
+        {
+            return g.GetCar().GetEngine().Rpm();
+        }
+
+        public int Own()
+        {
+            return _garage.GetCar().GetEngine().Rpm();
         }
     }
 }
@@ -55,21 +71,38 @@ namespace Samples.Liskov
     {
         protected int State;
         public virtual int Value() { return 1; }
-        public virtual void Act() { State = 1; }
+        public virtual void Act(int v) { State = v; }
+        public virtual void Reset() { State = 0; }
     }
 
     public class Forgetful : Base
     {
         public override int Value() { return 2; }
+        public override void Reset() { }
     }
 
     public class Thrower : Base
     {
-        public override void Act()
+        public override void Act(int v)
         {
-            base.Act();
+            base.Act(v);
             throw new InvalidOperationException();
         }
+    }
+
+    public class CleanAct : Base
+    {
+        public override void Act(int v) { base.Act(v); }
+    }
+
+    public interface IArea
+    {
+        int Area();
+    }
+
+    public class Plot : IArea
+    {
+        public virtual int Area() { return 1; }
     }
 
     public class Polite : Base
@@ -83,6 +116,9 @@ namespace Samples.Purity
     public class Counter
     {
         private int _count;
+        private int _n;
+        private List<int> _items = new List<int>();
+        private static List<string> s_log = new List<string>();
         public static int Shared;
 
         public int Add(int a, int b) { return a + b; }
@@ -91,6 +127,17 @@ namespace Samples.Purity
         public void Fill(int[] values) { values[0] = 1; }
         public void Twice() { Increment(); Increment(); }
         public void Announce() { Publish(); }
+        public void Reset() { _n = 0; }
+        public void Sum(int a, int b) { _n = a + b; }
+        public void Push(int x) { _items.Add(x); }
+        public static void Log(string x) { s_log.Add(x); }
+    }
+
+    public class Acc
+    {
+        private string _name;
+        public void SetName(string name) { _name = name; }
+        public static void Rename(Acc a) { a.SetName("x"); }
     }
 }
 

@@ -20,10 +20,10 @@ namespace DependencyAnalysis.DataModel {
     public class DependencyModel : IDependencyModel {
         #region Fields
 
-        private readonly object _lockMembers = new object();
-        private readonly object _lockTypes = new object();
-        private readonly object _lockSubmodules = new object();
-        private readonly object _lockModules = new object();
+        private object _lockMembers = new object();
+        private object _lockTypes = new object();
+        private object _lockSubmodules = new object();
+        private object _lockModules = new object();
 
         /// <summary>
         /// Incoming map: each key is the target, and its set holds the dependencies that point at
@@ -111,6 +111,17 @@ namespace DependencyAnalysis.DataModel {
         #endregion
 
         #region Methods
+
+        /// <summary>
+        /// Deserialization runs no constructor or field initialiser, so the locks are made here.
+        /// </summary>
+        [OnDeserializing]
+        private void CreateLocks(StreamingContext context) {
+            _lockMembers = new object();
+            _lockTypes = new object();
+            _lockSubmodules = new object();
+            _lockModules = new object();
+        }
 
         /// <summary>
         /// Takes all four locks in the same order AddDependency uses, members to modules. Any new

@@ -275,7 +275,7 @@ namespace DependencyAnalysis.DataModel {
         /// equals the stored one by identifier.
         /// </summary>
         internal static DependencyDescriptor BuildDependencyDescriptorForMember(MemberInfo targetMember, MemberDescriptor memberDescriptor, ReferenceType referenceType) {
-            var identifier = referenceType + " @ " + memberDescriptor.Identifier + " -> " + targetMember;
+            var identifier = referenceType + " @ " + memberDescriptor.Identifier + " -> " + targetMember.ReflectedType + "." + targetMember;
             lock (DependencyCache) {
                 if (DependencyCache.ContainsKey(identifier))
                     return DependencyCache[identifier];

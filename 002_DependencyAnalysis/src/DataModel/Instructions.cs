@@ -272,7 +272,10 @@ namespace DependencyAnalysis.DataModel
 
         public void SetInstructions(MemberDescriptor memberDescriptor, IList<Instruction> instructions)
         {
-            _instructionsPerMember[memberDescriptor] = instructions;
+            lock (_instructionsPerMember)
+            {
+                _instructionsPerMember[memberDescriptor] = instructions;
+            }
         }
 
         /// <summary>

@@ -25,6 +25,11 @@ namespace DependencyAnalysis.DataModel
         public System.Type Type { get; set; }
         public bool IsDataObject { get; set; }
         public bool IsEnum { get; set; }
+        /// <summary>
+        /// The length of the chain of base classes, taken from the reflected type when it is
+        /// analysed, so a model read back without its types keeps it.
+        /// </summary>
+        public int DepthOfInheritance { get; set; }
         public IDescriptor Parent { get { return Submodule; } }
         /// <summary>
         /// The identifier without regard to case, as markup files are looked up.

@@ -139,6 +139,13 @@ namespace DependencyAnalysis.Internal
 
                 if (curType != null)
                 {
+                    var depth = 0;
+                    for (var ancestor = curType.BaseType; ancestor != null; ancestor = ancestor.BaseType)
+                    {
+                        depth++;
+                    }
+
+                    type.DepthOfInheritance = depth;
                     var baseType = curType.BaseType;
                     this.AddVariants(baseType, type);
 
@@ -444,6 +451,7 @@ namespace DependencyAnalysis.Internal
 
             // A method is added to its type only after its body has been analyzed.
             typeDescriptor.Members.Add(memberDesc);
+            this._dependencyModel.Add(memberDesc);
         }
 
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "Not interested in errors that can result from missing catch types")]
@@ -524,7 +532,10 @@ namespace DependencyAnalysis.Internal
                             // parameters; e.g. ldarg.2 in an instance method reads parameters[1].
                             // Static methods use the index unchanged.
                             int index = ArgumentOpcodeToIndex[inst.OpCode](inst) - (target.IsStatic ? 0 : 1);
-                            inst.Operand = DescriptorBuilder.BuildTypeDescriptor(parameters[index].ParameterType);
+                            if (!parameters[index].ParameterType.IsGenericParameter)
+                            {
+                                inst.Operand = DescriptorBuilder.BuildTypeDescriptor(parameters[index].ParameterType);
+                            }
                         }
                     }
                 }
@@ -666,16 +677,21 @@ namespace DependencyAnalysis.Internal
             var member = DescriptorBuilder.BuildMemberDescriptor(field, typeDescriptor, false);
             member.IsStatic = field.IsStatic;
             var type = field.FieldType;
-            // A field of open generic type, or of an array of one, is left out of the type's
-            // members.
-            if (type.IsGenericParameter || type.FullName == null)
+            // A field of open generic type is left out of the type's members.
+            if (type.IsGenericParameter)
             {
                 return;
             }
 
-            var dep = DescriptorBuilder.BuildDependencyDescriptorForTypeReference(type, member, ReferenceType.Field);
-            this._dependencyModel.Add(dep);
+            // A type without a full name, such as List<T> or T[], adds no dependency.
+            if (type.FullName != null)
+            {
+                var dep = DescriptorBuilder.BuildDependencyDescriptorForTypeReference(type, member, ReferenceType.Field);
+                this._dependencyModel.Add(dep);
+            }
+
             typeDescriptor.Members.Add(member);
+            this._dependencyModel.Add(member);
         }
     }
 }

@@ -100,7 +100,11 @@ namespace DependencyAnalysis.Internal
 
                     if (IsLoadingOpCode(type, instruction))
                     {
-                        paramCounter++;
+                        // Loading an own field replaces the object on the stack with the field.
+                        if (instruction.OpCode != OperationCode.Ldfld && instruction.OpCode != OperationCode.Ldflda)
+                        {
+                            paramCounter++;
+                        }
                         continue;
                     }
 
@@ -111,9 +115,9 @@ namespace DependencyAnalysis.Internal
                     }
 
                     var methodInfo = instruction.OperandNonSerialized as MethodBase;
-                    // More values were loaded than the call takes, so the chain is not built on
-                    // the previous call's result.
-                    if ((methodInfo != null) && methodInfo.GetParameters().Length < paramCounter)
+                    // More values were loaded than the call takes with its receiver, so the chain
+                    // is not built on the previous call's result.
+                    if ((methodInfo != null) && methodInfo.GetParameters().Length + (methodInfo.IsStatic ? 0 : 1) < paramCounter)
                         continue; // because the call uses outher variables as its parameters
 
                     if (IsOperandOfFriendlyType(type, instruction.OperandNonSerialized))

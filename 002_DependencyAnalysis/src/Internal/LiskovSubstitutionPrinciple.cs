@@ -39,8 +39,9 @@ namespace DependencyAnalysis.Internal
                 }
 
                 // A matching base signature without override or interface definition means the
-                // method hides the base member.
-                bool methodNotOverridden = !member.IsOverride && !member.IsDefinedByInterface;
+                // method hides the base member; implementing an interface member hides nothing.
+                bool methodNotOverridden = !member.IsOverride && !member.IsDefinedByInterface
+                                           && overriddenMember.ImplementingType.AbstractionType != AbstractionType.Interface;
                 if (methodNotOverridden)
                 {
                     yield return member;
@@ -88,7 +89,7 @@ namespace DependencyAnalysis.Internal
                 return true;
             }
 
-            if (ModifiesBaseField(member, Model.InstructionCache))
+            if (ModifiesBaseField(member, overriddenMember, Model.InstructionCache))
             {
                 return true;
             }
@@ -275,7 +276,7 @@ namespace DependencyAnalysis.Internal
             return storeLocIndex;
         }
 
-        private bool ModifiesBaseField(MemberDescriptor member, InstructionCache instructionCache)
+        private bool ModifiesBaseField(MemberDescriptor member, MemberDescriptor overriddenMember, InstructionCache instructionCache)
         {
             IList<Instruction> instructions = instructionCache.GetInstructions(member);
             IList<TypeDescriptor> inheritedTypes = member.ImplementingType.InheritedTypes;
@@ -287,11 +288,13 @@ namespace DependencyAnalysis.Internal
                                                                        DescriptorBuilder.BuildMemberDescriptor(
                                                                            (MemberInfo) instruction.OperandNonSerialized))
                                                                    .Where(memberDescriptor => inheritedTypes.Contains(
-                                                                       memberDescriptor.ImplementingType))
+                                                                       memberDescriptor.ImplementingType)
+                                                                       && !Equals(memberDescriptor, overriddenMember))
                                                                    .ToList();
 
 
-            // The member itself is checked along with the inherited methods it calls.
+            // The member itself is checked along with the inherited methods it calls, other than
+            // the overridden one, whose own behaviour the override keeps.
             memberDescriptors.Add(member);
             return Methodenreinheit.MethodModifiesField(instructionCache, memberDescriptors,
                                                            inheritedTypes);

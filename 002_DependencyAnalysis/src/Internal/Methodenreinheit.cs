@@ -242,9 +242,9 @@ namespace DependencyAnalysis.Internal {
                             // argument tracken
                             var argument = stack.TrackCallTarget( instruction );
                             if( InstructionCache.ArgumentOpCodes.Contains( argument.OpCode ) ) {
-                                // For an instance call, Ldarg_0 is this rather than a parameter.
+                                // In an instance method, Ldarg_0 is this rather than a parameter.
                                 // The break still ends the scan of this method's instructions.
-                                if( !callTarget.IsStatic && argument.OpCode == OperationCode.Ldarg_0 ) {
+                                if( !method.IsStatic && argument.OpCode == OperationCode.Ldarg_0 ) {
                                     // Es wird nicht das Argument verändert: Objekt der Methodenausführung
                                     // -> abrechen, da nächste Methode
                                     break;
@@ -414,15 +414,15 @@ namespace DependencyAnalysis.Internal {
             // Die caller-Methode ruft die currentMethod auf. Daher, wenn currentMethod verändernd ist,
             // muss die caller-Methode markiert werden.
             var instructions = this._model.InstructionCache.GetInstructions(caller);
-            // This holds the most recent argument, field, local or method instruction, which
-            // approximates the top of the stack before the call.
-            Instruction prevI = null;
+            var stack = new PseudoStack { Instructions = instructions };
 
             foreach( var i in instructions ) {
                 if( InstructionCache.MethodOpCodes.Contains( i.OpCode ) && Equals( currentMethodClosure, i.Operand ) ) {
-                    // If the immediately tracked predecessor is neither a field access nor a get_
-                    // call, the method is given up at the first matching call.
-                    if( prevI == null || ( !InstructionCache.FieldOpCodes.Contains( prevI.OpCode ) &&
+                    // The instruction that pushed the object the method is called on.
+                    var prevI = stack.TrackCallTarget( i );
+                    // If it is neither a field access nor a get_ call, the method is given up at
+                    // the first matching call.
+                    if( ( !InstructionCache.FieldOpCodes.Contains( prevI.OpCode ) &&
                          !( InstructionCache.MethodOpCodes.Contains( prevI.OpCode )
                             && ( (MemberDescriptor)prevI.Operand ).Name.StartsWith( "get_" ) ) ) ) {
                         break;
@@ -440,13 +440,6 @@ namespace DependencyAnalysis.Internal {
                     // Das weitere wäre ein ModifySelf-Aufruf. Kann auch eine Funktion sein.
                     markedMethods.Enqueue( caller );
                     break;
-                }
-                // Update vorherigen Pseudo-Stack-Peek
-                if( InstructionCache.ArgumentOpCodes.Contains( i.OpCode )
-                    || InstructionCache.FieldOpCodes.Contains( i.OpCode )
-                    || InstructionCache.LocalOpCodes.Contains( i.OpCode ) 
-                    || InstructionCache.MethodOpCodes.Contains( i.OpCode )) {
-                    prevI = i;
                 }
             }
         }
@@ -572,16 +565,13 @@ namespace DependencyAnalysis.Internal {
             foreach( var method in ownMethodCalls ) {
                 IList<Instruction> instructions = instructionCache.GetInstructions(method);
 
-                // Only argument, field, local and Newobj instructions are tracked. For example,
-                // ldarg.0, ldarg.1, stfld gives the list [ldarg.0, ldarg.1], so the object of the
-                // store sits two entries back.
-                var pseudoStack = new List<Instruction>();
+                // The object of a store or setter call is tracked back through the pseudo stack,
+                // e.g. ldarg.0, ldarg.1, ldarg.2, add, stfld stores into ldarg.0.
+                stack.Instructions = instructions;
                 for( int i = 0; i < instructions.Count; i++ ) {
-                    var lastIndex = pseudoStack.Count;
                     var instruction = instructions[i];
                     if( InstructionCache.StoreArrayElementInstructions.Contains( instruction.OpCode ) ) {
                         // argument muss ein statischer Array-Member (Property/Method) sein
-                        stack.Instructions = instructions;
                         var member = stack.TrackCallTarget( instruction );
                         if( member.Operand is MemberDescriptor && RepresentsArrayMember( (MemberDescriptor)member.Operand ) ) {
                             // The array counts as this object's own only when the instruction
@@ -594,10 +584,9 @@ namespace DependencyAnalysis.Internal {
                         }
                         continue;
                     }
-                    // Stfld pops the object and then the value. With lastIndex > 1, entry
-                    // lastIndex - 2 is the instruction that pushed the object.
-                    if( instruction.OpCode == OperationCode.Stfld && lastIndex > 1 &&
-                        pseudoStack[lastIndex - 2].OpCode == OperationCode.Ldarg_0 ) {
+                    // Stfld pops the value and then the object.
+                    if( instruction.OpCode == OperationCode.Stfld &&
+                        stack.TrackCallTarget( instruction ).OpCode == OperationCode.Ldarg_0 ) {
                         var fieldDescriptor = (MemberDescriptor)instruction.Operand;
                         if( checkedTypes.Contains( fieldDescriptor.ImplementingType ) ) {
                             return true;
@@ -606,17 +595,11 @@ namespace DependencyAnalysis.Internal {
                     if( InstructionCache.MethodOpCodes.Contains( instruction.OpCode ) ) {
                         // The tail. prefix and calli name no method.
                         var target = instruction.Operand as MemberDescriptor;
-                        // A setter call takes the object and the value, so the same two-back rule
-                        // identifies a setter invoked on this.
-                        if( target != null && lastIndex > 1 && target.Name.StartsWith( "set_" ) && pseudoStack[lastIndex - 2].OpCode == OperationCode.Ldarg_0 ) {
+                        // A setter call takes the object and the value, so the object is tracked
+                        // back the same way to find a setter invoked on this.
+                        if( target != null && target.Name.StartsWith( "set_" ) && stack.TrackCallTarget( instruction ).OpCode == OperationCode.Ldarg_0 ) {
                             return true;
                         }
-                    }
-                    if( InstructionCache.ArgumentOpCodes.Contains( instruction.OpCode )
-                        || InstructionCache.FieldOpCodes.Contains( instruction.OpCode )
-                        || InstructionCache.LocalOpCodes.Contains( instruction.OpCode )
-                        || instruction.OpCode == OperationCode.Newobj ) {
-                        pseudoStack.Add( instruction );
                     }
                 }
             }

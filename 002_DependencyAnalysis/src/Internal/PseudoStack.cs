@@ -150,7 +150,7 @@ namespace DependencyAnalysis.Internal
         /// <summary>
         /// Tracks back from a call instruction to find out where the target is defined, the function is called on
         /// </summary>
-        /// <param name="call">Instruction used for calling a method, setting a value to an array or similar.</param>
+        /// <param name="call">Instruction used for calling a method, setting a value to an array or a field or similar.</param>
         /// <returns>Instruction used to define target of previous call instruction.</returns>
         public Instruction TrackCallTarget(Instruction call)
         {
@@ -185,6 +185,11 @@ namespace DependencyAnalysis.Internal
                 // Target of storing a value to an array are three elements on the evaluation stack:
                 // (1) Array object, (2) array element index and (3) element value
                 count = 3;
+            }
+            else if (call.OpCode == OperationCode.Stfld)
+            {
+                // Storing to a field takes (1) the object and (2) the value
+                count = 2;
             }
             else if (InstructionCache.ConversionOpCodes.Contains(call.OpCode))
             {

@@ -283,7 +283,6 @@ namespace DependencyAnalysis.Serialization
             int numberOfMethods = Setup.Metrics.NumberOfMethods(x);
             int numberOfInstructions = Setup.Metrics.NumberOfInstructions(x);
             int cyclomaticComplexity = Setup.Metrics.CyclomaticComplexity(x);
-            // The specialization index is scored but not stored on the metric object.
             double si = Setup.Metrics.SpecializationIndex(x);
 
             dynamic metric = new T { TypeName = "Metrics" };
@@ -293,6 +292,7 @@ namespace DependencyAnalysis.Serialization
             metric.NumberOfInstructions = numberOfInstructions;
             metric.NumberOfMethods = numberOfMethods;
             metric.CyclomaticComplexity = cyclomaticComplexity;
+            metric.SpecializationIndex = si;
 
             int smellPoints = 0;
             // Low cohesion counts only for larger types, with at least 10 methods and 10 fields,
