@@ -57,15 +57,15 @@ namespace DependencyAnalysis.Tests
                 {
                     pipe.Connect();
                     var input = new StreamReader(pipe);
-                    Assert.Equal(AddinModel.Synchronization, input.ReadLine());
+                    Assert.Equal(App.Synchronization, input.ReadLine());
                     string line;
-                    while ((line = input.ReadLine()) != AddinModel.Synchronization)
+                    while ((line = input.ReadLine()) != App.Synchronization)
                         received.Add(line);
                     var setup = Setup.BuildStandardSetup();
                     setup.StartAnalysis(received);
                     setup.Model.InstructionCache.Serialize();
                     var output = new StreamWriter(pipe);
-                    output.WriteLine(AddinModel.Synchronization);
+                    output.WriteLine(App.Synchronization);
                     output.Flush();
                     new DataContractSerializer(typeof(AnalysisResult), null, int.MaxValue, true, true, null)
                         .WriteObject(pipe, new AnalysisResult { DependencyModel = setup.Model });

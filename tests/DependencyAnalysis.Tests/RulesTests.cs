@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
@@ -6,8 +8,15 @@ using Xunit;
 
 namespace DependencyAnalysis.Tests
 {
-    public class RulesTests
+    public class RulesTests : IDisposable
     {
+        private static readonly string RulesFile = Path.Combine(Path.GetDirectoryName(typeof(CommonTestsModel).Assembly.Location), "CommonTests.serialized");
+
+        public void Dispose()
+        {
+            File.Delete(RulesFile);
+        }
+
         private static CommonTestsModel WithRule(string source, out IRuleDescriptor rule)
         {
             var model = new CommonTestsModel { Model = Analysed.Samples.Model };
@@ -21,20 +30,47 @@ namespace DependencyAnalysis.Tests
         [Fact]
         public void LoadReadsTheRulesFile()
         {
-            var path = Path.Combine(Path.GetDirectoryName(typeof(CommonTestsModel).Assembly.Location), "CommonTests.serialized");
             var rules = new[] { new RuleDescriptor { Source = "Assert.IsTrue(true);" }, new RuleDescriptor { Source = "Assert.IsFalse(false);" } };
-            using (var file = File.Create(path))
+            using (var file = File.Create(RulesFile))
                 new DataContractSerializer(typeof(RuleDescriptor[]), null, int.MaxValue, true, true, null).WriteObject(file, rules);
-            try
+            // a second window in the same process loads them too
+            foreach (var window in new[] { 1, 2 })
             {
                 var model = new CommonTestsModel();
                 model.Load();
                 Assert.Equal(new[] { "Assert.IsTrue(true);", "Assert.IsFalse(false);" }, model.Rules.Select(x => x.Source));
             }
-            finally
-            {
-                File.Delete(path);
-            }
+        }
+
+        [Fact]
+        public void RulesAreKeptForTheNextWindow()
+        {
+            IRuleDescriptor rule;
+            var model = WithRule("Assert.IsTrue(true);", out rule);
+            model.RunSelectedCommand.Execute(null);
+            model.AddCommand.Execute(null);
+            model.AddCommand.Execute(null);
+            model.SelectedRule = model.Rules.Last();
+            model.RemoveCommand.Execute(null);
+
+            var next = new CommonTestsModel();
+            next.Load();
+            Assert.Equal(new[] { "Assert.IsTrue(true);", null }, next.Rules.Select(x => x.Source));
+            Assert.Equal(RunState.Success, next.Rules.First().State);
+        }
+
+        [Fact]
+        public void ButtonsAreToldWhenTheyMayRun()
+        {
+            var model = new CommonTestsModel();
+            var raised = new List<string>();
+            model.RunSelectedCommand.CanExecuteChanged += (sender, e) => raised.Add("run");
+            model.RunAllCommand.CanExecuteChanged += (sender, e) => raised.Add("run all");
+            model.RemoveCommand.CanExecuteChanged += (sender, e) => raised.Add("remove");
+            model.Model = Analysed.Samples.Model;
+            model.AddCommand.Execute(null);
+            model.SelectedRule = model.Rules.Single();
+            Assert.Equal(new[] { "remove", "run", "run all" }, raised.Distinct().OrderBy(x => x));
         }
 
         [Fact]
@@ -73,6 +109,9 @@ namespace DependencyAnalysis.Tests
             model.RunSelectedCommand.Execute(null);
             Assert.Equal(RunState.Exception, rule.State);
             Assert.Contains("undefinedName", rule.Results);
+            // the code compiled before the edit is not run again
+            model.RunSelectedCommand.Execute(null);
+            Assert.Equal(RunState.Exception, rule.State);
 
             // a warning alone does not reject a rule
             rule.Source = "int unused; Assert.IsTrue(true);";

@@ -19,15 +19,9 @@ namespace telnelor.DependencyAnalysis.CommonAddin.Models
 	/// </summary>
 	public class AddinModel : ViewModelBase
 	{
-		/// <summary>
-		/// The line that AnalysisHost expects before and after the module paths, and writes before
-		/// its result.
-		/// </summary>
-		public const string Synchronization = ",*SYNCHRONIZATION*,";
-
 		private readonly ISolution _solution;
 		private readonly CommonTestsModel _rules = new CommonTestsModel();
-		private readonly SynchronizationContext _context;
+		private SynchronizationContext _context;
 		private readonly RelayCommand _refreshCommand;
 		private readonly RelayCommand _analyseCommand;
 		private IDependencyModel _model;
@@ -37,8 +31,6 @@ namespace telnelor.DependencyAnalysis.CommonAddin.Models
 		public AddinModel(ISolution solution)
 		{
 			_solution = solution;
-			// Results come back on other threads and are handed to the thread that made the model.
-			_context = SynchronizationContext.Current;
 			_refreshCommand = new RelayCommand(x => Refresh(), x => !IsBusy);
 			_analyseCommand = new RelayCommand(x => Analyse(), x => !IsBusy);
 			StartHost = StartAnalysisHost;
@@ -125,6 +117,9 @@ namespace telnelor.DependencyAnalysis.CommonAddin.Models
 		/// </summary>
 		public void Analyse()
 		{
+			// Results come back on other threads and are handed to the thread that started the
+			// analysis, the window's, whose context is there once the window runs.
+			_context = SynchronizationContext.Current;
 			IsBusy = true;
 			Status = "Building";
 			_solution.BuildFinished = OnBuildFinished;
@@ -206,15 +201,15 @@ namespace telnelor.DependencyAnalysis.CommonAddin.Models
 
 				// The writer is flushed, not closed, as closing it would close the pipe.
 				var writer = new StreamWriter(server);
-				writer.WriteLine(Synchronization);
+				writer.WriteLine(App.Synchronization);
 				foreach (var module in modules)
 					writer.WriteLine(module);
-				writer.WriteLine(Synchronization);
+				writer.WriteLine(App.Synchronization);
 				writer.Flush();
 
 				var reader = new StreamReader(server, new UTF8Encoding(false));
 				string line;
-				while ((line = reader.ReadLine()) != null && !line.StartsWith(Synchronization))
+				while ((line = reader.ReadLine()) != null && !line.StartsWith(App.Synchronization))
 				{
 				}
 				if (line == null)

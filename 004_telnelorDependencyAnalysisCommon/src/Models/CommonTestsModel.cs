@@ -24,10 +24,10 @@ namespace telnelor.DependencyAnalysis.CommonAddin.Models
 
 		private readonly IList<IRuleDescriptor> _rules = new ObservableCollection<IRuleDescriptor>();
 
-		private readonly ICommand _removeCommand;
-		private readonly ICommand _addCommand;
-		private readonly ICommand _runSelectedCommand;
-		private readonly ICommand _runAllCommand;
+		private readonly RelayCommand _removeCommand;
+		private readonly RelayCommand _addCommand;
+		private readonly RelayCommand _runSelectedCommand;
+		private readonly RelayCommand _runAllCommand;
 
 		private IRuleDescriptor _selectedRule;
 		private IVerifier _verifier;
@@ -70,6 +70,8 @@ namespace telnelor.DependencyAnalysis.CommonAddin.Models
 				if (Equals(value, _selectedRule)) return;
 				_selectedRule = value;
 				RaisePropertyChanged("SelectedRule");
+				_runSelectedCommand.RaiseCanExecuteChanged();
+				_removeCommand.RaiseCanExecuteChanged();
 			}
 		}
 
@@ -91,6 +93,8 @@ namespace telnelor.DependencyAnalysis.CommonAddin.Models
 					_metrics = new MetricsImplementation(_model);
 				}
 				RaisePropertyChanged("Model");
+				_runSelectedCommand.RaiseCanExecuteChanged();
+				_runAllCommand.RaiseCanExecuteChanged();
 			}
 		}
 
@@ -106,19 +110,32 @@ namespace telnelor.DependencyAnalysis.CommonAddin.Models
 		}
 
 		/// <summary>
+		/// The rules database beside the add-in.
+		/// </summary>
+		private string RulesFile
+		{
+			get { return Path.GetDirectoryName(GetType().Assembly.Location) + "\\CommonTests.serialized"; }
+		}
+
+		/// <summary>
+		/// The object graph item limit is lifted so large rule files are not rejected, extension
+		/// data is ignored and object references are preserved.
+		/// </summary>
+		private static DataContractSerializer CreateSerializer()
+		{
+			return new DataContractSerializer(typeof(RuleDescriptor[]), null, int.MaxValue, true, true, null);
+		}
+
+		/// <summary>
 		/// Used to load rule data from disk
 		/// </summary>
 		public void Load()
 		{
 			try
 			{
-				var path = Path.GetDirectoryName(GetType().Assembly.Location) + "\\CommonTests.serialized";
-				var reader = new FileStream(path, FileMode.Open);
-
-				// The object graph item limit is lifted so large rule files are not rejected,
-				// extension data is ignored and object references are preserved.
-				var ser = new DataContractSerializer(typeof(RuleDescriptor[]), null, int.MaxValue, true, true, null);
-				var rules = ser.ReadObject(reader) as RuleDescriptor[];
+				RuleDescriptor[] rules;
+				using (var reader = new FileStream(RulesFile, FileMode.Open))
+					rules = CreateSerializer().ReadObject(reader) as RuleDescriptor[];
 				// Clearing happens only after a successful read, so a missing or unreadable file
 				// leaves the current rules in place.
 				_rules.Clear();
@@ -134,9 +151,25 @@ namespace telnelor.DependencyAnalysis.CommonAddin.Models
 			}
 		}
 
+		/// <summary>
+		/// Used to store rule data to disk, where Load reads it
+		/// </summary>
+		private void Save()
+		{
+			try
+			{
+				using (var writer = new FileStream(RulesFile, FileMode.Create))
+					CreateSerializer().WriteObject(writer, _rules.OfType<RuleDescriptor>().ToArray());
+			}
+			catch (Exception)
+			{
+			}
+		}
+
 		private void AddExecuted(object obj)
 		{
 			_rules.Add(new RuleDescriptor());
+			Save();
 		}
 
 		private bool RemoveCanExecute(object obj)
@@ -148,6 +181,7 @@ namespace telnelor.DependencyAnalysis.CommonAddin.Models
 		{
 			_rules.Remove(SelectedRule);
 			SelectedRule = null;
+			Save();
 		}
 
 		private bool RunSelectedCanExecute(object obj)
@@ -158,6 +192,7 @@ namespace telnelor.DependencyAnalysis.CommonAddin.Models
 		private void RunSelectedExecuted(object obj)
 		{
 			RunRule(SelectedRule);
+			Save();
 		}
 
 		private void RunRule(IRuleDescriptor currentRule)
@@ -166,12 +201,13 @@ namespace telnelor.DependencyAnalysis.CommonAddin.Models
 			try
 			{
 				// A cached compiled rule is reused unless the state says Uncompiled; a failed
-				// compile sets Exception with the compiler output in Results.
+				// compile drops it and sets Exception with the compiler output in Results.
 				if (currentRule.State == RunState.Uncompiled || compiledRule == null)
 					compiledRule = currentRule.Compiled = RuleCompiler.Compile(currentRule);
 			}
 			catch (Exception ex)
 			{
+				currentRule.Compiled = null;
 				currentRule.State = RunState.Exception;
 				currentRule.Results = ex.Message;
 				return;
@@ -212,6 +248,7 @@ namespace telnelor.DependencyAnalysis.CommonAddin.Models
 			{
 				RunRule(currentRule);
 			}
+			Save();
 		}
 	}
 
