@@ -15,6 +15,8 @@ namespace telnelor.GeometryWpf
         // The following member is static, so that all trees may work with 2-dimensional data
         internal static int Dimensions = 2;
         private HilbertTreeNode _rootNode;
+        // Set by Delete when it meets the item itself, so RemoveNode can tell whether it was there.
+        private bool _removed;
 
         public HilbertTreeNode GetRoot() { return _rootNode; }
         
@@ -24,7 +26,8 @@ namespace telnelor.GeometryWpf
         /// <summary>
         /// Removes the node for one corner of the item. cd is the split axis at this depth, with 0
         /// for X and 1 for Y. bfound is true once the target was replaced and the delete continues
-        /// below, and then regions are not recalculated at the lower levels.
+        /// below, and then regions are not recalculated at the lower levels; above the target,
+        /// every node on the path is recalculated, so its region no longer holds the item.
         /// </summary>
         private HilbertTreeNode Delete(IHilbertTreeNode data, HilbertTreeNode t, int cd, bool bfound, HilbertTreeNode.LowAndHighCombination lowAndHigh)
         {
@@ -33,6 +36,8 @@ namespace telnelor.GeometryWpf
 
             if (data == t.StoredData && t.LowAndHigh == lowAndHigh)
             {
+                if (!bfound)
+                    _removed = true;
                 // Equal values lie on the left, so the replacement is the largest in the current
                 // axis: from the left subtree, or else from the right subtree, which then moves to
                 // the left. The replacement brings its own corner, and is deleted along its path.
@@ -45,8 +50,6 @@ namespace telnelor.GeometryWpf
                 t.TakeOver(replacement);
                 t.Right = t.Left == null ? null : t.Right;
                 t.Left = Delete(replacement.StoredData, subtree, (cd + 1) % Dimensions, true, replacement.LowAndHigh);
-                if (!bfound)
-                    t.RecalculateRegion();
             }
             else
             {
@@ -76,6 +79,8 @@ namespace telnelor.GeometryWpf
                 else
                     t.Right = Delete(data, t.Right, (cd + 1) % Dimensions, bfound, lowAndHigh);
             }
+            if (!bfound)
+                t.RecalculateRegion();
             return t;
         }
 
@@ -86,10 +91,6 @@ namespace telnelor.GeometryWpf
 
         #region Minimum search
 
-        /// <summary>
-        /// Smallest node in axis i. Where the current level splits on i, only the left branch can
-        /// hold the minimum; elsewhere both branches must be searched.
-        /// </summary>
         /// <summary>
         /// Largest node in axis i. Where the current level splits on i, a larger node can only lie
         /// on the right; elsewhere both branches must be searched.
@@ -116,6 +117,10 @@ namespace telnelor.GeometryWpf
             return i == 0 ? t.RepresentingPoint.X : t.RepresentingPoint.Y;
         }
 
+        /// <summary>
+        /// Smallest node in axis i. Where the current level splits on i, only the left branch can
+        /// hold the minimum; elsewhere both branches must be searched.
+        /// </summary>
         private HilbertTreeNode FindMinimum(HilbertTreeNode t, int i, int currentDimension)
         {
             if (t == null)
@@ -260,13 +265,14 @@ namespace telnelor.GeometryWpf
 
         public bool RemoveNode(IHilbertTreeNode data)
         {
-            // One pass per corner, with the same order as insertion. The return value is always
-            // false whatever was removed.
+            // One pass per corner, with the same order as insertion. The return value tells
+            // whether the item was in the tree.
+            _removed = false;
             _rootNode = Delete(data, _rootNode, 0, false, HilbertTreeNode.LowAndHighCombination.LowXLowY);
             _rootNode = Delete(data, _rootNode, 0, false, HilbertTreeNode.LowAndHighCombination.LowXHighY);
             _rootNode = Delete(data, _rootNode, 0, false, HilbertTreeNode.LowAndHighCombination.HighXLowY);
             _rootNode = Delete(data, _rootNode, 0, false, HilbertTreeNode.LowAndHighCombination.HighXHighY);
-            return false;
+            return _removed;
         }
 
         public void RemoveAll()

@@ -3,8 +3,7 @@ using System.Windows;
 namespace telnelor.GeometryWpf
 {
     /// <summary>
-    /// Item stored by the k-d tree. Only CenterX and CenterY fix its place, so they must not change
-    /// while the item is in a tree. Otherwise delete will follow the wrong branch.
+    /// The older copy of IHilbertTreeNode, which the trees now store; it is left out of the build.
     /// </summary>
     public interface IHilbertTreeNodeData
     {

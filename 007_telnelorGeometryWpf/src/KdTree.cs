@@ -380,6 +380,8 @@ namespace telnelor.GeometryWpf
 	public class KdTree
     {
         private KdNode RootNode;
+        // Set by delete when it meets mo itself, so RemoveNode can tell whether it was there.
+        private bool _removed;
 
 		public KdNode GetRoot()
 		{ 
@@ -388,10 +390,10 @@ namespace telnelor.GeometryWpf
         public KdTree() { }
         /// <summary>
         /// Removes mo, found by reference, from the subtree at t, where cd is the split axis at t's
-        /// depth. The removed slot is refilled with the minimum along cd from the right subtree. A
-        /// left-only subtree is first moved to the right. The replacement's original node is then
-        /// deleted recursively. bfound is true inside those recursive calls, so regions are
-        /// recalculated once, at the topmost replaced node.
+        /// depth. The removed slot is refilled with the maximum along cd from the left subtree, or
+        /// else from the right subtree, which then moves to the left. The replacement's original
+        /// node is then deleted recursively. bfound is true inside those recursive calls, so
+        /// regions are recalculated once, at the topmost replaced node.
         /// </summary>
         private KdNode delete(IHilbertTreeNode mo, KdNode t, int cd, bool bfound)
         {
@@ -400,7 +402,8 @@ namespace telnelor.GeometryWpf
 
             if (mo == t.StoredNode)
             {
-                
+                if (!bfound)
+                    _removed = true;
                 // Insert sends equal coordinates to the left, so the replacement is the largest
                 // along cd: from the left subtree, or else from the right subtree, which then
                 // moves to the left. Every remaining point is then <= the node's value.
@@ -448,11 +451,6 @@ namespace telnelor.GeometryWpf
         /// </summary>
         public static int Dimensions = 2;
         /// <summary>
-        /// Finds the node with the smallest coordinate on axis i within subtree t, where cd is t's
-        /// split axis. When t splits on i, only the left side can hold the minimum. Otherwise both
-        /// sides and t itself must be compared.
-        /// </summary>
-        /// <summary>
         /// Finds the node with the largest coordinate on axis i within subtree t. Where t splits on
         /// i, a larger node can only lie on the right; otherwise both sides must be searched.
         /// </summary>
@@ -470,6 +468,11 @@ namespace telnelor.GeometryWpf
             return best;
         }
 
+        /// <summary>
+        /// Finds the node with the smallest coordinate on axis i within subtree t, where cd is t's
+        /// split axis. When t splits on i, only the left side can hold the minimum. Otherwise both
+        /// sides and t itself must be compared.
+        /// </summary>
         private KdNode FindMinimum(KdNode t, int i, int cd)
         {
             if (t == null)
@@ -595,13 +598,14 @@ namespace telnelor.GeometryWpf
         }
 
         /// <summary>
-        /// Always returns false, whether or not mo was found.
+        /// Tells whether mo was found and removed.
         /// </summary>
         internal bool RemoveNode(IHilbertTreeNode mo)
         {
+            _removed = false;
             RootNode = delete(mo, RootNode, 0, false);
 		
-            return false;
+            return _removed;
         }
 
 

@@ -78,7 +78,7 @@ namespace telnelor.MatrixWpf
         }
 
         /// <summary>
-        /// Base transform that centres the bounding box in the panel; scroll offsets are always
+        /// Base transform that centres the bounding box in the viewport; scroll offsets are always
         /// applied on top of it and never folded into it.
         /// </summary>
         MatrixTransform _transformBackup = new MatrixTransform();
@@ -90,11 +90,12 @@ namespace telnelor.MatrixWpf
             if (MatrixPanel == null)
                 return;
             var bounding = GetBoundingBox();
-            var refW = MatrixPanel.Width = bounding.Width;
-            var refH = MatrixPanel.Height = bounding.Height;
-
-            // Shifts the box centre to the panel centre, e.g. L=100, R=300, width 200 gives
+            // The panel fills the viewport, which clips it, so the box centre is shifted to the
+            // viewport centre, e.g. L=100, R=300 in a viewport 200 wide gives
             // OffsetX = (200-400)/2 = -100.
+            var refW = Viewport.ActualWidth;
+            var refH = Viewport.ActualHeight;
+
             var matrix = new Matrix { M11 = 1, M22 = 1, OffsetX = (refW - (bounding.L + bounding.R)) *0.5, OffsetY = (refH - (bounding.B + bounding.T)) * 0.5 };
             _transformBackup = new MatrixTransform { Matrix = matrix };
             MatrixPanel.RenderTransform = _transformBackup;

@@ -65,6 +65,23 @@ namespace DependencyAnalysis.Tests
         }
 
         [Fact]
+        public void RemovalTellsWhetherTheItemWasThereAndShrinksTheSize()
+        {
+            var near = new Item(0.5, 0.5, 1, 0.5);
+            var far = new Item(55, 55, 1, 5);
+            var other = new Item(2.5, 2.5, 1, 0.5);
+            var tree = HilbertTree.BuildTree(new List<IHilbertTreeNode> { near, far, other });
+            Assert.True(tree.RemoveNode(far));
+            var size = tree.GetSize();
+            Assert.Equal(new[] { 0.0, 0, 3, 3 }, new[] { size.L, size.T, size.R, size.B });
+            Assert.False(tree.RemoveNode(far));
+
+            var kd = KdTree.BuildTree(new List<IHilbertTreeNode> { near, far });
+            Assert.True(kd.RemoveNode(far));
+            Assert.False(kd.RemoveNode(far));
+        }
+
+        [Fact]
         public void NearestSearchesDescendIntoFarNodes()
         {
             var near = new Item(-0.5, 0);

@@ -179,14 +179,16 @@ namespace telnelor.GraphWpf.Arrangement {
                         // If the next node in the path has already been visited
                         if (path.Contains(edge.Target)) {
 						    // Store all removed transitions. We're going to put them back in later.
-						    if (edges.Contains(exploreData.GenericCounter + "x" + targetData.GenericCounter) ||
+						    // A self-loop cannot be inverted, so it is removed too.
+						    if (edge.Target == persistibleHead ||
+                                edges.Contains(exploreData.GenericCounter + "x" + targetData.GenericCounter) ||
                                 edges.Contains(targetData.GenericCounter + "x" + exploreData.GenericCounter)) {
                                 RemovedTransitions.Add(edge);
                                 persistibleHead.OutgoingEdges.RemoveAt(index);
                                 edge.Target.IncomingEdges.Remove(edge);
                                 // Both branches step the index back so the same slot is read
-                                // again: removal shifts the list down, and SetConnection
-                                // presumably takes the edge out of this node's outgoing list.
+                                // again: removal shifts the list down, and SetConnection takes
+                                // the edge out of this node's outgoing list.
                                 index--;
                             } else {
                                 InvertedTransitions.Add(edge);
