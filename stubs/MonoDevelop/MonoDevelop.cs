@@ -1,5 +1,5 @@
 // Stand-in for the MonoDevelop IDE's add-in API (MonoDevelop.Ide, MonoDevelop.Projects,
-// MonoDevelop.Components), which no registry serves. It holds only the members the MonoDevelop
+// MonoDevelop.Components), which is not published as a package. It holds only the members the MonoDevelop
 // add-in calls: a workspace with solutions of projects and their output files, a build operation
 // to wait for, and a command handler base.
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stand-in for the SharpDevelop IDE's add-in API (ICSharpCode.Core and ICSharpCode.SharpDevelop),
-// which no registry serves. It holds only the members the SharpDevelop add-in calls: a project
+// which is not published as a package. It holds only the members the SharpDevelop add-in calls: a project
 // service with an open solution of projects, a build that calls back, a workbench that shows a
 // view, and a menu command base.
 using System;
@@ -36,17 +36,12 @@ namespace ICSharpCode.SharpDevelop.Gui
     }
 
     /// <summary>
-    /// The host's main window; here it keeps the views it was asked to show.
+    /// The host's main window; showing a view is the IDE's own work.
     /// </summary>
     public class Workbench : IWorkbench
     {
-        private readonly List<IViewContent> _views = new List<IViewContent>();
-
-        public IList<IViewContent> Views { get { return _views; } }
-
         public void ShowView(IViewContent content)
         {
-            _views.Add(content);
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the OLE automation interface IDispatch, which the served stdole package lacks.
+// Stand-in for the OLE automation interface IDispatch, which NuGet's stdole package lacks.
 // Visual Studio's tool windows are COM objects; the tool window declares this interface and the
 // COM runtime supplies its implementation.
 using System.Runtime.InteropServices;
