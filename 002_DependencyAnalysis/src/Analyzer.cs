@@ -229,8 +229,8 @@ namespace DependencyAnalysis {
         if (methodInfo != null) {
           var returnType = methodInfo.ReturnType;
           if (returnType != typeof(void) && !returnType.IsGenericParameter) {
-            // Return types are recorded with ReferenceType.Attribute.
-            var returnTypeDescriptor = DescriptorBuilder.BuildDependencyDescriptorForTypeReference(returnType, memberDescriptor, ReferenceType.Attribute);
+            // Return types are recorded with ReferenceType.Return.
+            var returnTypeDescriptor = DescriptorBuilder.BuildDependencyDescriptorForTypeReference(returnType, memberDescriptor, ReferenceType.Return);
             _dependencyModel.Add(returnTypeDescriptor);  
           }
         }
@@ -256,10 +256,9 @@ namespace DependencyAnalysis {
         if (localVars != null) {
           foreach (var localVar in localVars) {
             var localType = localVar.LocalType;
-            // Stops at the first generic-parameter local; later locals in the list are not
-            // recorded.
+            // A generic-parameter local adds no dependency; later locals are still recorded.
             if (localType.IsGenericParameter)
-              break;
+              continue;
 
             var localVarDependency = DescriptorBuilder.BuildDependencyDescriptorForTypeReference(localType, memberDescriptor, ReferenceType.Variable);
             _dependencyModel.Add(localVarDependency);

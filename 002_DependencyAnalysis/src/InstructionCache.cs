@@ -39,8 +39,6 @@ namespace DependencyAnalysis
                 {
                     instructions = cilParser.ReadInstructions(method);
                     _instructionsPerMember[target] = instructions;
-                    // The count is reported only on the call that parses; later cache hits return
-                    // with variableCount still 0.
                     variableCount = cilParser.CurrentVariableCount;
                 }
                 catch (Exception)
@@ -49,6 +47,12 @@ namespace DependencyAnalysis
                     // again.
                     return new List<Instruction>();
                 }
+            }
+            else
+            {
+                // A cache hit reads the count from the method body, as the parser does.
+                var body = method.GetMethodBody();
+                variableCount = body != null ? body.LocalVariables.Count : 0;
             }
 
             return _instructionsPerMember[target];

@@ -16,6 +16,7 @@ internal static class LoadingOpCodes
         {
             DependencyAnalysis.OperationCode.Ldarg,
             DependencyAnalysis.OperationCode.Ldarg_0,
+            DependencyAnalysis.OperationCode.Ldarg_1,
             DependencyAnalysis.OperationCode.Ldarg_2,
             DependencyAnalysis.OperationCode.Ldarg_3,
             DependencyAnalysis.OperationCode.Ldarg_S,

@@ -100,8 +100,8 @@ namespace DependencyAnalysis
                 foreach (var referenceEntity in referencedEntities)
                 {
                     var entity = (T)referenceEntity;
-                    // Throws if a referenced entity has no outgoing dependencies of its own,
-                    // because only keys of the outgoing structure get an instability.
+                    // Every target is a key of the outgoing structure too, with an empty set when
+                    // it depends on nothing, so it has an instability.
                     var referenceInstability = instabilityByEntity[entity];
                     // Reports a dependency when the target is less stable than the source, e.g.
                     // 0.2 depending on 0.7; equal values are not reported.

@@ -34,6 +34,7 @@ namespace DependencyAnalysis.Tests
             Assert.Same(module, make.Parent.Parent.Parent);
             Assert.Null(module.Parent);
             Assert.Contains(model.InstructionCache.GetInstructions(make), x => x.OpCode == OperationCode.Newobj);
+            Assert.Contains(model.DependenciesPerMemberOut[make], x => x.ReferenceType == ReferenceType.Return && x.Target.ImplementingType.Name == "Circle");
             // try/finally has no catch type under Mono; the method is analysed all the same
             Assert.NotEmpty(model.InstructionCache.GetInstructions(Analysed.Member<Calculator>("Guarded")));
         }
@@ -46,6 +47,20 @@ namespace DependencyAnalysis.Tests
             var methods = Enumerable.Range(0, 200000).Select(i => new MemberDescriptor { Identifier = "m" + i, MemberType = MemberType.Method }).ToList();
             Parallel.ForEach(methods, method => cache.SetInstructions(method, new[] { new Instruction() }));
             Assert.All(methods, method => Assert.Single(cache.GetInstructions(method)));
+        }
+
+        [Fact]
+        public void FlushingTheCacheWhileDependenciesAreBuilt()
+        {
+            // a new analysis flushes the builder's cache while another may still build
+            var source = new MemberDescriptor { Identifier = "source" };
+            Parallel.For(0, 400000, i =>
+            {
+                if (i % 100 == 0)
+                    DescriptorBuilder.FlushCache();
+                else
+                    DescriptorBuilder.BuildDependencyDescriptor(source, new MemberDescriptor { Identifier = "t" + i }, ReferenceType.AccessMember);
+            });
         }
 
         [Fact]
@@ -92,6 +107,8 @@ namespace DependencyAnalysis.Tests
             Assert.Equal(NodeVisibility.Internal, Analysed.Member<Shape>("Tag").Visibility);
             Assert.Equal(NodeVisibility.Private, Analysed.Member<Circle>("_radius").Visibility);
             Assert.Equal(NodeVisibility.Public, Analysed.Member<Square>("Side").Visibility);
+            Assert.Equal(NodeVisibility.Protected, Analysed.Member<A>("Guard").Visibility);
+            Assert.Equal(NodeVisibility.Internal, Analysed.Member<A>("Share").Visibility);
         }
 
         [Fact]

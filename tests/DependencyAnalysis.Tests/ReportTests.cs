@@ -59,6 +59,7 @@ namespace DependencyAnalysis.Tests
                 Assert.Contains("Samples.Duplicates.Copies.Int32 Sum(Int32, Int32)", xml);
                 Assert.Contains("Samples.Duplicates.Copies.Int32 Mix(Int32, Int32)", xml);
             }
+            Assert.Equal("Report", new DuplicationReport { Setup = Analysed.Samples }.FetchReport<XmlSerializableExpandoObject>().TypeName);
         }
 
         [Fact]

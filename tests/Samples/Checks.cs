@@ -62,6 +62,13 @@ namespace Samples.Demeter
         {
             return _garage.GetCar().GetEngine().Rpm();
         }
+
+        public int Later(Garage g, int a, int b)
+        {
+            int sum = a + b;
+            Engine engine = g.GetCar().GetEngine();
+            return sum + engine.Power;
+        }
     }
 }
 
@@ -109,6 +116,11 @@ namespace Samples.Liskov
     {
         public override int Value() { return base.Value(); }
     }
+
+    public class Ignoring : Base
+    {
+        public override int Value() => base.Value() > 0 ? State : State;
+    }
 }
 
 namespace Samples.Purity
@@ -130,6 +142,8 @@ namespace Samples.Purity
         public void Reset() { _n = 0; }
         public void Sum(int a, int b) { _n = a + b; }
         public void Push(int x) { _items.Add(x); }
+        public bool Drop(int x) { return _items.Remove(x); }
+        public int Prune(Predicate<int> match) { return _items.RemoveAll(match); }
         public static void Log(string x) { s_log.Add(x); }
     }
 
@@ -138,6 +152,7 @@ namespace Samples.Purity
         private string _name;
         public void SetName(string name) { _name = name; }
         public static void Rename(Acc a) { a.SetName("x"); }
+        public void Both(Acc other) { SetName("a"); other.SetName("b"); }
     }
 }
 

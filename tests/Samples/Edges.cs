@@ -2,7 +2,11 @@ using System.Collections.Generic;
 
 namespace Samples.Edges
 {
-    public class A { }
+    public class A
+    {
+        protected void Guard() { }
+        internal void Share() { }
+    }
 
     public class B { }
 

@@ -54,12 +54,13 @@ namespace DependencyAnalysis.DataModel {
         #region Methods
 
         /// <summary>
-        /// Clears every cache under LockCache. DependencyCache is guarded by its own lock
-        /// elsewhere, so a dependency build running at the same time can still add to it.
+        /// Clears every cache under LockCache, and DependencyCache under its own lock, the one its
+        /// writers take.
         /// </summary>
         public static void FlushCache() {
             lock (LockCache) {
-                DependencyCache.Clear();
+                lock (DependencyCache)
+                    DependencyCache.Clear();
                 AssemblyCache.Clear();
                 MemberCache.Clear();
                 TypeCache.Clear();

@@ -423,7 +423,7 @@ namespace DependencyAnalysis.Internal
                     // Void and open generic return types add no dependency.
                     if (returnType != typeof(void) && !returnType.IsGenericParameter)
                     {
-                        var dep = DescriptorBuilder.BuildDependencyDescriptorForTypeReference(returnType, memberDesc, ReferenceType.Attribute);
+                        var dep = DescriptorBuilder.BuildDependencyDescriptorForTypeReference(returnType, memberDesc, ReferenceType.Return);
                         this._dependencyModel.Add(dep);
                     }
                 }
@@ -558,11 +558,11 @@ namespace DependencyAnalysis.Internal
                     foreach (var var in locals)
                     {
                         var type = var.LocalType;
-                        // At the first open generic local, the remaining locals of this method are
-                        // skipped too.
+                        // An open generic local adds no dependency; the remaining locals of this
+                        // method are still recorded.
                         if (type.IsGenericParameter)
                         {
-                            break;
+                            continue;
                         }
 
                         var dep = DescriptorBuilder.BuildDependencyDescriptorForTypeReference(type, memberDescriptor, ReferenceType.Variable);

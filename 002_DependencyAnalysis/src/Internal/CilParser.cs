@@ -216,6 +216,7 @@ namespace DependencyAnalysis.Internal
                             // they are computed only after every offset has been read.
                             casesPositions[j] = (int)stream.Position + casesRelativePositions[j];
                         }
+                        operand = casesPositions;
                         goto case OperandType.InlineNone;
                     }
                 case OperandType.ShortInlineBrTarget:

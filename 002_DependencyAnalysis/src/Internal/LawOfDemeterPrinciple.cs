@@ -111,13 +111,17 @@ namespace DependencyAnalysis.Internal
                     if (!IsCallingOperationCode(instruction.OpCode))
                     {
                         callStack.Clear();
+                        paramCounter = 0;
                         continue;
                     }
 
                     var methodInfo = instruction.OperandNonSerialized as MethodBase;
+                    // The call takes the loads before it, whether or not it counts toward a chain.
+                    var loads = paramCounter;
+                    paramCounter = 0;
                     // More values were loaded than the call takes with its receiver, so the chain
                     // is not built on the previous call's result.
-                    if ((methodInfo != null) && methodInfo.GetParameters().Length + (methodInfo.IsStatic ? 0 : 1) < paramCounter)
+                    if ((methodInfo != null) && methodInfo.GetParameters().Length + (methodInfo.IsStatic ? 0 : 1) < loads)
                         continue; // because the call uses outher variables as its parameters
 
                     if (IsOperandOfFriendlyType(type, instruction.OperandNonSerialized))

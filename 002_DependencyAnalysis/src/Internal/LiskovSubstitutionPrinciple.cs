@@ -203,8 +203,9 @@ namespace DependencyAnalysis.Internal
                     if (lastInstruction.Offset == indexBaseCall)
                     {
                         // The instruction after the base call stores its result. A non-store here
-                        // adds ushort.MaxValue.
-                        nonBaseReturns.Add(storeLocIndex);
+                        // tracks no local.
+                        if (storeLocIndex != ushort.MaxValue)
+                            nonBaseReturns.Add(storeLocIndex);
                     }
                     else
                     {

@@ -78,12 +78,12 @@ namespace DependencyAnalysis.Internal {
             "System.Collections.Generic.List.§Void InsertRange(Int32, *)",
             "System.Collections.Generic.List.§Void set_Item(Int32, *)",
             "System.Collections.Generic.List.§Void RemoveAt(Int32)",
-            "System.Collections.Generic.List.§Void RemoveAll(*)",
+            "System.Collections.Generic.List.§Int32 RemoveAll(*)",
             "System.Collections.Generic.List.§Void RemoveRange(Int32, Int32)",
             "System.Collections.Generic.List.§Void Add(*)",
             "System.Collections.Generic.List.§Void AddRange(*)",
             "System.Collections.Generic.List.§Void Clear(*)",
-            "System.Collections.Generic.List.§Void Remove(*)",
+            "System.Collections.Generic.List.§Boolean Remove(*)",
             "System.Collections.Generic.List.§Void Sort(*)",
             "System.Collections.Generic.List.§Void Reverse(*)",
             
@@ -109,7 +109,7 @@ namespace DependencyAnalysis.Internal {
             
             "System.Collections.Generic.SortedList.§Void Add(*)",
             "System.Collections.Generic.SortedList.§Void Clear()",
-            "System.Collections.Generic.SortedList.§Void Remove(*)",
+            "System.Collections.Generic.SortedList.§Boolean Remove(*)",
             "System.Collections.Generic.SortedList.§Void RemoveAt(*)",
             "System.Collections.Generic.SortedList.§Void set_Item(Int32, *)",
 
@@ -242,12 +242,12 @@ namespace DependencyAnalysis.Internal {
                             // argument tracken
                             var argument = stack.TrackCallTarget( instruction );
                             if( InstructionCache.ArgumentOpCodes.Contains( argument.OpCode ) ) {
-                                // In an instance method, Ldarg_0 is this rather than a parameter.
-                                // The break still ends the scan of this method's instructions.
+                                // In an instance method, Ldarg_0 is this rather than a parameter;
+                                // the scan goes on with the following instructions.
                                 if( !method.IsStatic && argument.OpCode == OperationCode.Ldarg_0 ) {
                                     // Es wird nicht das Argument verändert: Objekt der Methodenausführung
-                                    // -> abrechen, da nächste Methode
-                                    break;
+                                    // -> weiter mit der nächsten Anweisung
+                                    continue;
                                 }
                                 method.Purity |= Purity.ModifyParameter;
                                 break;

@@ -217,7 +217,7 @@ namespace DependencyAnalysis.Internal
                 if (ProducingOpCodes.Contains(ins.OpCode))
                     count--;
                 else if (ConsumingOpCodes.Contains(ins.OpCode))
-                    count++;
+                    count += ins.OpCode == OperationCode.Stfld ? 2 : 1; // stfld takes the object and the value
                 else if (InstructionCache.MethodOpCodes.Contains(ins.OpCode) && ins.Operand is MemberDescriptor)
                 {
                     // Method call consumes its parameters ...

@@ -255,22 +255,24 @@ namespace DependencyAnalysis.Internal
             if (fileName.EndsWith(".baml"))
             {
                 // Read BAML files by .NET 4.0 baml reader
-                var reader = new Baml2006Reader(xamlContent, new XamlReaderSettings
+                using (xamlContent)
+                using (var reader = new Baml2006Reader(xamlContent, new XamlReaderSettings
                     {
                         ValuesMustBeString = true, 
                         LocalAssembly = module
-                    });
-                Traverse(currentMember, reader);
+                    }))
+                    Traverse(currentMember, reader);
             }
             else if (fileName.EndsWith(".xaml"))
             {
                 // Read XAML files by .NET 4.0 xmal reader
-                var reader = new XamlXmlReader(xamlContent, new XamlXmlReaderSettings
+                using (xamlContent)
+                using (var reader = new XamlXmlReader(xamlContent, new XamlXmlReaderSettings
                     {
                         ValuesMustBeString = true, 
                         LocalAssembly = module
-                    });
-                Traverse(currentMember, reader);
+                    }))
+                    Traverse(currentMember, reader);
             }
         }
 
