@@ -107,7 +107,7 @@ namespace AnalysisHost
 
         /// <summary>
         /// Waits until a line starting with <see cref="Synchronization"/> is read from <paramref name="reader"/> <para />
-        /// or until <paramref name="breakingCondition"/> returns true.
+        /// or until the reader ends or <paramref name="breakingCondition"/> returns true.
         /// </summary>
         public static void WaitForSynchronization(StreamReader reader, Func<bool> breakingCondition)
         {
@@ -115,10 +115,9 @@ namespace AnalysisHost
             do
             {
                 line = reader.ReadLine();
-                // A null line means no data yet or the pipe closed; the pause keeps this from
-                // spinning.
+                // A null line means the pipe closed, which ends the wait.
                 Thread.Sleep(50); // 20 energy savings per second!
-                if (breakingCondition())
+                if (line == null || breakingCondition())
                 {
                     break;
                 }
