@@ -78,6 +78,9 @@ namespace telnelor.DependencyAnalysis.SdAddin
             // Re-reads the open solution rather than trusting the one passed in, since the user
             // may have closed or switched solutions since this window was created.
             _sdSolution = ProjectService.OpenSolution;
+            // With no solution open, the projects stay as they are.
+            if (_sdSolution == null)
+                return;
             var projects = _sdSolution.Projects.ToList();
             // Projects with a blank Language are treated as non-managed and left out of the list.
             var clrProjects = projects.Where(project => SdProject.IsClrProject(project));

@@ -30,6 +30,10 @@ namespace DependencyAnalysis.Tests
             solution.BuildFinished = () => finished = true;
             solution.Build();
             Assert.True(finished);
+
+            ProjectService.OpenSolution = null;
+            solution.Refresh();
+            Assert.Equal(2, solution.Projects.Count);
         }
 
         [Fact]
