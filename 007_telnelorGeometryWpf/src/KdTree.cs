@@ -194,8 +194,7 @@ namespace telnelor.GeometryWpf
 
         /// <summary>
         /// Returns the closest node in this subtree, or null when this subtree is pruned. A subtree
-        /// is explored only if this node lies closer than distact, or if its region holds the query
-        /// point. Children are searched with this node's own distance as their bound.
+        /// is explored only if its region may hold a point closer than distact.
         /// </summary>
         private DistNodeKd FindRegionNode(double xx, double yy, double distact)
         {

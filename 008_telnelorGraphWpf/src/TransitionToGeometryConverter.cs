@@ -125,11 +125,15 @@ namespace telnelor.GraphWpf
             {
                 // With only two routing points the head points toward the far end, otherwise
                 // toward the first bend, so it follows the first segment.
-                group.Children.Add(CalculateHeadAndTail(transition.SourceCapital, startPoint, transition.RoutingPoints.Count <= 2 ? endPoint : transition.RoutingPoints[1]));
-                // Across is 8 and Circle 16, so any style at or above Across carries an extra
-                // mark.
-                if (transition.SourceCapital >= TransitionCapital.Across)
-                    group.Children.Add(CalculateExtraHeader(startPoint, transition.SourceCapital));
+                Geometry g = CalculateHeadAndTail(transition.SourceCapital, startPoint, transition.RoutingPoints.Count <= 2 ? endPoint : transition.RoutingPoints[1]);
+                if (g != null)
+                {
+                    group.Children.Add(g);
+                    // Across is 8 and Circle 16, so any style at or above Across carries an extra
+                    // mark.
+                    if (transition.SourceCapital >= TransitionCapital.Across)
+                        group.Children.Add(CalculateExtraHeader(startPoint, transition.SourceCapital));
+                }
             }
             if (transition.TargetCapital != TransitionCapital.Plain)
             {
@@ -252,6 +256,10 @@ namespace telnelor.GraphWpf
                     path = CreateCapitalTrident(start);
                     break;
             }
+
+            // A style with no head shape, such as Across alone, has no mark.
+            if (path == null)
+                return null;
 
             PathGeometry pathg = new PathGeometry();
             pathg.FillRule = FillRule.Nonzero;

@@ -28,8 +28,9 @@ namespace telnelor.GraphWpf.Arrange
                     
             }
             // Radius grows as the angle step shrinks; for example gridSize1 100 and 5 nodes give
-            // 100 / (1.5 * tan(45°)) = 66.
-            int radius = (int)((float)gridSize1 / (1.5 * Math.Tan(Math.PI / ((float)nodesToArrange.Count - 1.0))));
+            // 100 / (1.5 * tan(45°)) = 66. A ring of two is spaced as one of three, since tan(90°)
+            // would put every node on the center.
+            int radius = (int)((float)gridSize1 / (1.5 * Math.Tan(Math.PI / Math.Max((float)nodesToArrange.Count - 1.0, 3.0))));
             // The fixed 100 offset keeps the circle away from the top-left edge.
             mostConnectedNode.Left = 100 + radius;
             mostConnectedNode.Top = 100 + radius;

@@ -48,8 +48,9 @@ namespace telnelor.GraphWpf.Arrange
             #region Calculate circle radius based on the number of nodes.
 
             // Spacing grows with node count: the ring holds Count - 1 nodes, e.g. 7 nodes and grid
-            // 100 give 100 / (1.5 * tan(30°)) ≈ 115.
-            int radius = (int)(((float)gridSize1) / (1.5 * Math.Tan(Math.PI / (nodesToArrange.Count - 1))));
+            // 100 give 100 / (1.5 * tan(30°)) ≈ 115. A ring of two is spaced as one of three, since
+            // tan(90°) would put every node on the center.
+            int radius = (int)(((float)gridSize1) / (1.5 * Math.Tan(Math.PI / Math.Max(nodesToArrange.Count - 1, 3))));
             #endregion
 
             #region Lay out the nodes in canvas around an imaginary circle given the calculated radius.

@@ -32,8 +32,9 @@ namespace telnelor.GraphWpf.Arrangement
             }
 
             // The radius grows as the angular step shrinks: 7 nodes gives 6 on the ring,
-            // tan(30°)≈0.577, so gridSize1 60 gives about 69.
-            var distance = (int)((float)gridSize1 / (1.5 * Math.Tan(Math.PI / (nodesToArrange.Count - 1))));
+            // tan(30°)≈0.577, so gridSize1 60 gives about 69. A ring of two is spaced as one of
+            // three, since tan(90°) would put every node on the centre.
+            var distance = (int)((float)gridSize1 / (1.5 * Math.Tan(Math.PI / Math.Max(nodesToArrange.Count - 1, 3))));
 
             center.Left = 100 + distance;
             center.Top = 100 + distance;

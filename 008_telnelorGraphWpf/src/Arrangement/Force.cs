@@ -60,6 +60,8 @@ namespace telnelor.GraphWpf.Arrangement
                 };
                 _nodes[i].GenericMarker = i;
             }
+            // The first pass builds its tree from these start positions as well.
+            FlushPositions();
 
             const double DisplacementCalibrator = 8;
             double area = totalWidth * totalHeight;

@@ -223,6 +223,8 @@ namespace telnelor.GraphWpf.Models
 
             Source = source;
             Target = target;
+            // The box spans the endpoints, so it is built anew for the new ones.
+            _boundingBox = null;
 
             // source and target must not be null.
             if (!Source.OutgoingEdges.Contains(this))

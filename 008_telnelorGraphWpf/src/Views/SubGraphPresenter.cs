@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -97,6 +98,7 @@ namespace telnelor.GraphWpf.Views
 		public override void OnApplyTemplate()
 		{
 			base.OnApplyTemplate();
+			ReleaseSubgraphPresenters();
 			_sketchPanel = GetTemplateChild("sketchPanel") as Canvas;
 			// Data may have been set before the template existed, so presenters are built again
 			// here.
@@ -109,6 +111,7 @@ namespace telnelor.GraphWpf.Views
 		/// </summary>
 		private void CreatePresenters()
 		{
+			ReleaseSubgraphPresenters();
 			if (_sketchPanel == null || Data == null)
 			{
 				return;
@@ -135,6 +138,22 @@ namespace telnelor.GraphWpf.Views
 				children.Insert(0, new TransitionPresenter() { Data = t });
 			}
 
+		}
+
+		/// <summary>
+		/// The subgraph presenters on the panel, about to be discarded, let go of their subgraphs
+		/// and so of their events; theirs do the same in turn.
+		/// </summary>
+		private void ReleaseSubgraphPresenters()
+		{
+			if (_sketchPanel == null)
+			{
+				return;
+			}
+			foreach (var presenter in _sketchPanel.Children.OfType<SubGraphPresenter>().ToList())
+			{
+				presenter.Data = null;
+			}
 		}
 
 		protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
