@@ -36,8 +36,9 @@ namespace telnelor.GraphWpf
                 if (value != _left)
                 {
                     _left = value;
-                    // Setting Left raises a change notice for CenterX only, never for "Left", so
-                    // bindings on Left itself are not refreshed by this setter.
+                    // The cached box no longer fits the node.
+                    _boundingBox = null;
+                    OnPropertyChanged("Left");
                     OnPropertyChanged("CenterX");
                 }
             }
@@ -51,7 +52,8 @@ namespace telnelor.GraphWpf
                 if (value != _top)
                 {
                     _top = value;
-                    // Setting Top raises a change notice for CenterY only, never for "Top".
+                    _boundingBox = null;
+                    OnPropertyChanged("Top");
                     OnPropertyChanged("CenterY");
                 }
             }
@@ -122,6 +124,7 @@ namespace telnelor.GraphWpf
                 if (value != _width)
                 {
                     _width = value;
+                    _boundingBox = null;
                     OnPropertyChanged("Width");
                 }
             }
@@ -135,6 +138,7 @@ namespace telnelor.GraphWpf
                 if (value != _height)
                 {
                     _height = value;
+                    _boundingBox = null;
                     OnPropertyChanged("Height");
                 }
             }
@@ -207,7 +211,7 @@ namespace telnelor.GraphWpf
 
         /// <summary>
         /// Treats Left/Top as the centre: Left 10, Width 100 gives X from -40 to 60. The box is
-        /// cached on first call and not rebuilt when position or size later change.
+        /// cached on first call until position or size change.
         /// </summary>
         public ComputationalRectangle GetBoundingBox()
         {

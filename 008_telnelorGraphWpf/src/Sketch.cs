@@ -44,8 +44,9 @@ namespace telnelor.GraphWpf
 				// range is recomputed with the new zoom to keep the same relative position; e.g.
 				// extent width 800, viewport 400 at zoom 2, raster 100 gives 0.5 * (800 + 200) -
 				// 100 = 400.
-				double horizontalRange = 0.5 * (rectangle.Width + sketch._viewport.ActualWidth / zoomFactor) - sketch.ArrangeRasterX;
-				double verticalRange = 0.5 * (rectangle.Height + sketch._viewport.ActualHeight / zoomFactor) - sketch.ArrangeRasterY;
+				// The raster terms are those of the wheel, scroll bar and centring handlers.
+				double horizontalRange = 0.5 * (rectangle.Width + sketch._viewport.ActualWidth / zoomFactor) - sketch.ArrangeRasterY;
+				double verticalRange = 0.5 * (rectangle.Height + sketch._viewport.ActualHeight / zoomFactor) - sketch.ArrangeRasterX;
 
 				// Only the vertical scroll refreshes the visible elements, so the horizontal step
 				// is suppressed to avoid a second range search with a half-updated offset.

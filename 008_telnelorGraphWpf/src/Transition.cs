@@ -110,6 +110,8 @@ namespace telnelor.GraphWpf
 
 			this.Source = source;
 			this.Target = target;
+			// The box spans the endpoints, so it is built anew for the new ones.
+			this._boundingBox = null;
 
 			// add new connections
 			if (!this.Source.OutgoingEdges.Contains(this))

@@ -15,13 +15,12 @@ namespace telnelor.GraphWpf
         static void CalculateEndpointOrientation(Transition transition)
         {
             transition.RoutingPoints.Clear();
-            Point start = transition.Source.Center;
-            Point end = transition.Target.Center;
+            Point start = new Point(transition.Source.Left, transition.Source.Top);
+            Point end = new Point(transition.Target.Left, transition.Target.Top);
 
             transition.SourceOrientation = ConnectorOrientation.Bottom;
 
-			// The bus line's Y is derived from Center, not Top, plus the full height, so it lies
-			// busDistance below a point one height under the center.
+			// The bus line runs busDistance below the source's bottom.
 			double y = start.Y + transition.Source.Height + busDistance;
             if (y < end.Y)
                 transition.TargetOrientation = ConnectorOrientation.Top;
@@ -52,8 +51,8 @@ namespace telnelor.GraphWpf
         {
             transition.RoutingPoints.Clear();
             CalculateEndpointOrientation(transition);
-            Point start = transition.Source.Center;
-            Point end = transition.Target.Center;
+            Point start = new Point(transition.Source.Left, transition.Source.Top);
+            Point end = new Point(transition.Target.Left, transition.Target.Top);
 
             Point first = transition.RoutingPoints[0];
             Point last = transition.RoutingPoints[transition.RoutingPoints.Count - 1];

@@ -10,8 +10,8 @@ namespace telnelor.GraphWpf
     {
         static void CalculateEndpointOrientation(Transition transition)
         {
-            Point start = transition.Source.Center;
-            Point end = transition.Target.Center;
+            Point start = new Point(transition.Source.Left, transition.Source.Top);
+            Point end = new Point(transition.Target.Left, transition.Target.Top);
 
             //start is input middle
             if (end.Y > start.Y + transition.Source.Height)

@@ -10,8 +10,8 @@ namespace telnelor.GraphWpf
     {
         internal static void CalculateEndpointOrientation(Transition transition)
         {
-            Point start = transition.Source.Center;
-            Point end = transition.Target.Center;
+            Point start = new Point(transition.Source.Left, transition.Source.Top);
+            Point end = new Point(transition.Target.Left, transition.Target.Top);
 
             //start is output middle
             if ((end.Y <= start.Y + transition.Source.Height && end.Y + transition.Target.Height / 2 >= start.Y + transition.Source.Height / 2)
@@ -23,7 +23,7 @@ namespace telnelor.GraphWpf
                     transition.SourceOrientation = ConnectorOrientation.Left;
             }
             //start is input or between
-			if (end.Y + transition.Target.Height / 2 > start.Y + transition.Source.Height / 2)
+			else if (end.Y + transition.Target.Height / 2 > start.Y + transition.Source.Height / 2)
                 transition.SourceOrientation = ConnectorOrientation.Bottom;
             else
                 transition.SourceOrientation = ConnectorOrientation.Top;
@@ -38,7 +38,7 @@ namespace telnelor.GraphWpf
                     transition.TargetOrientation = ConnectorOrientation.Left;
             }
             //start is input or between
-            if (start.Y + transition.Source.Height / 2 > end.Y + transition.Target.Height / 2)
+            else if (start.Y + transition.Source.Height / 2 > end.Y + transition.Target.Height / 2)
                 transition.TargetOrientation = ConnectorOrientation.Bottom;
             else
                 transition.TargetOrientation = ConnectorOrientation.Top;

@@ -366,6 +366,10 @@ namespace telnelor.MatrixWpf
         void ScrollByMouseWheelVertical(MouseWheelEventArgs e, ComputationalRectangle boundingArea)
         {
             var viewportHeight = GetScrollableHeight(boundingArea);
+            // NaN can come from a viewport that has not been measured yet; the scroll state is
+            // then left as it is.
+            if (double.IsNaN(viewportHeight))
+                return;
             // A wheel notch moves a fixed 60 units whatever the content size; the step is
             // converted into the -1..1 range.
             var step = 60 / viewportHeight;
@@ -396,6 +400,8 @@ namespace telnelor.MatrixWpf
         void ScrollByMouseWheelHorizontal(MouseWheelEventArgs e, ComputationalRectangle boundingArea)
         {
             var viewportWidth = GetScrollableWidth(boundingArea);
+            if (double.IsNaN(viewportWidth))
+                return;
             var step = 60 / viewportWidth;
             // Here a negative delta moves toward the minimum, the reverse of the vertical case.
             if (e.Delta < 0)

@@ -23,8 +23,8 @@ namespace telnelor.GraphWpf.Arrange
             // Clearing first matters because the two endpoints are appended, not set by index.
             transition.RoutingPoints.Clear();
 
-            Point sourcePoint = transition.Source.Center;
-            Point targetPoint = transition.Target.Center;
+            Point sourcePoint = new Point(transition.Source.Left, transition.Source.Top);
+            Point targetPoint = new Point(transition.Target.Left, transition.Target.Top);
             Point p1, p2;
 
             #region Set source to right, target to left.
@@ -83,8 +83,8 @@ namespace telnelor.GraphWpf.Arrange
             // target endpoint at 1; bends are inserted between them.
             CalculateEndpoints(transition);
 
-            Point sourcePoint = transition.Source.Center;
-            Point targetPoint = transition.Target.Center;
+            Point sourcePoint = new Point(transition.Source.Left, transition.Source.Top);
+            Point targetPoint = new Point(transition.Target.Left, transition.Target.Top);
 
             Point p1 = transition.RoutingPoints[0];
             Point p2 = transition.RoutingPoints[1];

@@ -14,8 +14,8 @@ namespace telnelor.GraphWpf.Arrange
         /// <param name="transition">The transition to calculate.</param>
         internal static void CalculateEndpointOrientation(Transition transition)
         {
-            Point sourcePoint = transition.Source.Center;
-            Point targetPoint = transition.Target.Center;
+            Point sourcePoint = new Point(transition.Source.Left, transition.Source.Top);
+            Point targetPoint = new Point(transition.Target.Left, transition.Target.Top);
 
             #region Calculate source orientation.
             // These two checks are always overridden by the vertical test below, so the source

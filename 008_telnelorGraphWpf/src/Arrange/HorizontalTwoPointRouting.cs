@@ -13,12 +13,11 @@ namespace telnelor.GraphWpf.Arrange
         /// <param name="transition">The transition to calculate.</param>
         private static void CalculateEndpointOrientation(Transition transition)
         {
-            Point sourcePoint = transition.Source.Center;
-            Point targetPoint = transition.Target.Center;
+            Point sourcePoint = new Point(transition.Source.Left, transition.Source.Top);
+            Point targetPoint = new Point(transition.Target.Left, transition.Target.Top);
 
             #region Calculate source orientation.
-            // This Top/Bottom choice for horizontally overlapping boxes is always replaced by the
-            // Left/Right test below.
+            // Horizontally overlapping boxes are left through the top or bottom.
             if (targetPoint.X <= sourcePoint.X + transition.Source.Width &&
                 targetPoint.X + transition.Target.Width >= sourcePoint.X + transition.Source.Width ||
                 targetPoint.X <= sourcePoint.X &&
@@ -35,7 +34,7 @@ namespace telnelor.GraphWpf.Arrange
             }
 
             // Compares box middles; on equal middles the line leaves the left side.
-            if ((targetPoint.X + transition.Target.Width / 2) > (sourcePoint.X + transition.Source.Width / 2))
+            else if ((targetPoint.X + transition.Target.Width / 2) > (sourcePoint.X + transition.Source.Width / 2))
             {
                 transition.SourceOrientation = ConnectorOrientation.Right;
             }
@@ -63,7 +62,7 @@ namespace telnelor.GraphWpf.Arrange
 
             // On equal middles the target is entered from the right, matching a source leaving
             // left.
-            if ((sourcePoint.X + transition.Source.Width / 2) < (targetPoint.X + transition.Target.Width / 2))
+            else if ((sourcePoint.X + transition.Source.Width / 2) < (targetPoint.X + transition.Target.Width / 2))
             {
                 transition.TargetOrientation = ConnectorOrientation.Left;
             }

@@ -156,10 +156,10 @@ namespace telnelor.GraphWpf.Arrange
                 }
             }
 
-            //Restore grid positions
-            for (int i = 0; i < nodesToArrange.Count; i++)
+            //Restore grid positions of the arranged nodes, all of them when no subset was given
+            for (int i = 0; i < nodesToProcess.Count; i++)
             {
-                Node node = nodesToArrange[i];
+                Node node = nodesToProcess[i];
                 node.Left = node.Left * gridSize1;
                 node.Top = node.Top  * gridSize2;
 
@@ -263,10 +263,10 @@ namespace telnelor.GraphWpf.Arrange
             nodesInInternalOrder.AddRange(nodesS1);
             nodesInInternalOrder.AddRange(nodesS2);
 
-            // Sets __index to each node's position in graph.Nodes; FindBackwardEdges compares
-            // exactly these values.
-            for (int i = 0; i < graph.Nodes.Count; i++)
-                graph.Nodes[i].__index = i;
+            // Sets __index to each node's position in the computed order; FindBackwardEdges
+            // compares exactly these values.
+            for (int i = 0; i < nodesInInternalOrder.Count; i++)
+                nodesInInternalOrder[i].__index = i;
 
             //Reinsert incoming and outgoing edges
             foreach (Transition t in graph.Transitions)
@@ -475,9 +475,9 @@ namespace telnelor.GraphWpf.Arrange
             if (!IsArrangingSubGraph || (IsArrangingSubGraph && checkSubGraph))
             {
                 //Assign layer number and assign width for each node
-                for (int i = 0; i < graph.Nodes.Count; i++)
+                for (int i = 0; i < nodesToProcess.Count; i++)
                 {
-                    Node n = graph.Nodes[i];
+                    Node n = nodesToProcess[i];
                     // Top becomes the layer and Left becomes the running count within that layer.
                     // For example, three nodes on layer 2 get Left 0, 1, 2, and the width of layer
                     // 2 becomes 3.
@@ -858,9 +858,12 @@ namespace telnelor.GraphWpf.Arrange
                                 num = 1;
                             }
 
-                            lastindex = j + 1;
+                            lastindex = j;
                         }
                     }
+                    // The last run is re-sorted too.
+                    if (num > 1)
+                        MergeSortDoubleArray(dists, lastindex, num, indices);
                     #endregion
 
                     #region FIX USER POSITIONED NODES
@@ -1072,7 +1075,8 @@ namespace telnelor.GraphWpf.Arrange
             {
                 if (nodes1[id1] > nodes2[id2])
                 {
-                    cost++; id2++;
+                    // Every neighbour of the first node from here on lies beyond this one.
+                    cost += nodes1.Count - id1; id2++;
                     continue;
                 }
 
@@ -1113,7 +1117,8 @@ namespace telnelor.GraphWpf.Arrange
             {
                 if (nodes1[id1] > nodes2[id2])
                 {
-                    cost++; id2++;
+                    // Every neighbour of the first node from here on lies beyond this one.
+                    cost += nodes1.Count - id1; id2++;
                     continue;
                 }
 

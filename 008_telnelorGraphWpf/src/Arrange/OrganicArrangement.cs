@@ -141,9 +141,9 @@ namespace telnelor.GraphWpf.Arrange
             for (int i = 0; i < graph.Nodes.Count; i++) graph.Nodes[i].__count1 = 0;
             for (int i = 0; i < subgraphs.Count; i++) roots.Add(FindRoot(subgraphs[i]));
 
-            // This edge closes the ring from the last root back to the first; with a single
-            // component it joins the root to itself.
-            if (roots.Count > 0)
+            // This edge closes the ring from the last root back to the first; a single component
+            // has no ring to close.
+            if (roots.Count > 1)
             {
                 Transition trans = new Transition();
                 trans.SetConnection(roots[roots.Count - 1], roots[0]);
@@ -310,10 +310,9 @@ namespace telnelor.GraphWpf.Arrange
                         List<IHilbertTreeNodeData> nearObstacles = kdTree.RangeSearch(area);
                         foreach (Node node in nearObstacles)
                         {
-                            // Fixed or collapsed nodes neither push nor are counted. The node
-                            // itself is counted too, taking the zero-distance branch with a random
-                            // direction.
-                            if (node.__index != 0) continue;
+                            // Fixed or collapsed nodes neither push nor are counted, and neither
+                            // does the node itself.
+                            if (node.__index != 0 || node == n) continue;
 
                             double ndx = x - node.Left;
                             double ndy = y - node.Top;
@@ -377,7 +376,28 @@ namespace telnelor.GraphWpf.Arrange
                     int numberOfForces = 0;
 
                     // Each edge is handled once, from its target; the equal and opposite force
-                    // goes to the source, so outgoing edges are not walked here.
+                    // goes to the source. Only an edge into a node that does not move is handled
+                    // from its source.
+                    for (int j = 0; j < n.OutgoingDegree; j++)
+                    {
+                        Transition t = n.OutgoingEdges[j];
+
+                        if (t.GenericInt != 0 || t.Target.__index == 0) continue;
+
+                        double dtx = t.Target.Left - x;
+                        double dty = t.Target.Top - y;
+                        double dist = Math.Sqrt(dtx * dtx + dty * dty);
+                        if (dist > 0)
+                        {
+                            dtx /= dist;
+                            dty /= dist;
+                        }
+                        double Sa = (dist - _equilibriumOfSpring) * _springCoefficient;
+
+                        dx += Sa * dtx;
+                        dy += Sa * dty;
+                        numberOfForces++;
+                    }
                     for (int j = 0; j < n.IncomingDegree; j++)
                     {
                         Transition t = n.IncomingEdges[j];

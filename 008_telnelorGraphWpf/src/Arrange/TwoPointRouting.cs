@@ -23,7 +23,7 @@ namespace telnelor.GraphWpf.Arrange
             double targetSecondDimensionExtent = configuration.GetSecondDimensionExtent(targetNode);
 
             // undercut horizontal
-            if ((targetOffset <=  sourceOffset + sourceExtent && sourceOffset + targetExtent/2 >= sourceOffset + sourceExtent/2)
+            if ((targetOffset <=  sourceOffset + sourceExtent && targetOffset + targetExtent/2 >= sourceOffset + sourceExtent/2)
                 || 
                 (targetOffset <= sourceOffset && targetOffset + targetExtent/2 >= sourceOffset))
             {
@@ -34,11 +34,12 @@ namespace telnelor.GraphWpf.Arrange
                     ? configuration.ConnectorSecondDimensionAlternate
                     : configuration.ConnectorSecondDimensionDefault;
             }
-            // This assignment always overwrites the side chosen in the block above, so the source
-            // always ends on ConnectorDefault or ConnectorAlternate.
-            transition.SourceOrientation = targetOffset + targetExtent / 2 > sourceOffset + sourceExtent / 2
-                ? configuration.ConnectorDefault
-                : configuration.ConnectorAlternate;
+            else
+            {
+                transition.SourceOrientation = targetOffset + targetExtent / 2 > sourceOffset + sourceExtent / 2
+                    ? configuration.ConnectorDefault
+                    : configuration.ConnectorAlternate;
+            }
 
             // undercut vertical
             if((sourceOffset <= targetOffset + targetExtent && sourceOffset + sourceExtent >=  targetOffset + targetExtent) ||
@@ -50,10 +51,12 @@ namespace telnelor.GraphWpf.Arrange
                         ? configuration.ConnectorSecondDimensionAlternate
                         : configuration.ConnectorSecondDimensionDefault;
             }
-            // The same applies here, so targetInBetween is always true below.
-            transition.TargetOrientation = sourceOffset + sourceExtent/2 > targetOffset + targetExtent/2
-                ? configuration.ConnectorDefault
-                : configuration.ConnectorAlternate;
+            else
+            {
+                transition.TargetOrientation = sourceOffset + sourceExtent/2 > targetOffset + targetExtent/2
+                    ? configuration.ConnectorDefault
+                    : configuration.ConnectorAlternate;
+            }
             
 
             transition.RoutingPoints.Add(RoutingMediator.OrientationToEndpoint(transition.SourceOrientation, transition.Source));
