@@ -51,10 +51,10 @@ namespace AnalysisHost
                     // Input is a marker line, then one module per line, then a closing marker; a
                     // null read from a closed pipe also ends the list, and the wait for the marker.
                     WaitForSynchronization(input, () => !pipeClient.IsConnected);
-                    string temp;
-                    while ((temp = input.ReadLine()) != null && temp != Synchronization)
+                    string module;
+                    while ((module = input.ReadLine()) != null && module != Synchronization)
                     {
-                        arguments.Add(temp);
+                        arguments.Add(module);
                     }
 
                     Setup setup = StartAnalysis(arguments);
@@ -91,12 +91,12 @@ namespace AnalysisHost
             return setup;
         }
 
-        public static void SerializeToStream(object objectType, Stream stream)
+        public static void SerializeToStream(object obj, Stream stream)
         {
             // Object references are preserved, so shared nodes in the model graph are written once
             // and cycles do not recurse.
             DataContractSerializer serializer = new DataContractSerializer(typeof(AnalysisResult), null, int.MaxValue, true, true, null);
-            serializer.WriteObject(stream, objectType);
+            serializer.WriteObject(stream, obj);
         }
 
         public static object DeserializeFromStream(Stream stream)
