@@ -111,9 +111,7 @@ namespace DependencyAnalysis
                         }
                     }
 
-                    var entry = CreateEntryForTypes(relevantTypes, model.InstructionCache, model);
-
-                    return entry;
+                    return CreateEntryForTypes(relevantTypes, model.InstructionCache, model);
                 }
                 else
                 {
@@ -136,9 +134,7 @@ namespace DependencyAnalysis
                     x => x.AbstractionType != AbstractionType.Interface && x.AbstractionType != AbstractionType.Descriptive));
             }
 
-            var entry = CreateEntryForTypes(relevantTypes, model.InstructionCache, model);
-
-            return entry;
+            return CreateEntryForTypes(relevantTypes, model.InstructionCache, model);
         }
 
         private HalsteadEntry CreateSubmoduleEntry(SubmoduleDescriptor submodule, IDependencyModel model)
@@ -147,8 +143,7 @@ namespace DependencyAnalysis
             // are dropped.
             var relevantTypes = submodule.Types.Where(x => x.AbstractionType != AbstractionType.Descriptive).ToArray();
 
-            var entry = CreateEntryForTypes(relevantTypes, model.InstructionCache, model);
-            return entry;
+            return CreateEntryForTypes(relevantTypes, model.InstructionCache, model);
         }
 
         /// <summary>
@@ -324,14 +319,14 @@ namespace DependencyAnalysis
 
             int operandMethod = 0, operatorMethod = 0;
 
-            var intructions = instructionCache.GetInstructions(member);
+            var instructions = instructionCache.GetInstructions(member);
             int countExternals = 0;
             if (model.DependenciesPerMemberOut.ContainsKey(member))
             {
                 countExternals = model.DependenciesPerMemberOut[member].Count;
             }
 
-            foreach (var instruction in intructions)
+            foreach (var instruction in instructions)
             {
                 var operationCode = instruction.OpCode;
                 // beware the grouping of specific instruction codes

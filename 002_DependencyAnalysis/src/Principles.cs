@@ -54,10 +54,9 @@ namespace DependencyAnalysis
             var cycles = detection.ReportCycles(map.Values.ToList());
 
             // Maps the nodes back to the submodules stored in their tags.
-            var result = cycles.Select(cycle =>
+            return cycles.Select(cycle =>
                                         cycle.Select(node => (SubmoduleDescriptor)node.Tag).ToList())
                                          .Cast<IList<SubmoduleDescriptor>>().ToList();
-            return result;
         }
 
         /// <summary>
@@ -97,9 +96,8 @@ namespace DependencyAnalysis
                     referencedEntities = VerifierUtilities.AggregateDependenciesToSubmodules(entry.Value, false);
                 }
 
-                foreach (var referenceEntity in referencedEntities)
+                foreach (T entity in referencedEntities)
                 {
-                    var entity = (T)referenceEntity;
                     // Every target is a key of the outgoing structure too, with an empty set when
                     // it depends on nothing, so it has an instability.
                     var referenceInstability = instabilityByEntity[entity];

@@ -110,8 +110,7 @@ namespace DependencyAnalysis.DataModel {
 
         private static string CreateAssemblyIdentifier(_Assembly module) {
             var name = module.GetName();
-            var identifier = name.Name + " @ " + name.Version;
-            return identifier;
+            return name.Name + " @ " + name.Version;
         }
 
         #endregion

@@ -301,11 +301,11 @@ namespace DependencyAnalysis.DataModel
                 _instructionsPerMember = new Dictionary<MemberDescriptor, IList<Instruction>>();
             }
             _instructionsPerMember.Clear();
-            foreach (var instruction in _instructionsPerMemberSerialized)
+            foreach (var entry in _instructionsPerMemberSerialized)
             {
-                if (instruction.Key != null && instruction.Value != null)
+                if (entry.Key != null && entry.Value != null)
                 {
-                    _instructionsPerMember[instruction.Key] = instruction.Value;
+                    _instructionsPerMember[entry.Key] = entry.Value;
                 }
             }
             _instructionsPerMemberSerialized = null;

@@ -350,14 +350,14 @@ namespace DependencyAnalysis.Internal
             // Property accessors and constructors do not count as methods for the data-object
             // test.
             int methodCount = 0;
-            int memberCount = 0;
+            int fieldCount = 0;
             foreach (MemberInfo curMember in members)
             {
                 FieldInfo f = curMember as FieldInfo;
                 if (f != null)
                 {
                     AnalyzeField(f, typeDescriptor);
-                    memberCount++;
+                    fieldCount++;
                 }
                 else
                 {
@@ -380,7 +380,7 @@ namespace DependencyAnalysis.Internal
             // A type counts as a data object when it has fewer than five ordinary methods and
             // fewer methods than stored fields; e.g. 2 methods and 4 fields gives true, 0 and 0
             // gives false.
-            typeDescriptor.IsDataObject = methodCount < 5 && methodCount < memberCount;
+            typeDescriptor.IsDataObject = methodCount < 5 && methodCount < fieldCount;
         }
 
         private void AnalyzeBaseTypeReferences(Type type, MemberDescriptor typeMember)
@@ -555,9 +555,9 @@ namespace DependencyAnalysis.Internal
                 var locals = inst.OperandNonSerialized as IList<LocalVariableInfo>;
                 if (locals != null)
                 {
-                    foreach (var var in locals)
+                    foreach (var local in locals)
                     {
-                        var type = var.LocalType;
+                        var type = local.LocalType;
                         // An open generic local adds no dependency; the remaining locals of this
                         // method are still recorded.
                         if (type.IsGenericParameter)

@@ -203,14 +203,14 @@ namespace DependencyAnalysis.Internal
                     {
                         // A switch operand is a count followed by that many 32-bit jump offsets.
                         // All of them have to be read so that the stream stays aligned.
-                        int num = reader.ReadInt32();
-                        var casesPositions = new int[num];
-                        var casesRelativePositions = new int[num];
-                        for (var i = 0; i < num; i++)
+                        int count = reader.ReadInt32();
+                        var casesPositions = new int[count];
+                        var casesRelativePositions = new int[count];
+                        for (var i = 0; i < count; i++)
                         {
                             casesRelativePositions[i] = reader.ReadInt32();
                         }
-                        for (var j = 0; j < num; j++)
+                        for (var j = 0; j < count; j++)
                         {
                             // Case targets are relative to the end of the whole switch operand, so
                             // they are computed only after every offset has been read.
@@ -337,8 +337,7 @@ namespace DependencyAnalysis.Internal
 
         private static IEnumerable<FieldInfo> GetOpCodeFields()
         {
-            var fields = typeof(OpCodes).GetFields(BindingFlags.Static | BindingFlags.Public);
-            return fields;
+            return typeof(OpCodes).GetFields(BindingFlags.Static | BindingFlags.Public);
         }
 
         #endregion

@@ -98,7 +98,7 @@ namespace DependencyAnalysis.Internal
                                                                   IEnumerable<MemberDescriptor> memberHash,
                                                                   InstructionCache cache)
         {
-            var intructionSequences = new List<char[]>();
+            var instructionSequences = new List<char[]>();
             var members = new List<MemberDescriptor>();
             foreach (MemberDescriptor member in memberHash)
             {
@@ -122,10 +122,10 @@ namespace DependencyAnalysis.Internal
                     // their operands are ignored.
                     instructionSequence[i] = (char) instruction.OpCode;
                 }
-                intructionSequences.Add(instructionSequence);
+                instructionSequences.Add(instructionSequence);
             }
 
-            return new InstructionsByMembers {Members = members, InstructionSequences = intructionSequences};
+            return new InstructionsByMembers {Members = members, InstructionSequences = instructionSequences};
         }
     }
 }

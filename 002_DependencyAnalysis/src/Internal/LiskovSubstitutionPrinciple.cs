@@ -190,7 +190,7 @@ namespace DependencyAnalysis.Internal
 
                     // Non-Ldloc instructions give ushort.MaxValue, which becomes 65535 and is
                     // never in the set, so any other load before ret counts as a change.
-                    if (!nonBaseReturns.Contains((int) GetLoadLocIndex(lastInstruction, instruction)))
+                    if (!nonBaseReturns.Contains(GetLoadLocIndex(lastInstruction, instruction)))
                     {
                         return true;
                     }

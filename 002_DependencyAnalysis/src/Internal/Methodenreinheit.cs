@@ -196,8 +196,8 @@ namespace DependencyAnalysis.Internal {
                 // Mögliche Typen des Parameters holen
                 var parameterVariants = new HashSet<TypeDescriptor>();
                 bool hasArrayType = false;
-                foreach( DependencyDescriptor dependendcy in dependencies ) {
-                    var targetType = dependendcy.Target.ImplementingType;
+                foreach( DependencyDescriptor dependency in dependencies ) {
+                    var targetType = dependency.Target.ImplementingType;
                     // This collects each parameter type plus all of its base types. The flag
                     // records whether any of them is an array type, which gates the array-store
                     // check below.
@@ -419,19 +419,19 @@ namespace DependencyAnalysis.Internal {
             foreach( var i in instructions ) {
                 if( InstructionCache.MethodOpCodes.Contains( i.OpCode ) && Equals( currentMethodClosure, i.Operand ) ) {
                     // The instruction that pushed the object the method is called on.
-                    var prevI = stack.TrackCallTarget( i );
+                    var callTarget = stack.TrackCallTarget( i );
                     // If it is neither a field access nor a get_ call, the method is given up at
                     // the first matching call.
-                    if( ( !InstructionCache.FieldOpCodes.Contains( prevI.OpCode ) &&
-                         !( InstructionCache.MethodOpCodes.Contains( prevI.OpCode )
-                            && ( (MemberDescriptor)prevI.Operand ).Name.StartsWith( "get_" ) ) ) ) {
+                    if( ( !InstructionCache.FieldOpCodes.Contains( callTarget.OpCode ) &&
+                         !( InstructionCache.MethodOpCodes.Contains( callTarget.OpCode )
+                            && ( (MemberDescriptor)callTarget.Operand ).Name.StartsWith( "get_" ) ) ) ) {
                         break;
                     }
-                    // At this point prevI is either a field access or a getter call, and both
+                    // At this point callTarget is either a field access or a getter call, and both
                     // carry a MemberDescriptor operand.
-                    var previ = (MemberDescriptor)prevI.Operand;
+                    var source = (MemberDescriptor)callTarget.Operand;
 
-                    if( previ.IsStatic ) {
+                    if( source.IsStatic ) {
                         // Call ist ein ModifyCommon-Aufruf. Kann auch eine Funktion sein!
                         // Call to this --> zukünftig mit ModifyCommon versehen --> schneller
                         markedMethodsCommon.Enqueue( caller );
@@ -572,12 +572,12 @@ namespace DependencyAnalysis.Internal {
                     var instruction = instructions[i];
                     if( InstructionCache.StoreArrayElementInstructions.Contains( instruction.OpCode ) ) {
                         // argument muss ein statischer Array-Member (Property/Method) sein
-                        var member = stack.TrackCallTarget( instruction );
-                        if( member.Operand is MemberDescriptor && RepresentsArrayMember( (MemberDescriptor)member.Operand ) ) {
+                        var argument = stack.TrackCallTarget( instruction );
+                        if( argument.Operand is MemberDescriptor && RepresentsArrayMember( (MemberDescriptor)argument.Operand ) ) {
                             // The array counts as this object's own only when the instruction
                             // right before the array member is Ldarg_0, e.g. ldarg.0, call
                             // get_Items, ..., stelem.
-                            var index = instructions.IndexOf( member );
+                            var index = instructions.IndexOf( argument );
                             if( index > 0 && instructions[index - 1].OpCode == OperationCode.Ldarg_0 ) {
                                 return true;
                             }
@@ -613,8 +613,7 @@ namespace DependencyAnalysis.Internal {
             // set_*(*)" matches "A.B.§Void set_Name(String)".
             var regexes = ImpureCollectionMembers.Select( pattern => new Regex( "^" + Regex.Escape( pattern ).Replace( "\\*", ".*" ).Replace( "\\?", "." ) + "$" ) ).ToArray();
             foreach( var method in model.DependenciesPerMember.Keys.OfType<MemberDescriptor>() ) {
-                var methodClosure = method;
-                if( regexes.Any(x => x.IsMatch(methodClosure.ImplementingType.FullName + ".§" + methodClosure.Signature) ) ) {
+                if( regexes.Any(x => x.IsMatch(method.ImplementingType.FullName + ".§" + method.Signature) ) ) {
                     // The purity is reset before the flag is added, so only ModifyCommon or
                     // ModifySelf remains on a matched external member.
                     method.Purity = Purity.Pure;

@@ -29,10 +29,10 @@ namespace DependencyAnalysis.Internal
         /// <param name="member">Target member to be examined</param>
         public static bool IsMemberOverride(MethodBase member)
         {
-            var mask = (Int32)member.Attributes;
+            var attributes = (Int32)member.Attributes;
             // An override is virtual but reuses an existing vtable slot, which means NewSlot is
             // not set.
-            return (mask & (Int32)MethodAttributes.Virtual) == (Int32)MethodAttributes.Virtual && (mask & (Int32)MethodAttributes.NewSlot) == 0;
+            return (attributes & (Int32)MethodAttributes.Virtual) == (Int32)MethodAttributes.Virtual && (attributes & (Int32)MethodAttributes.NewSlot) == 0;
         }
 
         /// <summary>

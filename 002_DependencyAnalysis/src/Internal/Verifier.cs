@@ -54,9 +54,8 @@ namespace DependencyAnalysis.Internal
 
             var builder = new StringBuilder();
 
-            foreach (var moduleIterator in problematicModules.Keys)
+            foreach (var module in problematicModules.Keys)
             {
-                var module = moduleIterator;
                 var referencingTypes = problematicModules[module];
                 foreach (var referencingType in referencingTypes)
                 {
@@ -368,9 +367,8 @@ namespace DependencyAnalysis.Internal
                     x => x.Key).ToArray();
 
             var message = new StringBuilder();
-            foreach (var iterator in problematicType)
+            foreach (TypeDescriptor type in problematicType)
             {
-                var type = (TypeDescriptor)iterator;
                 AppendVerifyVersatilityMessage(type, message);
             }
             if (message.Length > 0)
@@ -404,9 +402,8 @@ namespace DependencyAnalysis.Internal
                     x => x.Key).ToArray();
 
             var message = new StringBuilder();
-            foreach (var iterator in problematicType)
+            foreach (TypeDescriptor type in problematicType)
             {
-                var type = (TypeDescriptor)iterator;
                 AppendVerifyVersatilityMessage(type, message);
             }
             if (message.Length > 0)
