@@ -52,10 +52,10 @@ namespace telnelor.DependencyAnalysis.GeneratedRules
 		{
 			// Format N gives 32 hex digits without dashes, so "Rule" plus the digits is a valid
 			// class name that is unique per compile.
-			var assemblyName = "Rule" + Guid.NewGuid().ToString("N");
+			var className = "Rule" + Guid.NewGuid().ToString("N");
 			// The rule source becomes the body of Execute, so it must be statements only; line
 			// numbers in errors include the header lines.
-			var code = Header.Replace("<<name>>", assemblyName) +
+			var code = Header.Replace("<<name>>", className) +
 			           rule.Source +
 			           Footer;
 
@@ -85,8 +85,7 @@ namespace telnelor.DependencyAnalysis.GeneratedRules
 				throw new ArgumentException(sb.ToString());
 			}
 			// The full name must match the namespace and class written into Header.
-			var obj = cr.CompiledAssembly.CreateInstance("telnelor.DependencyAnalysis.GeneratedRules." + assemblyName);
-			return obj as ICompiledRule;
+			return cr.CompiledAssembly.CreateInstance("telnelor.DependencyAnalysis.GeneratedRules." + className) as ICompiledRule;
 		}
 	}
 }

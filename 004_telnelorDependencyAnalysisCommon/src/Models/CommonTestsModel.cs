@@ -286,15 +286,13 @@ namespace telnelor.DependencyAnalysis.CommonAddin.Models
 
 		public void IsTrue(Func<bool> predicate)
 		{
-			var result = predicate();
-			if (!result)
+			if (!predicate())
 				throw new AssertException();
 		}
 
 		public void IsFalse(Func<bool> predicate)
 		{
-			var result = predicate();
-			if (result)
+			if (predicate())
 				throw new AssertException();
 		}
 	}
