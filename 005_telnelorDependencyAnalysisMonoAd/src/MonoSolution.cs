@@ -24,7 +24,7 @@ namespace telnelor.DependencyAnalysis.MonoAddin
 
             var projects = _solution.GetAllProjects ().ToList ();
             // Projects are sorted by name and all start selected.
-            var models = projects
+            Projects = projects
                 .Where (project => MonoProject.IsClrProject (project))
                 .OrderBy (project => project.Name)
                 .Select (project => new MonoProject (project)
@@ -34,8 +34,6 @@ namespace telnelor.DependencyAnalysis.MonoAddin
                 })
                 .Cast<IProject>()
                 .ToList();
-
-            Projects = models;
         }
 
         public void Build ()
