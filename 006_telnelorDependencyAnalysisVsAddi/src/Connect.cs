@@ -71,9 +71,9 @@ namespace telnelor.DependencyAnalysis.VsAddin2012
             
             const string windowTitle = "Egg and Gherkin (DependencyAnalysis)";
 
-            string tooWindowControlName = typeof(ToolWindow).FullName;
+            string toolWindowControlName = typeof(ToolWindow).FullName;
 
-            object objTemp = null;
+            object controlObject = null;
             // The host builds the control itself from the assembly path and type name, so
             // ToolWindow needs a parameterless constructor and gets its model through DataContext
             // afterwards. The persistence slot GUID identifies this window to the host across
@@ -81,14 +81,14 @@ namespace telnelor.DependencyAnalysis.VsAddin2012
             Window window = windows2.CreateToolWindow2(
                 addIn,
                 ctrlAssemblyLocation,
-                tooWindowControlName,
+                toolWindowControlName,
                 windowTitle,
                 guidPersistenceSlot,
-                ref objTemp);
+                ref controlObject);
             window.Visible = true;
             
-            var tooWindow = (ToolWindow)window.Object;
-            tooWindow.DataContext = this._addinModel;
+            var toolWindow = (ToolWindow)window.Object;
+            toolWindow.DataContext = this._addinModel;
         }
         /// <summary>Implements the OnDisconnection method of the IDTExtensibility2 interface. Receives notification that the Add-in is being unloaded.</summary>
         /// <param term='disconnectMode'>Describes how the Add-in is being unloaded.</param>
@@ -165,8 +165,7 @@ namespace telnelor.DependencyAnalysis.VsAddin2012
         public static ToolWindow CreateToolWindow(DTE2 applicationDte)
         {
             var addinModel = new AddinModel(new VsSolution(applicationDte.Solution));
-            var toolWindow = new ToolWindow() {DataContext = addinModel};
-            return toolWindow;
+            return new ToolWindow() {DataContext = addinModel};
         }
     }
 
@@ -283,15 +282,15 @@ namespace telnelor.DependencyAnalysis.VsAddin2012
             var allProjects = new List<Project>();
             // Solution folders appear as projects at this level; they are expanded so that
             // projects nested in them are included.
-            foreach (Project key in _dteSolution.Projects)
+            foreach (Project project in _dteSolution.Projects)
             {
-                if (key.Kind == ProjectKindSolutionFolder)
+                if (project.Kind == ProjectKindSolutionFolder)
                 {
-                    allProjects.AddRange(GetSolutionFolderProjects(key));
+                    allProjects.AddRange(GetSolutionFolderProjects(project));
                 }
                 else
                 {
-                    allProjects.Add(key);
+                    allProjects.Add(project);
                 }
             }
 
