@@ -53,28 +53,28 @@ namespace telnelor.GeometryWpf
             }
             else
             {
-                double dividor, pointvalue;
+                double itemValue, nodeValue;
                 if (cd == 0)
                 {
-                    pointvalue = ((HilbertTreeNode)t).RepresentingPoint.X;
+                    nodeValue = t.RepresentingPoint.X;
                     // The item's corner for this pass is chosen the same way RepresentingPoint
                     // picks it, so the search follows the path Insert took.
                     if (lowAndHigh == HilbertTreeNode.LowAndHighCombination.LowXLowY || lowAndHigh == HilbertTreeNode.LowAndHighCombination.LowXHighY)
-                        dividor = data.GetBoundingBox().L;
+                        itemValue = data.GetBoundingBox().L;
                     else
-                        dividor = data.GetBoundingBox().R;
+                        itemValue = data.GetBoundingBox().R;
                 }
                 else
                 {
-                    pointvalue = ((HilbertTreeNode)t).RepresentingPoint.Y;
+                    nodeValue = t.RepresentingPoint.Y;
                     if (lowAndHigh == HilbertTreeNode.LowAndHighCombination.LowXLowY || lowAndHigh == HilbertTreeNode.LowAndHighCombination.HighXLowY)
-                        dividor = data.GetBoundingBox().T;
+                        itemValue = data.GetBoundingBox().T;
                     else
-                        dividor = data.GetBoundingBox().B;
+                        itemValue = data.GetBoundingBox().B;
                 }
 
                 // The <= matches Insert, which sends equal values to the left.
-                if (dividor <= pointvalue)
+                if (itemValue <= nodeValue)
                     t.Left = Delete(data, t.Left, (cd + 1) % Dimensions, bfound, lowAndHigh);
                 else
                     t.Right = Delete(data, t.Right, (cd + 1) % Dimensions, bfound, lowAndHigh);
@@ -459,19 +459,19 @@ namespace telnelor.GeometryWpf
             // here in case the node search returns a mismatch.
             if (_rootNode == null)
                 return null;
-            IHilbertTreeNode ntsData = _rootNode.FindNearest(xx, yy, range, direction, types);
-            if (ntsData == null)
+            IHilbertTreeNode nearest = _rootNode.FindNearest(xx, yy, range, direction, types);
+            if (nearest == null)
             {
                 return null;
             }
             if (types != 0)
             {
-                int category = ntsData.Category;
+                int category = nearest.Category;
                 if ((category & types) != category)
                     return null;
             }
 
-            return ntsData;
+            return nearest;
         }
 
         public static int[] CreateRandomOrder(int numberOfObjects)

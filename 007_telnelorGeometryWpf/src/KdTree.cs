@@ -120,8 +120,7 @@ namespace telnelor.GeometryWpf
 
         internal void Insert(IHilbertTreeNode mo)
         {
-            KdNode son = new KdNode(mo);
-            Insert(son);
+            Insert(new KdNode(mo));
         }
 
         /// <summary>
@@ -308,10 +307,10 @@ namespace telnelor.GeometryWpf
             int right = middle;
             while (left < middle && right < end)
             {
-                IHilbertTreeNode leftowy = waypoints[left];
-                IHilbertTreeNode rightowy = waypoints[right];
-                double leftValue = dim == 0 ? leftowy.CenterX : leftowy.CenterY;
-                double rightValue = dim == 0 ? rightowy.CenterX : rightowy.CenterY;
+                IHilbertTreeNode leftItem = waypoints[left];
+                IHilbertTreeNode rightItem = waypoints[right];
+                double leftValue = dim == 0 ? leftItem.CenterX : leftItem.CenterY;
+                double rightValue = dim == 0 ? rightItem.CenterX : rightItem.CenterY;
                 if (leftValue <= rightValue)
                 {
                     left++;
@@ -319,7 +318,7 @@ namespace telnelor.GeometryWpf
                 else
                 {
                     waypoints.RemoveAt(right);
-                    waypoints.Insert(left, rightowy);
+                    waypoints.Insert(left, rightItem);
                     left++;
                     middle++;
                     right++;
@@ -340,7 +339,7 @@ namespace telnelor.GeometryWpf
                 return new KdNode(waypoints[0]) {Depth = depth, BoundingRegion = regionSpanned};
 
             int median = waypoints.Count / 2;
-            IHilbertTreeNode mediano = null;
+            IHilbertTreeNode medianItem = null;
      
             List<IHilbertTreeNode> left;
             List<IHilbertTreeNode> right;
@@ -352,27 +351,27 @@ namespace telnelor.GeometryWpf
                 List<IHilbertTreeNode> sortedList = waypoints.GetRange(0, waypoints.Count);
                 MergeSort(ref sortedList, 0, 0, waypoints.Count);
 
-                mediano = sortedList[median];
+                medianItem = sortedList[median];
                 left = sortedList.GetRange(0, median);
                 right = sortedList.GetRange(median + 1, waypoints.Count - median - 1);
-                leftR = new ComputationalRectangle(regionSpanned.L, regionSpanned.T, mediano.CenterX, regionSpanned.B);
-                rightR = new ComputationalRectangle(mediano.CenterX, regionSpanned.T, regionSpanned.R, regionSpanned.B);
+                leftR = new ComputationalRectangle(regionSpanned.L, regionSpanned.T, medianItem.CenterX, regionSpanned.B);
+                rightR = new ComputationalRectangle(medianItem.CenterX, regionSpanned.T, regionSpanned.R, regionSpanned.B);
              
             }
             else
             {
-                List<IHilbertTreeNode> sortedList2 = waypoints.GetRange(0, waypoints.Count);
-                MergeSort(ref sortedList2, 1, 0, waypoints.Count);
+                List<IHilbertTreeNode> sortedList = waypoints.GetRange(0, waypoints.Count);
+                MergeSort(ref sortedList, 1, 0, waypoints.Count);
 
-                mediano = sortedList2[median];
-                left = sortedList2.GetRange(0, median);
-                right = sortedList2.GetRange(median + 1, waypoints.Count - median - 1);
-                leftR = new ComputationalRectangle(regionSpanned.L, regionSpanned.T, regionSpanned.R, mediano.CenterY);
-                rightR = new ComputationalRectangle(regionSpanned.L, mediano.CenterY, regionSpanned.R, regionSpanned.B);
+                medianItem = sortedList[median];
+                left = sortedList.GetRange(0, median);
+                right = sortedList.GetRange(median + 1, waypoints.Count - median - 1);
+                leftR = new ComputationalRectangle(regionSpanned.L, regionSpanned.T, regionSpanned.R, medianItem.CenterY);
+                rightR = new ComputationalRectangle(regionSpanned.L, medianItem.CenterY, regionSpanned.R, regionSpanned.B);
                 
             }
 
-            return new KdNode(mediano) { Depth = depth, BoundingRegion = regionSpanned,  Left = BuildKdTree(ref left, depth + 1, leftR), Right  = BuildKdTree(ref right, depth + 1, rightR) };
+            return new KdNode(medianItem) { Depth = depth, BoundingRegion = regionSpanned,  Left = BuildKdTree(ref left, depth + 1, leftR), Right  = BuildKdTree(ref right, depth + 1, rightR) };
         }
                 
     }
