@@ -383,12 +383,12 @@ namespace telnelor.GraphWpf
 			// arrange
 			{
 				{
-					telnelor.GraphWpf.Arrange.LayeredArrangement ptaMethod;
+					telnelor.GraphWpf.Arrange.LayeredArrangement layered;
 					// Style 0 skips layout but still rebuilds the tree and re-centres.
 					if (style != 0)
 					{
-						ptaMethod = new telnelor.GraphWpf.Arrange.LayeredArrangement() { LayeringStrategy = telnelor.GraphWpf.Arrange.LayeringStrategy.ShortestPath };
-						ptaMethod.Arrange(this, 2.0 * ArrangeRasterX, 2.0 * ArrangeRasterY, null,
+						layered = new telnelor.GraphWpf.Arrange.LayeredArrangement() { LayeringStrategy = telnelor.GraphWpf.Arrange.LayeringStrategy.ShortestPath };
+						layered.Arrange(this, 2.0 * ArrangeRasterX, 2.0 * ArrangeRasterY, null,
 							Nodes.ToList<Node>(), null);
 					}
 
@@ -466,11 +466,11 @@ namespace telnelor.GraphWpf
 			HilbertTree.RangeSearch(root, range, found);
 
 			HashSet<IHilbertTreeNodeData> sketchChildren = new HashSet<IHilbertTreeNodeData>();
-			var childs = _sketchPanel.Children;
+			var children = _sketchPanel.Children;
 			// Walks backwards so RemoveAt does not shift the elements still to be visited.
-			for (int i = childs.Count - 1; i > -1; --i)
+			for (int i = children.Count - 1; i > -1; --i)
 			{
-				UIElement el = childs[i];
+				UIElement el = children[i];
 				if (el is NodePresenter)
 				{
 					Node node = ((NodePresenter)el).NodeData;
@@ -480,7 +480,7 @@ namespace telnelor.GraphWpf
 					}
 					else
 					{
-						childs.RemoveAt(i);
+						children.RemoveAt(i);
 					}
 				}
 				else if (el is TransitionPresenter)
@@ -492,7 +492,7 @@ namespace telnelor.GraphWpf
 					}
 					else
 					{
-						childs.RemoveAt(i);
+						children.RemoveAt(i);
 					}
 				}
 			}
@@ -502,13 +502,13 @@ namespace telnelor.GraphWpf
 				{
 					if (data is Node)
 					{
-						childs.Add(new NodePresenter { NodeData = (Node)data });
+						children.Add(new NodePresenter { NodeData = (Node)data });
 					}
 					else if (data is Transition)
 					{
 						Transition trans = (Transition)data;
 						// Transitions go to the front so nodes are drawn on top of them.
-						childs.Insert(0, new TransitionPresenter { TransitionData = trans });
+						children.Insert(0, new TransitionPresenter { TransitionData = trans });
 					}
 				}
 			}

@@ -46,11 +46,11 @@ namespace telnelor.GraphWpf.Arrange
                     Point position = new Point(100 + radius, 100 + radius); // create Point struct and initialize
                     // Indices after the centre node shift down by one, so the ring slots run from
                     // 0 to Count - 2 with no gap.
-                    float durchgang = (float)(2 * Math.PI * (encountered ? i - 1 : i) / (nodesToArrange.Count - 1)); // percentage of circle
-                    position.X += (int)(Math.Sin(durchgang)*radius); // calculate position from the percentage of the circle
+                    float angle = (float)(2 * Math.PI * (encountered ? i - 1 : i) / (nodesToArrange.Count - 1)); // angle of the slot on the circle
+                    position.X += (int)(Math.Sin(angle)*radius); // calculate position from the angle
                     // Y is subtracted so slot 0 lies straight above the centre and the slots run
                     // clockwise on screen.
-                    position.Y -= (int)(Math.Cos(durchgang)*radius);
+                    position.Y -= (int)(Math.Cos(angle)*radius);
                     nodesToArrange[i].Left = position.X;
                     nodesToArrange[i].Top = position.Y;
                 }

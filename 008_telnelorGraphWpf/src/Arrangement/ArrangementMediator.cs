@@ -59,9 +59,9 @@ namespace telnelor.GraphWpf.Arrangement
             depth = Math.Max(depth, y);
             node.GenericMarker = 1;
 
-            var node_x = x;
+            var nodeX = x;
             var children = 0;
-            var xorig = 0;
+            var childrenLeftSum = 0;
 
             for (var ch = 0; ch < node.OutgoingEdges.Count; ch++)
             {
@@ -74,31 +74,31 @@ namespace telnelor.GraphWpf.Arrangement
                     continue;
                 }
 
-                var tempx = Traverse(e.Target, x, y+1, gridSize1, gridSize2, ref depth);
-                if (tempx == -1)
+                var nextX = Traverse(e.Target, x, y+1, gridSize1, gridSize2, ref depth);
+                if (nextX == -1)
                 {
                     continue;
                 }
 
                 // Sums the children's pixel Left values, so a parent is centred over its children:
                 // children at 0 and 80 put the parent at 40.
-                xorig += (int)e.Target.Left;
-                x = tempx;
+                childrenLeftSum += (int)e.Target.Left;
+                x = nextX;
                 children++;
             }
 
             if (children != 0)
             {
-                node_x = xorig / children;
+                nodeX = childrenLeftSum / children;
             }
             else
             {
                 // A leaf keeps its column index converted to pixels: column 3 with gridSize1 40
                 // gives Left 120.
-                node_x *= (int)gridSize1;
+                nodeX *= (int)gridSize1;
             }
 
-            node.Left = node_x;
+            node.Left = nodeX;
             node.Top = gridSize2 * y;
 
             // Only leaves consume a column; a parent sits above the columns its children already

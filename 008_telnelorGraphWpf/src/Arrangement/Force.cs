@@ -78,7 +78,7 @@ namespace telnelor.GraphWpf.Arrangement
             // repulsion of at most k * k rather than an infinite one.
             Func<double, double> fr = x => (k * k) / Math.Max(1.0, x);
 
-            for (int repititio = 0; repititio < MaxRepititions; repititio++)
+            for (int repetition = 0; repetition < MaxRepititions; repetition++)
             {
                 // Build a bounding volume hierarchy using the current node positions.
                 HilbertTree tree = HilbertTree.BuildTree(_nodes.Cast<IHilbertTreeNode>().ToList());
@@ -162,7 +162,7 @@ namespace telnelor.GraphWpf.Arrangement
                 FlushPositions();
                 // The cooling is linear. After pass 0 it is 0.99 * maxDis, and after pass 99 it is
                 // 0.01 * maxDis.
-                temp = (1.0 - (repititio / 100.0)) * maxDis;
+                temp = (1.0 - ((double)repetition / MaxRepititions)) * maxDis;
             }
             FlushPositions();
         }

@@ -170,21 +170,21 @@ namespace telnelor.GraphWpf.Arrangement {
 
                     // Look at the first item in the queue and pop it
                     INode[] path = paths.Dequeue();
-                    INode persistibleHead = path[path.Length - 1];
-                    NodeArrangementData exploreData = ArrangementData[persistibleHead];
-                    for (int index = 0; index < persistibleHead.OutgoingEdges.Count; index++) {
-                        Transition edge = persistibleHead.OutgoingEdges[index];
+                    INode pathEnd = path[path.Length - 1];
+                    NodeArrangementData exploreData = ArrangementData[pathEnd];
+                    for (int index = 0; index < pathEnd.OutgoingEdges.Count; index++) {
+                        Transition edge = pathEnd.OutgoingEdges[index];
                         NodeArrangementData targetData = ArrangementData[edge.Target];
 
                         // If the next node in the path has already been visited
                         if (path.Contains(edge.Target)) {
 						    // Store all removed transitions. We're going to put them back in later.
 						    // A self-loop cannot be inverted, so it is removed too.
-						    if (edge.Target == persistibleHead ||
+						    if (edge.Target == pathEnd ||
                                 edges.Contains(exploreData.GenericCounter + "x" + targetData.GenericCounter) ||
                                 edges.Contains(targetData.GenericCounter + "x" + exploreData.GenericCounter)) {
                                 RemovedTransitions.Add(edge);
-                                persistibleHead.OutgoingEdges.RemoveAt(index);
+                                pathEnd.OutgoingEdges.RemoveAt(index);
                                 edge.Target.IncomingEdges.Remove(edge);
                                 // Both branches step the index back so the same slot is read
                                 // again: removal shifts the list down, and SetConnection takes
@@ -192,7 +192,7 @@ namespace telnelor.GraphWpf.Arrangement {
                                 index--;
                             } else {
                                 InvertedTransitions.Add(edge);
-                                edge.SetConnection(edge.Target, persistibleHead);
+                                edge.SetConnection(edge.Target, pathEnd);
                                 index--;
                             }
                             continue;
@@ -210,8 +210,8 @@ namespace telnelor.GraphWpf.Arrangement {
 
                 // Account for other graph structures in the queue
                 if (visitedNodes.Count < ArrangementData.Count) {
-                    KeyValuePair<INode, NodeArrangementData> vp = ArrangementData.First(x => visitedNodes.Contains(x.Value.GenericCounter) == false);
-                    paths.Enqueue(new[] {vp.Key});
+                    KeyValuePair<INode, NodeArrangementData> unvisited = ArrangementData.First(x => visitedNodes.Contains(x.Value.GenericCounter) == false);
+                    paths.Enqueue(new[] {unvisited.Key});
                 }
             }
         }
@@ -283,16 +283,16 @@ namespace telnelor.GraphWpf.Arrangement {
         /// <param name="target">Element being modified</param>
         /// <param name="layer">Layer in which to assign the object</param>
         private void AssignNewLayer(INode target, int layer) {
-            NodeArrangementData changedItemModifiedData = ArrangementData[target];
+            NodeArrangementData targetData = ArrangementData[target];
             // Only raises a node's depth. The bound of the node count stops runaway recursion,
             // since a longest path cannot have more edges than there are nodes.
-            if (layer < changedItemModifiedData.Y || layer > _nodes.Count) {
+            if (layer < targetData.Y || layer > _nodes.Count) {
                 return;
             }
 
             // Depth is counted upwards from the sinks: a direct predecessor of a sink gets 1, its
             // predecessor 2, and so on. Sinks keep the default of 0.
-            changedItemModifiedData.Y = layer + 1;
+            targetData.Y = layer + 1;
             foreach (Transition t in target.IncomingEdges) {
                 AssignNewLayer(t.Source, layer + 1);
             }

@@ -258,45 +258,45 @@ namespace telnelor.GraphWpf.Arrangement
     {
         internal static void CalculateEndpointOrientation(Transition transition, RoutingConfiguration configuration)
         {
-            var spt = transition.Source;
-            var tpt = transition.Target;
+            var sourceNode = transition.Source;
+            var targetNode = transition.Target;
 
-            double tradOffset = configuration.GetOffset(tpt);
-            double saradOffset = configuration.GetOffset(spt);
-            double tsecondDimOffset = configuration.GetSecondDimensionOffset(tpt);
-            double ssecondDimOffset = configuration.GetSecondDimensionOffset(spt);
-            double sextent = configuration.GetExtent(spt);
-            double text = configuration.GetExtent(tpt);
-            double ssecondDimExtent = configuration.GetSecondDimensionExtent(spt);
-            double tsecondDimExtent = configuration.GetSecondDimensionExtent(tpt);
+            double targetOffset = configuration.GetOffset(targetNode);
+            double sourceOffset = configuration.GetOffset(sourceNode);
+            double targetSecondDimensionOffset = configuration.GetSecondDimensionOffset(targetNode);
+            double sourceSecondDimensionOffset = configuration.GetSecondDimensionOffset(sourceNode);
+            double sourceExtent = configuration.GetExtent(sourceNode);
+            double targetExtent = configuration.GetExtent(targetNode);
+            double sourceSecondDimensionExtent = configuration.GetSecondDimensionExtent(sourceNode);
+            double targetSecondDimensionExtent = configuration.GetSecondDimensionExtent(targetNode);
 
-            if (tradOffset <= (saradOffset + sextent)
-                && (tradOffset + (text * 0.5)) >= (saradOffset + (sextent * 0.5))
-                || tradOffset <= saradOffset
-                && (tradOffset + (text * 0.5)) >= saradOffset)
+            if (targetOffset <= (sourceOffset + sourceExtent)
+                && (targetOffset + (targetExtent * 0.5)) >= (sourceOffset + (sourceExtent * 0.5))
+                || targetOffset <= sourceOffset
+                && (targetOffset + (targetExtent * 0.5)) >= sourceOffset)
             {
-                transition.SourceOrientation = tsecondDimOffset + tsecondDimExtent * 0.5 > ssecondDimOffset + ssecondDimExtent * 0.5
+                transition.SourceOrientation = targetSecondDimensionOffset + targetSecondDimensionExtent * 0.5 > sourceSecondDimensionOffset + sourceSecondDimensionExtent * 0.5
                     ? configuration.ConnectorSecondDimensionAlternate
                     : configuration.ConnectorSecondDimensionDefault;
             }
             else
             {
-                transition.SourceOrientation = tradOffset + (text * 0.5) > (saradOffset + (sextent * 0.5))
+                transition.SourceOrientation = targetOffset + (targetExtent * 0.5) > (sourceOffset + (sourceExtent * 0.5))
                 ? configuration.ConnectorDefault
                 : configuration.ConnectorAlternate;
             }
 
-            if (saradOffset <= (tradOffset + text)
-                && (saradOffset + sextent) >= (tradOffset + text)
-                    || (saradOffset <= tradOffset) && ((saradOffset + sextent) >= tradOffset))
+            if (sourceOffset <= (targetOffset + targetExtent)
+                && (sourceOffset + sourceExtent) >= (targetOffset + targetExtent)
+                    || (sourceOffset <= targetOffset) && ((sourceOffset + sourceExtent) >= targetOffset))
             {
-                transition.TargetOrientation = ssecondDimOffset + ssecondDimExtent * 0.5 > tsecondDimOffset + tsecondDimExtent * 0.5
+                transition.TargetOrientation = sourceSecondDimensionOffset + sourceSecondDimensionExtent * 0.5 > targetSecondDimensionOffset + targetSecondDimensionExtent * 0.5
                     ? configuration.ConnectorSecondDimensionAlternate
                     : configuration.ConnectorSecondDimensionDefault;
             }
             else
             {
-                transition.TargetOrientation = saradOffset + (sextent * 0.5) > (tradOffset + (text * 0.5))
+                transition.TargetOrientation = sourceOffset + (sourceExtent * 0.5) > (targetOffset + (targetExtent * 0.5))
                 ? configuration.ConnectorDefault
                 : configuration.ConnectorAlternate;
             }
