@@ -158,8 +158,7 @@ namespace telnelor.MatrixWpf
         {
             var originalM = _transformBackup.Matrix;
             var transformedMatrix = new Matrix(originalM.M11, originalM.M12, originalM.M21, originalM.M22, originalM.OffsetX - horizontalOffset, originalM.OffsetY - verticalOffset);
-            var ts = new MatrixTransform { Matrix = transformedMatrix };
-            MatrixPanel.RenderTransform = ts;
+            MatrixPanel.RenderTransform = new MatrixTransform { Matrix = transformedMatrix };
         }
 
         /// <summary>
@@ -255,18 +254,18 @@ namespace telnelor.MatrixWpf
             if (Viewport != null)
             {
                 var boundingArea = GetBoundingBox();
-                var viewportWidth = GetScrollableWidth(boundingArea);
-                var visibleHeight = GetScrollableHeight(boundingArea);
+                var scrollableWidth = GetScrollableWidth(boundingArea);
+                var scrollableHeight = GetScrollableHeight(boundingArea);
 
                 // NaN can come from a viewport that has not been measured yet; the scroll state is
                 // then left as it is.
-                if (double.IsNaN(visibleHeight) || double.IsNaN(viewportWidth))
+                if (double.IsNaN(scrollableHeight) || double.IsNaN(scrollableWidth))
                     return;
 
                 // Offset of the target from the box centre as a fraction of the scrollable width,
                 // clamped to the scroll bar range.
-                _horizontalScrollValue = Math.Max(ScrollbarMinimum, Math.Min(ScrollbarMaximum, (x - boundingArea.L - 0.5 * boundingArea.Width) / viewportWidth));
-                _verticalScrollValue = Math.Max(ScrollbarMinimum, Math.Min(ScrollbarMaximum, (y - boundingArea.T - 0.5 * boundingArea.Height) / visibleHeight));
+                _horizontalScrollValue = Math.Max(ScrollbarMinimum, Math.Min(ScrollbarMaximum, (x - boundingArea.L - 0.5 * boundingArea.Width) / scrollableWidth));
+                _verticalScrollValue = Math.Max(ScrollbarMinimum, Math.Min(ScrollbarMaximum, (y - boundingArea.T - 0.5 * boundingArea.Height) / scrollableHeight));
 
                 if (this.HorizontalScrollBar != null)
                 {
@@ -279,9 +278,9 @@ namespace telnelor.MatrixWpf
                 // The horizontal move runs with filtering suppressed, so only the vertical move
                 // that follows filters the children, using both new offsets.
                 EnterSuppressUpdate();
-                ScrollToHorizontalOffset(_horizontalScrollValue * viewportWidth);
+                ScrollToHorizontalOffset(_horizontalScrollValue * scrollableWidth);
                 LeaveSuppressUpdate();
-                ScrollToVerticalOffset(_verticalScrollValue * visibleHeight);
+                ScrollToVerticalOffset(_verticalScrollValue * scrollableHeight);
             }
         }
 
@@ -365,14 +364,14 @@ namespace telnelor.MatrixWpf
 
         void ScrollByMouseWheelVertical(MouseWheelEventArgs e, ComputationalRectangle boundingArea)
         {
-            var viewportHeight = GetScrollableHeight(boundingArea);
+            var scrollableHeight = GetScrollableHeight(boundingArea);
             // NaN can come from a viewport that has not been measured yet; the scroll state is
             // then left as it is.
-            if (double.IsNaN(viewportHeight))
+            if (double.IsNaN(scrollableHeight))
                 return;
             // A wheel notch moves a fixed 60 units whatever the content size; the step is
             // converted into the -1..1 range.
-            var step = 60 / viewportHeight;
+            var step = 60 / scrollableHeight;
 
             // A positive delta (wheel away from the user) scrolls up, toward the minimum.
             if (e.Delta > 0)
@@ -394,15 +393,15 @@ namespace telnelor.MatrixWpf
                 return;
 
             this.VerticalScrollBar.Value = _verticalScrollValue;
-            ScrollToVerticalOffset(_verticalScrollValue * viewportHeight);
+            ScrollToVerticalOffset(_verticalScrollValue * scrollableHeight);
         }
 
         void ScrollByMouseWheelHorizontal(MouseWheelEventArgs e, ComputationalRectangle boundingArea)
         {
-            var viewportWidth = GetScrollableWidth(boundingArea);
-            if (double.IsNaN(viewportWidth))
+            var scrollableWidth = GetScrollableWidth(boundingArea);
+            if (double.IsNaN(scrollableWidth))
                 return;
-            var step = 60 / viewportWidth;
+            var step = 60 / scrollableWidth;
             // Here a negative delta moves toward the minimum, the reverse of the vertical case.
             if (e.Delta < 0)
             {
@@ -423,7 +422,7 @@ namespace telnelor.MatrixWpf
                 return;
 
             this.HorizontalScrollBar.Value = _horizontalScrollValue;
-            ScrollToHorizontalOffset(_horizontalScrollValue * viewportWidth);
+            ScrollToHorizontalOffset(_horizontalScrollValue * scrollableWidth);
         }
     }
 }
