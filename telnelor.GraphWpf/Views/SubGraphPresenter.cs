@@ -88,10 +88,10 @@ namespace telnelor.GraphWpf.Views
 			{
 				// Deferred so the routed event is raised after the property change and the
 				// resizing it triggers have finished.
-				Dispatcher.BeginInvoke((Action)(() =>
+				Dispatcher.BeginInvoke(() =>
 				{
                     RaiseEvent(new RoutedEventArgs { RoutedEvent = SubgraphExpandedEvent, Source = HilbertNode });
-				}));
+				});
 			}
 		}
 
