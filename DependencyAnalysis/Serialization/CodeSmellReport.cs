@@ -128,8 +128,7 @@ namespace DependencyAnalysis.Serialization
                 // The first hit creates SmellPoints at 1, and each later hit adds 1 to it.
                 try
                 {
-                    var item = rIt.SmellPoints;
-                    rIt.SmellPoints = item + 1;
+                    rIt.SmellPoints = rIt.SmellPoints + 1;
                 }
                 catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException)
                 {
@@ -150,8 +149,7 @@ namespace DependencyAnalysis.Serialization
                     dynamic rIt = submodules.First(x => Equals(x.Name, submodule.FullName));
                     try
                     {
-                        var item = rIt.SmellPoints;
-                        rIt.SmellPoints = item + 1;
+                        rIt.SmellPoints = rIt.SmellPoints + 1;
                     }
                     catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException)
                     {
