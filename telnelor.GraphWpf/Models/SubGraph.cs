@@ -182,11 +182,8 @@ namespace telnelor.GraphWpf.Models
 
             // Clamped to zero so the starting MaxValue and MinValue bounds never produce a
             // negative size.
-            var w = System.Math.Max(maxX - minX, 0);
-            var h = System.Math.Max(maxY - minY, 0);
-
-            ContentWidth = w;
-            ContentHeight = h;
+            ContentWidth = System.Math.Max(maxX - minX, 0);
+            ContentHeight = System.Math.Max(maxY - minY, 0);
             if (minX == double.MaxValue) //there are no nodes, just an arrangement
             {
                 TopLeftContent = System.Windows.Media.Transform.Identity;
